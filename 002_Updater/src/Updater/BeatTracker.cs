@@ -1,0 +1,391 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Updater {
+    internal sealed class BeatTracker
+    {
+        private struct BeatSlot
+        {
+            internal int Frame;
+            internal int Bin;
+            internal double Energy;
+            internal bool Strong;
+        }
+
+        private const int FramesPerSlot = 5;
+
+        private const int WindowLength = 25;
+
+        private const int MinLag = 60;
+
+        private const int MaxLag = 1200;
+
+        private const int HistoryLength = 1231;
+
+        private const int LagBinCount = 14412;
+
+        private const int FirstBandOffset = 0;
+
+        private const int SecondBandOffset = 24;
+
+        private const int ThirdBandOffset = 48;
+
+        private const int DeltaOffset = 72;
+
+        private int frameCount;
+
+        private int previousBestBin;
+
+        private int previousLag;
+
+        private int currentLag;
+
+        private int lastStoredSlot = -1;
+
+        private int bestBin;
+
+        private int lastCheckedSlot = -1;
+
+        private int lastJumpSlot = -1;
+
+        private bool wasCandidate;
+
+        private bool repeatConfirmed;
+
+        private readonly float[][] frames = new float[1231][];
+
+        private readonly float[][] contributions = new float[25][];
+
+        private readonly double[] similarity = new double[14412];
+
+        private readonly double[] bestScores = new double[12];
+
+        private readonly int[] bestLags = new int[12];
+
+        private readonly BeatSlot[] slots = new BeatSlot[248];
+
+        private readonly bool[,] usedTransitions = new bool[12, 12];
+
+        internal BeatTracker()
+        {
+            for (int frameIndex = 0; frameIndex < this.frames.Length; frameIndex++)
+            {
+                this.frames[frameIndex] = new float[96];
+            }
+            for (int windowIndex = 0; windowIndex < this.contributions.Length; windowIndex++)
+            {
+                this.contributions[windowIndex] = new float[14412];
+            }
+            for (int slotIndex = 0; slotIndex < this.slots.Length; slotIndex++)
+            {
+                this.slots[slotIndex].Frame = -1;
+            }
+        }
+
+        private static int NormalizeBin(int bin)
+        {
+            return (bin + ((bin >= 12) ? 3 : 0)) % 12;
+        }
+
+        private static void Normalize(float[] values, int offset, double minNorm)
+        {
+            double sumOfSquares = 0.0;
+            for (int i = 0; i < 12; i++)
+            {
+                sumOfSquares += (double)(values[offset + i] * values[offset + i]);
+            }
+            double norm = Math.Sqrt(sumOfSquares);
+            float scale = (norm < minNorm) ? 0f : ((float)(1.0 / Math.Max(1E-07, norm)));
+            for (int j = 0; j < 12; j++)
+            {
+                float scaled = values[offset + j] * scale;
+                values[offset + j] = (values[offset + 12 + j] = scaled);
+            }
+        }
+
+        internal void AddFrame(double[] chroma)
+        {
+            int frame = this.frameCount;
+            float[] features = this.frames[frame % 1231];
+            for (int band = 0; band < 3; band++)
+            {
+                int inputOffset = band * 12;
+                int featureOffset = band * 24;
+                float mean = 0f;
+                for (int j = 0; j < 12; j++)
+                {
+                    mean += (float)chroma[inputOffset + j];
+                }
+                mean /= 12f;
+                for (int k = 0; k < 12; k++)
+                {
+                    features[featureOffset + k] = (float)chroma[inputOffset + k] - mean;
+                }
+                Normalize(features, featureOffset, 0.0);
+            }
+            for (int l = 0; l < 12; l++)
+            {
+                features[48 + l] = 0.75f * features[48 + l] + 0.25f * features[24 + l];
+            }
+            Normalize(features, 48, 0.0);
+            float[] previous = (frame >= 2) ? this.frames[(frame - 2) % 1231] : null;
+            for (int m = 0; m < 12; m++)
+            {
+                features[72 + m] = features[48 + m] - ((previous == null) ? 0f : previous[48 + m]);
+            }
+            Normalize(features, 72, 0.35);
+            float[] contribution = this.contributions[frame % 25];
+            int maxLag = Math.Min(1200, frame);
+            for (int lag = 60; lag <= maxLag; lag++)
+            {
+                float[] past = this.frames[(frame - lag) % 1231];
+                int index = lag * 12;
+                for (int bin = 0; bin < 12; bin++)
+                {
+                    float score = 0.28f * Dot(features, bin, past, 0) + 0.26f * Dot(features, 24 + bin, past, 24) + 0.36f * Dot(features, 48 + bin, past, 48) + 0.1f * Dot(features, 72 + bin, past, 72);
+                    this.similarity[index] += (double)score - (double)contribution[index];
+                    contribution[index] = score;
+                    index++;
+                }
+            }
+            this.frameCount++;
+            if (this.frameCount % 5 == 0)
+            {
+                this.UpdateRepeat();
+            }
+        }
+
+        private static float Dot(float[] left, int leftOffset, float[] right, int rightOffset)
+        {
+            return left[leftOffset] * right[rightOffset] + left[leftOffset + 1] * right[rightOffset + 1] + left[leftOffset + 2] * right[rightOffset + 2] + left[leftOffset + 3] * right[rightOffset + 3] + left[leftOffset + 4] * right[rightOffset + 4] + left[leftOffset + 5] * right[rightOffset + 5] + left[leftOffset + 6] * right[rightOffset + 6] + left[leftOffset + 7] * right[rightOffset + 7] + left[leftOffset + 8] * right[rightOffset + 8] + left[leftOffset + 9] * right[rightOffset + 9] + left[leftOffset + 10] * right[rightOffset + 10] + left[leftOffset + 11] * right[rightOffset + 11];
+        }
+
+        private double AverageSimilarity(int currentFrame, int pastFrame, int offset, int shift)
+        {
+            double sum = 0.0;
+            for (int i = 1; i <= 25; i++)
+            {
+                sum += (double)Dot(this.frames[(currentFrame - i) % 1231], offset + shift, this.frames[(pastFrame - i) % 1231], offset);
+            }
+            return sum / 25.0;
+        }
+
+        private int CountPeaks(int offset, out int activeFrames)
+        {
+            activeFrames = 0;
+            int[] counts = new int[12];
+            for (int i = 1; i <= 25; i++)
+            {
+                float[] features = this.frames[(this.frameCount - i) % 1231];
+                if (!(Dot(features, offset, features, offset) <= 0.25f))
+                {
+                    int peak = 0;
+                    for (int j = 1; j < 12; j++)
+                    {
+                        if (features[offset + j] > features[offset + peak])
+                        {
+                            peak = j;
+                        }
+                    }
+                    activeFrames++;
+                    counts[peak]++;
+                }
+            }
+            int peaks = 0;
+            for (int k = 0; k < 12; k++)
+            {
+                if (counts[k] >= 2)
+                {
+                    peaks++;
+                }
+            }
+            return peaks;
+        }
+
+        private void UpdateRepeat()
+        {
+            this.repeatConfirmed = false;
+            int maxLag = Math.Min(this.frameCount - 25, 1200);
+            if (maxLag < 60)
+            {
+                return;
+            }
+            for (int i = 0; i < 12; i++)
+            {
+                this.bestScores[i] = double.NegativeInfinity;
+            }
+            for (int lag = 60; lag <= maxLag; lag++)
+            {
+                for (int bin = 0; bin < 12; bin++)
+                {
+                    double score = this.similarity[lag * 12 + bin];
+                    if (score > this.bestScores[bin])
+                    {
+                        this.bestScores[bin] = score;
+                        this.bestLags[bin] = lag;
+                    }
+                }
+            }
+            this.bestBin = 0;
+            for (int l = 1; l < 12; l++)
+            {
+                if (this.bestScores[l] > this.bestScores[this.bestBin])
+                {
+                    this.bestBin = l;
+                }
+            }
+            this.currentLag = this.frameCount - this.bestLags[this.bestBin];
+            double runnerUp = double.NegativeInfinity;
+            for (int m = 0; m < 12; m++)
+            {
+                if (m != this.bestBin)
+                {
+                    runnerUp = Math.Max(runnerUp, this.bestScores[m]);
+                }
+            }
+            double strength = this.bestScores[this.bestBin] / 25.0;
+            double margin = (this.bestScores[this.bestBin] - runnerUp) / 25.0;
+            bool candidate = false;
+            if (strength >= 0.48 && margin >= 0.055)
+            {
+                int activeFrames;
+                int peaks = this.CountPeaks(48, out activeFrames);
+                double blendedMatch = this.AverageSimilarity(this.frameCount, this.currentLag, 48, this.bestBin);
+                candidate = (activeFrames >= 18 && peaks >= 3 && blendedMatch >= 0.43 && this.AverageSimilarity(this.frameCount, this.currentLag, 24, this.bestBin) >= 0.36);
+                this.repeatConfirmed = (candidate && this.wasCandidate && this.previousBestBin == this.bestBin && Math.Abs(this.currentLag - this.previousLag - 5) <= 5 && margin >= 0.075 && blendedMatch >= 0.5 && this.CountPeaks(0, out activeFrames) >= 2 && this.AverageSimilarity(this.frameCount, this.currentLag, 0, this.bestBin) >= 0.47 && this.AverageSimilarity(this.frameCount, this.currentLag, 72, this.bestBin) >= 0.13);
+            }
+            this.wasCandidate = candidate;
+            this.previousBestBin = this.bestBin;
+            this.previousLag = this.currentLag;
+        }
+
+        private int FindJump(ChordTracker2 tracker, int slotIndex, int chord, out int sourceRoot)
+        {
+            sourceRoot = -1;
+            if (slotIndex <= 45 || chord < 0 || !this.repeatConfirmed || this.bestBin == 0)
+            {
+                return -1;
+            }
+            int lagSlot = this.currentLag / 5;
+            if (this.lastJumpSlot >= 0 && (lagSlot >= this.lastJumpSlot || slotIndex - this.lastJumpSlot < 20))
+            {
+                return -1;
+            }
+            BeatSlot lagged = this.slots[lagSlot % this.slots.Length];
+            if (lagged.Frame != lagSlot || lagged.Bin < 0)
+            {
+                return -1;
+            }
+            sourceRoot = NormalizeBin(lagged.Bin);
+            if (this.usedTransitions[sourceRoot, this.bestBin])
+            {
+                return -1;
+            }
+            int strongCount = 0;
+            for (int i = lagSlot - 5; i <= lagSlot; i++)
+            {
+                BeatSlot slot = this.slots[i % this.slots.Length];
+                if (slot.Frame != i || slot.Bin < 0 || NormalizeBin(slot.Bin) != sourceRoot || slot.Energy > (double)(lagSlot - 5))
+                {
+                    return -1;
+                }
+                if (slot.Strong)
+                {
+                    strongCount++;
+                }
+            }
+            int targetRoot = (sourceRoot + this.bestBin) % 12;
+            int currentRoot = NormalizeBin(chord);
+            if (strongCount < 2 || targetRoot == currentRoot || !tracker.IsPivotChord(currentRoot, targetRoot))
+            {
+                return -1;
+            }
+            return (lagged.Bin + this.bestBin) % 12 + ((lagged.Bin >= 12) ? 12 : 0);
+        }
+
+        private bool HasSupport(int fromRoot, int toRoot)
+        {
+            int start = Math.Max(30, this.frameCount - 1200);
+            int end = this.frameCount - 60;
+            if (start > end)
+            {
+                return false;
+            }
+            int activeFrames;
+            if (this.CountPeaks(0, out activeFrames) < 2 || activeFrames < 18 || this.CountPeaks(48, out activeFrames) < 3 || activeFrames < 18)
+            {
+                return false;
+            }
+            int shift = (toRoot - fromRoot + 12) % 12;
+            int bestFrame = -1;
+            double bestScore = double.NegativeInfinity;
+            for (int i = start; i <= end; i++)
+            {
+                int slotIndex = i / 5;
+                BeatSlot slot = this.slots[slotIndex % this.slots.Length];
+                if (slot.Frame == slotIndex && slot.Bin >= 0 && NormalizeBin(slot.Bin) == fromRoot && !(slot.Energy > (double)(slotIndex - 2)))
+                {
+                    double score = 0.6 * this.AverageSimilarity(this.frameCount, i, 0, 0) + 0.4 * this.AverageSimilarity(this.frameCount, i, 48, shift);
+                    if (score > bestScore)
+                    {
+                        bestScore = score;
+                        bestFrame = i;
+                    }
+                }
+            }
+            if (bestFrame < 0)
+            {
+                return false;
+            }
+            return this.MatchesAt(this.frameCount, bestFrame, shift, 0.78, 0.6, 0.25, 0.2) && this.MatchesAt(this.frameCount - 5, bestFrame - 5, shift, 0.7, 0.5, 0.18, 0.12);
+        }
+
+        private bool MatchesAt(int currentFrame, int pastFrame, int shift, double minFirst, double minThird, double minFirstMargin, double minThirdMargin)
+        {
+            double first = this.AverageSimilarity(currentFrame, pastFrame, 0, 0);
+            double third = this.AverageSimilarity(currentFrame, pastFrame, 48, shift);
+            return first >= minFirst && third >= minThird && first - this.AverageSimilarity(currentFrame, pastFrame, 0, shift) >= minFirstMargin && third - this.AverageSimilarity(currentFrame, pastFrame, 48, 0) >= minThirdMargin;
+        }
+
+        internal int ProcessSlot(ChordTracker2 tracker, int slotIndex, int chord, double energy, bool allowJump, int fallback)
+        {
+            if (this.frameCount == 0 || this.frameCount != slotIndex * 5)
+            {
+                return fallback;
+            }
+            if (this.lastStoredSlot != slotIndex)
+            {
+                this.slots[slotIndex % this.slots.Length] = new BeatSlot
+                {
+                    Frame = slotIndex,
+                    Bin = chord,
+                    Energy = energy,
+                    Strong = (chord >= 0 && tracker.IsDominantChord(NormalizeBin(chord)))
+                };
+                this.lastStoredSlot = slotIndex;
+            }
+            int jump = -1;
+            int jumpRoot = -1;
+            if (allowJump && this.lastCheckedSlot != slotIndex)
+            {
+                this.lastCheckedSlot = slotIndex;
+                jump = this.FindJump(tracker, slotIndex, chord, out jumpRoot);
+            }
+            int result = (jump >= 0) ? jump : fallback;
+            if (result < 0 || chord < 0 || NormalizeBin(chord) == NormalizeBin(result))
+            {
+                return result;
+            }
+            if (this.HasSupport(NormalizeBin(chord), NormalizeBin(result)))
+            {
+                return -1;
+            }
+            if (jump >= 0)
+            {
+                this.usedTransitions[jumpRoot, this.bestBin] = true;
+                this.lastJumpSlot = slotIndex;
+            }
+            return result;
+        }
+    }
+}
