@@ -49,7 +49,7 @@ internal sealed class ChordDetector
         }
         int outputOctave;
         int degree;
-        if (!IsReliable(first, 7.5, 0.72, 0.1) || !IsReliable(second, 15.5, 0.72, 0.1) || !SettingsFile.TryParseKey(first.A, first.a, out outputOctave, out degree) || !SettingsFile.TryParseKey(second.A, second.a, out var octave2, out var degree2) || outputOctave != octave2 || degree != degree2 || this.currentKey == outputOctave && this.currentMode == degree)
+        if (!IsReliable(first, 7.5, 0.72, 0.1) || !IsReliable(second, 15.5, 0.72, 0.1) || !SettingsFile.TryParseKey(first.Primary, first.PrimaryLabel, out outputOctave, out degree) || !SettingsFile.TryParseKey(second.Primary, second.PrimaryLabel, out var octave2, out var degree2) || outputOctave != octave2 || degree != degree2 || this.currentKey == outputOctave && this.currentMode == degree)
         {
             this.ResetCandidate();
             return null;
@@ -63,7 +63,7 @@ internal sealed class ChordDetector
             elapsed = 0.0;
         }
         this.candidateCount++;
-        double confidence = Math.Min(1.0, (first.ze + second.ze) / 2.0);
+        double confidence = Math.Min(1.0, (first.Confidence + second.Confidence) / 2.0);
         this.candidateScore = Math.Min(12.0, this.candidateScore + Math.Min(2.5, elapsed) * confidence);
         if (this.candidateCount < 6 || time - this.candidateStart < 10.0 || this.candidateScore < 7.0)
         {
@@ -95,7 +95,7 @@ internal sealed class ChordDetector
 
     private static bool IsReliable(ChordEvidence evidence, double minLevel, double minConfidence, double minClarity)
     {
-        if (evidence == null || !IsFinite(evidence.zg) || evidence.zg < minLevel || !IsFinite(evidence.ze) || evidence.ze < minConfidence || !IsFinite(evidence.b) || evidence.b < minClarity || evidence.zi < 2)
+        if (evidence == null || !IsFinite(evidence.Duration) || evidence.Duration < minLevel || !IsFinite(evidence.Confidence) || evidence.Confidence < minConfidence || !IsFinite(evidence.b) || evidence.b < minClarity || evidence.zi < 2)
         {
             return false;
         }

@@ -69,7 +69,7 @@ namespace Updater
             [StringTable.LazyString70()] = new[] { StringTable.GetString1220(), StringTable.GetString1221(), StringTable.GetString1222(), StringTable.GetString1223() },
             [StringTable.LazyString73()] = new[] { StringTable.GetString1224(), StringTable.GetString1225(), StringTable.GetString1226(), StringTable.GetString1227() },
             [StringTable.LazyString86()] = new[] { StringTable.GetString1228(), StringTable.GetString1229(), StringTable.GetString1230(), StringTable.GetString1231() },
-            [StringTable.LazyString77()] = new[] { StringTable.GetString1232(), StringTable.GetString1233(), StringTable.GetString1234(), StringTable.GetString1235() },
+            [MainForm.PrivacyNotice] = new[] { StringTable.GetString1232(), StringTable.GetString1233(), StringTable.GetString1234(), StringTable.GetString1235() },
         };
         private static string overrideLanguage;
 

@@ -800,7 +800,7 @@ namespace Updater
                 for (int attempt = 0; attempt < 2; attempt++)
                 {
                     bool candidateFormat = attempt == 1;
-                    string url = candidateFormat ? StringTable.GetString1338() : slot < 0 ? StringTable.GetString1337() : StringTable.GetString1336();
+                    string url = candidateFormat ? ApiLookupV1Url : slot < 0 ? ApiLookupV2Url : ApiCandidateV2Url;
                     using (var request = new HttpRequestMessage(HttpMethod.Post, url))
                     {
                         request.Headers.Add(StringTable.GetString1339(), UpdateChecker.CurrentVersion.ToString(3));

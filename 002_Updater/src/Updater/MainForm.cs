@@ -28,7 +28,7 @@ namespace Updater
 {
     internal sealed class MainForm : Form
     {
-        private const string PrivacyNotice = "播放受支持的歌曲时，挂电自动匿名发送平台、歌名和歌手查询曲库，按曲汇总。未收录时可附本地分析的候选调。Grokbot 可用曲目信息在 Google 查找公开曲谱，供管理员核对。音频只在本机分析。";
+        internal const string PrivacyNotice = "播放受支持的歌曲时，挂电自动匿名发送平台、歌名和歌手查询曲库，按曲汇总。未收录时可附本地分析的候选调。Grokbot 可用曲目信息在 Google 查找公开曲谱，供管理员核对。音频只在本机分析。";
 
         /// <summary>
         /// TextColor is used once a chord name is shown; DimColor is used for the placeholder and
@@ -201,7 +201,7 @@ namespace Updater
             contextMenu = new ContextMenuStrip();
             dragLink = new LinkLabel
             {
-                Text = StringTable.LazyString25(),
+                Text = Website.HostName,
                 AccessibleName = StringTable.LazyString26(),
                 Dock = DockStyle.None,
                 Height = 18,
@@ -230,7 +230,7 @@ namespace Updater
             this.lookupClient.SetEnabled(true);
             this.opacityReader = opacityReader;
             this.rangeStore = rangeStore;
-            playback = new PlaybackController(saveSetting);
+            playback = new PlaybackController(saveSetting, () => (long)(ToSeconds(Timestamp()) * 1000));
             // PlaybackController calls back into this form: MapNote turns a requested note into a
             // slot, and MarkAnchor records the audio time of each change.
             playback.NoteMapper = MapNote;
@@ -404,13 +404,13 @@ namespace Updater
         /// </summary>
         private void ApplyTrack(SampleRecord track)
         {
-            if (lookupClient.IsActive())
+            if (lookupClient.IsActive)
             {
                 LookupKey key = lookupClient.ResolveKey(track != null, track != null && track.IsActive, track == null ? null : track.Source, track == null ? null : track.Title, track == null ? null : track.Subtitle, track == null ? double.NaN : track.Minimum, track == null ? double.NaN : track.Maximum, track == null ? null : track.Target, track == null ? null : track.Notes);
                 // A key change counts only if the key differs and either a stored result exists or
                 // the new key is non-null with one of the two checked members set; only then are
                 // playback, matches and recognition wiped.
-                bool keyChanged = !lookupClient.IsSameKey(key) && (lookupClient.CurrentResultCode() >= 0 || key != null && (key.afd || key.C != null));
+                bool keyChanged = !lookupClient.IsSameKey(key) && (lookupClient.CurrentResultCode >= 0 || key != null && (key.afd || key.C != null));
                 // The key update runs without waiting; AwaitQuietly swallows its failure.
                 AwaitQuietly(lookupClient.SetCurrentKeyAsync(key));
                 if (keyChanged)
@@ -642,18 +642,18 @@ namespace Updater
             string status = caption == null ? StringTable.LazyString30() : caption.Secondary;
             // A stored result code is shown when the track is active and either the caption agrees
             // with it or the client resolves a slot.
-            bool resultShown = currentTrack != null && currentTrack.IsActive && lookupClient.CurrentResultCode() >= 0 && (caption == null || PlaybackController.GetNoteIndex(caption) == lookupClient.CurrentResultCode() || lookupClient.ResolveSlot(-1) >= 0);
+            bool resultShown = currentTrack != null && currentTrack.IsActive && lookupClient.CurrentResultCode >= 0 && (caption == null || PlaybackController.GetNoteIndex(caption) == lookupClient.CurrentResultCode || lookupClient.ResolveSlot(-1) >= 0);
             if (resultShown)
             {
-                CaptionInfo stored = PlaybackController.CreateNote(lookupClient.CurrentResultCode());
+                CaptionInfo stored = PlaybackController.CreateNote(lookupClient.CurrentResultCode);
                 primary = stored.Primary;
                 label = stored.PrimaryLabel;
             }
             // With no chord yet, the client's slot result and then cached track info fill the
             // label; cached info also changes the status text.
-            if (listening && activeMatch == null && string.IsNullOrEmpty(primary) && lookupClient.CurrentResultSlot() >= 0)
+            if (listening && activeMatch == null && string.IsNullOrEmpty(primary) && lookupClient.CurrentResultSlot >= 0)
             {
-                CaptionInfo slotCaption = PlaybackController.CreateNote(lookupClient.CurrentResultSlot());
+                CaptionInfo slotCaption = PlaybackController.CreateNote(lookupClient.CurrentResultSlot);
                 primary = slotCaption.Primary;
                 label = slotCaption.PrimaryLabel;
             }
@@ -664,7 +664,7 @@ namespace Updater
                 // shown result then picks one of two states by whether the local caption agrees
                 // with it, and a first no-match overrides an empty label.
                 string state = currentCaption != null ? StringTable.LazyString34() : string.IsNullOrEmpty(primary) ? StringTable.LazyString33() : StringTable.LazyString32();
-                if (resultShown) { state = PlaybackController.GetNoteIndex(currentCaption) == lookupClient.CurrentResultCode() ? StringTable.LazyString36() : StringTable.LazyString35(); }
+                if (resultShown) { state = PlaybackController.GetNoteIndex(currentCaption) == lookupClient.CurrentResultCode ? StringTable.LazyString36() : StringTable.LazyString35(); }
                 if (noMatchShown && string.IsNullOrEmpty(primary)) { state = StringTable.LazyString37(); }
                 // Seconds left until the window is full, rounded up: with a 30 s window and 12.3 s
                 // captured it shows 18. A pending lookup shows a fixed text instead.
@@ -672,10 +672,10 @@ namespace Updater
             }
             primaryLabel.Text = string.IsNullOrEmpty(primary) ? StringTable.LazyString22() : primary.Replace(StringTable.LazyString40(), StringTable.LazyString41()).Replace(StringTable.LazyString42(), StringTable.LazyString43());
             secondaryLabel.Text = Localizer.Translate(string.IsNullOrEmpty(primary) ? StringTable.LazyString23() : label == StringTable.LazyString44() ? StringTable.LazyString48() : label == StringTable.LazyString45() ? StringTable.LazyString47() : StringTable.LazyString46());
-            if (resultShown && (lookupClient.ConfirmedSlot() < 0 || !listening)) { secondaryLabel.Text += StringTable.LazyString49() + Localizer.Translate(StringTable.LazyString35()); }
+            if (resultShown && (lookupClient.ConfirmedSlot < 0 || !listening)) { secondaryLabel.Text += StringTable.LazyString49() + Localizer.Translate(StringTable.LazyString35()); }
             // A confirmed slot adds its marker to the label and replaces the status while
             // listening.
-            if (lookupClient.ConfirmedSlot() >= 0 && listening) { secondaryLabel.Text += StringTable.LazyString49() + Localizer.Translate(StringTable.LazyString50()); status = StringTable.LazyString51(); }
+            if (lookupClient.ConfirmedSlot >= 0 && listening) { secondaryLabel.Text += StringTable.LazyString49() + Localizer.Translate(StringTable.LazyString50()); status = StringTable.LazyString51(); }
             primaryLabel.ForeColor = string.IsNullOrEmpty(primary) ? DimColor : TextColor;
             // The status priority is: no capture, then paused track, then the computed status,
             // then an idle text.
@@ -726,11 +726,11 @@ namespace Updater
         /// </summary>
         private int GetFollowedIndex()
         {
-            int code = lookupClient.CurrentResultCode();
-            if (code < 0 || lookupClient.ConfirmedSlot() >= 0 || sampler == null) { return -1; }
+            int code = lookupClient.CurrentResultCode;
+            if (code < 0 || lookupClient.ConfirmedSlot >= 0 || sampler == null) { return -1; }
             double minimum = currentTrack?.Minimum ?? double.NaN;
             if (lookupClient.IsSlowResponse(Math.Max(sampler.CapturedSeconds, elapsedSeconds), minimum)) { return code; }
-            return chordTracker.FindNearestPitch(code, lastEvidence, sampler.CapturedSeconds, lookupClient.IsResultLocked());
+            return chordTracker.FindNearestPitch(code, lastEvidence, sampler.CapturedSeconds, lookupClient.IsResultLocked);
         }
 
         /// <summary>
@@ -752,7 +752,7 @@ namespace Updater
             // One direction value passes the index through unchanged.
             if (direction == StringTable.LazyString56()) { return index; }
             // A note already on the confirmed slot is never moved.
-            if (current >= 0 && current == lookupClient.ConfirmedSlot()) { return -1; }
+            if (current >= 0 && current == lookupClient.ConfirmedSlot) { return -1; }
             // A slot resolved by the lookup client takes precedence over local analysis.
             int slot = lookupClient.ResolveSlot(GetFollowedIndex());
             if (slot >= 0) { return slot; }
@@ -844,7 +844,7 @@ namespace Updater
             // The snapshot records the track and window length at the start, not at commit time.
             MatchSnapshot snapshot = new MatchSnapshot { Track = currentTrack, Seconds = source.FingerprintSeconds };
             double seconds = source.FingerprintSeconds;
-            string keyId = lookupClient.CurrentKeyId();
+            string keyId = lookupClient.CurrentKeyId;
             Task<ChordEvidence> fingerprintTask = Task.Run(() => fingerprinter.a());
             // The evidence is submitted independently of the wait below, so a slow fingerprint is
             // still sent.
@@ -1043,7 +1043,7 @@ namespace Updater
             ToolStripMenuItem skinMenu = new ToolStripMenuItem(StringTable.LazyString64());
             // One item per skin; choosing one applies it, moves the check mark and saves the
             // choice.
-            foreach (Skin candidate in SkinCatalog.arg)
+            foreach (Skin candidate in SkinCatalog.Skins)
             {
                 ToolStripMenuItem item = new ToolStripMenuItem(candidate.FilePath) { Checked = ReferenceEquals(candidate, skin) };
                 item.Click += (sender, e) =>
@@ -1146,13 +1146,13 @@ namespace Updater
             secondaryLabel.AccessibleName = Localizer.Translate(StringTable.LazyString62());
             statusLabel.AccessibleName = Localizer.Translate(StringTable.LazyString63());
             canvas.AccessibleName = Localizer.Translate(StringTable.LazyString74());
-            dragLink.AccessibleName = Localizer.Format(StringTable.LazyString75(), new object[] { StringTable.LazyString25() });
+            dragLink.AccessibleName = Localizer.Format(StringTable.LazyString75(), new object[] { Website.HostName });
             TranslateItems(contextMenu.Items);
             if (notifyIcon != null)
             {
                 notifyIcon.Text = Localizer.Translate(StringTable.LazyString21());
                 TranslateItems(trayMenu.Items);
-                trayMenu.Items[StringTable.LazyString76()].AccessibleDescription = Localizer.Translate(StringTable.LazyString77());
+                trayMenu.Items[StringTable.LazyString76()].AccessibleDescription = Localizer.Translate(PrivacyNotice);
                 ToolStripMenuItem languageMenu = (ToolStripMenuItem)trayMenu.Items[StringTable.LazyString78()];
                 // Checks the language item whose name equals the override language; if none
                 // matches, no item is checked.
@@ -1230,7 +1230,7 @@ namespace Updater
             trayMenu = new ContextMenuStrip();
             trayMenu.Items.Add(StringTable.LazyString82(), null, (sender, e) => RestoreWindow());
             trayMenu.Items.Add(StringTable.LazyString65(), null, (sender, e) => RefreshLookup());
-            ToolStripItem privacyItem = trayMenu.Items.Add(StringTable.LazyString83(), null, (sender, e) => MessageBox.Show(this, Localizer.Translate(StringTable.LazyString77()), Localizer.Translate(StringTable.LazyString87()), MessageBoxButtons.OK, MessageBoxIcon.Asterisk));
+            ToolStripItem privacyItem = trayMenu.Items.Add(StringTable.LazyString83(), null, (sender, e) => MessageBox.Show(this, Localizer.Translate(PrivacyNotice), Localizer.Translate(StringTable.LazyString87()), MessageBoxButtons.OK, MessageBoxIcon.Asterisk));
             privacyItem.Name = StringTable.LazyString76();
             trayMenu.Items.Add(CreateLanguageMenu());
             ToolStripMenuItem toggleItem = new ToolStripMenuItem(StringTable.LazyString84());
@@ -1383,7 +1383,7 @@ namespace Updater
             if (opacityReader == null)
             {
                 pendingOpacity = null;
-                canvas.A(new SliderReading { arr = StringTable.GetCachedString1333() });
+                canvas.A(new SliderReading { Error = StringTable.GetCachedString1333() });
                 return;
             }
             opacityBusy = true;
@@ -1401,7 +1401,7 @@ namespace Updater
             }
             catch (Exception)
             {
-                if (!closing) { canvas.A(new SliderReading { arr = StringTable.LoadText598() }); }
+                if (!closing) { canvas.A(new SliderReading { Error = StringTable.LoadText598() }); }
             }
             finally { opacityBusy = false; }
         }
@@ -1421,7 +1421,7 @@ namespace Updater
             }
             catch (Exception)
             {
-                if (!closing) { canvas.A(new SliderReading { arr = StringTable.LoadText598() }); }
+                if (!closing) { canvas.A(new SliderReading { Error = StringTable.LoadText598() }); }
             }
             finally
             {
@@ -1460,7 +1460,7 @@ namespace Updater
         /// </summary>
         private async Task AlignCaptionAsync(AudioSampler source, Fingerprinter fingerprinter)
         {
-            if (!alignmentEnabled || lookupClient.HasUnlockedResult() || (currentCaption == null && activeMatch == null) || source.TotalSeconds < 16 || source.TotalSeconds - lastAlignmentTime < 2) { return; }
+            if (!alignmentEnabled || lookupClient.HasUnlockedResult || (currentCaption == null && activeMatch == null) || source.TotalSeconds < 16 || source.TotalSeconds - lastAlignmentTime < 2) { return; }
             SampleSnapshot snapshot = source.LongSnapshot();
             // The snapshot's WindowSize counts samples per second, so at 44,100 it needs 705,600
             // samples for 16 s.
@@ -1491,7 +1491,7 @@ namespace Updater
                 await fingerprintTask;
                 // The result is dropped if anything moved on while it ran, including a snapshot
                 // now more than 4 s behind the sampler.
-                if (closing || cts.IsCancellationRequested || !alignmentEnabled || lookupClient.HasUnlockedResult() || version != captionVersion || sampler != source || !ReferenceEquals(source.CurrentFingerprinter, fingerprinter) || activeMatch != match || currentCaption != caption || !IsListening() || source.TotalSeconds - snapshot.Average > 4) { return; }
+                if (closing || cts.IsCancellationRequested || !alignmentEnabled || lookupClient.HasUnlockedResult || version != captionVersion || sampler != source || !ReferenceEquals(source.CurrentFingerprinter, fingerprinter) || activeMatch != match || currentCaption != caption || !IsListening() || source.TotalSeconds - snapshot.Average > 4) { return; }
                 fingerprintMs = stopwatch.Elapsed.TotalMilliseconds;
                 chordTracker.RememberCandidate(fingerprintTask.Result[0], snapshot.Average);
                 CaptionInfo detected = chordDetector.Detect(fingerprintTask.Result[0], fingerprintTask.Result[1], snapshot.Average);

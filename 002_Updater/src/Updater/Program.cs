@@ -32,16 +32,16 @@ namespace Updater
                 }
                 try
                 {
-                    UpdateForm form;
+                    MainForm form;
                     UpdateChecker checker = new UpdateChecker();
                     System.Version latestVersion = checker.ResolveVersionAsync().GetAwaiter().GetResult();
                     if (latestVersion == null)
                     {
-                        form = new UpdateForm();
+                        form = new MainForm();
                         try
                         {
-                            form.A(version => { latestVersion = version; checker.SaveCachedVersion(version); });
-                            form.A(checker.CheckForNewerVersionAsync, 60000);
+                            form.SetUpdateAction(version => { latestVersion = version; checker.SaveCachedVersion(version); });
+                            form.StartUpdateTimer(checker.CheckForNewerVersionAsync, 60000);
                             System.Windows.Forms.Application.Run(form);
                         }
                         finally

@@ -19,7 +19,7 @@ namespace Updater
             return !string.IsNullOrWhiteSpace(url)
                 && Uri.TryCreate(url, UriKind.Absolute, out uri)
                 && uri.Scheme == Uri.UriSchemeHttps
-                && string.Equals(uri.Host, StringTable.LazyString25(), StringComparison.OrdinalIgnoreCase)
+                && string.Equals(uri.Host, HostName, StringComparison.OrdinalIgnoreCase)
                 && uri.Port == 443
                 && uri.UserInfo.Length == 0
                 && uri.AbsolutePath == StringTable.LazyString245()
@@ -29,14 +29,14 @@ namespace Updater
 
         internal static void OpenHomepage()
         {
-            if (!IsHomeUrl(StringTable.Mn()))
+            if (!IsHomeUrl(HomeUrl))
             {
                 throw new System.InvalidOperationException(StringTable.MO());
             }
 
             try
             {
-                System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(StringTable.Mn());
+                System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(HomeUrl);
                 startInfo.UseShellExecute = true;
                 System.Diagnostics.Process.Start(startInfo);
             }
