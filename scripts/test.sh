@@ -2,6 +2,7 @@
 # Builds everything, then runs all tests with xunit's console runner under Mono (and Xvfb for the window tests).
 set -uo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
+bash "$root/scripts/install.sh" || exit 1
 bash "$root/scripts/build.sh" || exit 1
 export MONO_CONFIG="$root/stubs/mono.config" MONO_IOMAP=all
 runner="$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)"

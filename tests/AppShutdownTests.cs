@@ -13,10 +13,21 @@ namespace Tests
         }
 
         [Fact]
-        public void NoArgumentsOrUnknownCommandExitsTwo()
+        public void WrongArgumentsExitTwo()
         {
             Assert.Equal(2, Run());
             Assert.Equal(2, Run(EncodedStrings.CommandClose() + "x"));
+            Assert.Equal(2, Run(EncodedStrings.CommandClose(), EncodedStrings.OptionProcessId(), "0"));
+            Assert.Equal(2, Run(EncodedStrings.CommandClose(), EncodedStrings.OptionProcessId(), "abc"));
+            Assert.Equal(2, Run(EncodedStrings.CommandCloseAll(), EncodedStrings.OptionDirectory()));
+            Assert.Equal(2, Run(EncodedStrings.CommandClose(), "unknown"));
+        }
+
+        [Fact]
+        public void CheckWithNoRunningInstanceExitsZero()
+        {
+            Assert.Equal(0, Run(EncodedStrings.CommandClose()));
+            Assert.Equal(0, Run(EncodedStrings.CommandCloseAll(), EncodedStrings.OptionProcessId(), "999999", EncodedStrings.OptionDirectory(), "/tmp"));
         }
     }
 }
