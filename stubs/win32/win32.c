@@ -74,6 +74,12 @@ HANDLE GetWindow(HANDLE window, uint32_t command) { return 0; }
 int GetWindowTextW(HANDLE window, WCHAR *text, int maxCount) { if (text && maxCount > 0) text[0] = 0; return 0; }
 int GetWindowText(HANDLE window, WCHAR *text, int maxCount) { return GetWindowTextW(window, text, maxCount); }
 HANDLE GetForegroundWindow(void) { return 0; }
+BOOL IsWindowVisible(HANDLE window) { return 0; }
+HANDLE GetSystemMenu(HANDLE window, BOOL revert) { return 0; }
+int GetMenuItemCount(HANDLE menu) { return -1; }
+uint32_t GetMenuItemID(HANDLE menu, int position) { return 0xFFFFFFFFu; }
+int GetMenuStringW(HANDLE menu, uint32_t item, WCHAR *text, int maxCount, uint32_t flags) { if (text && maxCount > 0) text[0] = 0; return 0; }
+int GetMenuString(HANDLE menu, uint32_t item, WCHAR *text, int maxCount, uint32_t flags) { return GetMenuStringW(menu, item, text, maxCount, flags); }
 
 /* Window styles and device contexts are unavailable; layered windows cannot be updated. */
 intptr_t GetWindowLongPtrW(HANDLE window, int index) { return 0; }

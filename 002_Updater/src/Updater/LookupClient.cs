@@ -17,7 +17,7 @@ namespace Updater
     {
         internal const string ApiLookupV2Url = "https://lookup.service.example/api/v2/lookup";
         internal const string ApiCandidateV2Url = "https://lookup.service.example/api/v2/candidate";
-        private const string ApiLookupV1Url = "https://lookup.service.example/api/v1/lookup";
+        internal const string ApiLookupV1Url = "https://lookup.service.example/api/v1/lookup";
         internal const int NoDataCode = -2;
         internal const int RetryCode = -3;
 
@@ -800,7 +800,7 @@ namespace Updater
                 for (int attempt = 0; attempt < 2; attempt++)
                 {
                     bool candidateFormat = attempt == 1;
-                    string url = candidateFormat ? ApiLookupV1Url : slot < 0 ? ApiLookupV2Url : ApiCandidateV2Url;
+                    string url = UpdateChecker.ServiceUrl(candidateFormat ? ApiLookupV1Url : slot < 0 ? ApiLookupV2Url : ApiCandidateV2Url);
                     using (var request = new HttpRequestMessage(HttpMethod.Post, url))
                     {
                         request.Headers.Add(StringTable.GetString1339(), UpdateChecker.CurrentVersion.ToString(3));

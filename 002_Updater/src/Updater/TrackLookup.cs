@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using App.Text;
+
+namespace Updater
+{
+    /// <summary>
+    /// Keys known locally for a title and artist, read once from the embedded tracks.tsv
+    /// (title, artist, pitch name, major or minor; tab-separated, '#' starts a comment line).
+    /// </summary>
+    internal sealed class TrackLookup
+    {
+        private const string ResourceName = "GuaDian.tracks.tsv";
+
+        private readonly Dictionary<string, G> tracks = new Dictionary<string, G>(StringComparer.OrdinalIgnoreCase);
+
+        internal TrackLookup()
+        {
+            using (Stream stream = typeof(TrackLookup).Assembly.GetManifestResourceStream(ResourceName))
+            {
+                if (stream == null)
+                {
+                    return;
+                }
+                using (var reader = new StreamReader(stream, Encoding.UTF8))
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        string[] fields = line.Split('\t');
+                        if (line.StartsWith("#", StringComparison.Ordinal) || fields.Length < 4)
+                        {
+                            continue;
+                        }
+                        bool minor = string.Equals(fields[3].Trim(), "minor", StringComparison.OrdinalIgnoreCase);
+                        tracks[Key(fields[0], fields[1])] = new G { b = fields[2].Trim(), C = minor ? StringTable.LazyString44() : StringTable.LazyString45() };
+                    }
+                }
+            }
+        }
+
+        /// <summary>The key known for the title and artist (ignoring case and outer spaces), or null.</summary>
+        internal G A(string title, string artist)
+        {
+            G key;
+            return title != null && artist != null && tracks.TryGetValue(Key(title, artist), out key) ? key : null;
+        }
+
+        private static string Key(string title, string artist)
+        {
+            return title.Trim() + "\t" + artist.Trim();
+        }
+    }
+
+    /// <summary>A locally known key: b is the pitch name, C the mode label.</summary>
+    internal sealed class G
+    {
+        public string b;
+        public string C;
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Updater;
+using Xunit;
+
+namespace Tests
+{
+    public class MediaTests
+    {
+        private readonly List<string> read = new List<string>();
+
+        private MediaSessionReader.SessionEntry Entry(string appId, bool playing)
+        {
+            return new MediaSessionReader.SessionEntry
+            {
+                AppId = appId,
+                IsPlaying = playing,
+                TrackReader = token =>
+                {
+                    read.Add(appId);
+                    return Task.FromResult(new SampleRecord { Title = "Song " + appId, Source = appId, IsActive = playing });
+                },
+            };
+        }
+
+        private SampleRecord Pick(params MediaSessionReader.SessionEntry[] entries)
+        {
+            return MediaSessionReader.PickBestTrackAsync(entries, CancellationToken.None).Result;
+        }
+
+        [Fact]
+        public void PlayingKnownPlayerWinsOverPlayingUnknownAndPausedKnown()
+        {
+            var track = Pick(Entry("Spotify.exe", false), Entry("Foo.exe", true), Entry("cloudmusic.exe", true));
+            Assert.Equal("cloudmusic.exe", track.Source);
+        }
+
+        [Fact]
+        public void PlayingUnknownBeatsPausedKnownWhichIsNotRead()
+        {
+            var track = Pick(Entry("Spotify.exe", false), Entry("Foo.exe", true));
+            Assert.Equal("Foo.exe", track.Source);
+            Assert.Equal(new[] { "Foo.exe" }, read);
+        }
+
+        [Fact]
+        public void PausedKnownPlayerIsKeptAndPausedUnknownIsSkipped()
+        {
+            var track = Pick(Entry("Bar.exe", false), Entry("Spotify.exe", false));
+            Assert.Equal("Spotify.exe", track.Source);
+            Assert.False(track.IsActive);
+            Assert.DoesNotContain("Bar.exe", read);
+        }
+
+        [Fact]
+        public void KeyFormatterRules()
+        {
+            Assert.Equal("Spotify", KeyFormatter.a("Spotify.exe"));
+            Assert.Null(KeyFormatter.a("Foo.exe"));
+            Assert.Equal(KeyFormatter.NormalizeTitle("SPOTIFY.EXE"), KeyFormatter.NormalizeTitle("SpotifyAB.SpotifyMusic_zpdnekdrzrea0!Spotify"));
+            Assert.Equal("foo", KeyFormatter.NormalizeTitle(" Foo.EXE "));
+            Assert.Equal("msedge", KeyFormatter.B("MSEdge"));
+            Assert.Null(KeyFormatter.B("Spotify.exe"));
+            Assert.True(KeyFormatter.C("Copper Lantern - Google Chrome"));
+            Assert.False(KeyFormatter.C("[InPrivate] Copper Lantern - Microsoft Edge"));
+            Assert.True(KeyFormatter.A("Copper Lantern - Demo Site", " copper lantern "));
+            Assert.False(KeyFormatter.A("Other Page", "Copper Lantern"));
+            const string value = "music.example.com/watch?list=9&v=ab%2Dc#t=3";
+            string url = KeyFormatter.c(value);
+            Assert.Equal("https://music.example.com/watch", url);
+            Assert.Equal("ab-c", KeyFormatter.a(value, url));
+            Assert.Null(KeyFormatter.a("https://music.example.com/watch", url));
+            Assert.Null(KeyFormatter.c("copper lantern lyrics"));
+            Assert.Null(KeyFormatter.c("file:///C:/music/song.mp3"));
+        }
+
+        [Fact]
+        public void LocalTrackKeys()
+        {
+            var lookup = new TrackLookup();
+            G key = lookup.A(" copper lantern", "Northbound Demo Band ");
+            Assert.Equal("A", key.b);
+            Assert.Equal(App.Text.StringTable.LazyString44(), key.C);
+            Assert.Null(lookup.A("Copper Lantern", "Someone Else"));
+        }
+
+        [Fact]
+        public void ReadsPlayingTrackFromSessionsFile()
+        {
+            string path = Path.GetTempFileName();
+            string previous = Environment.GetEnvironmentVariable("GUADIAN_MEDIA_SESSIONS");
+            try
+            {
+                File.WriteAllLines(path, new[]
+                {
+                    "# app id | title | artist | state | position | duration | type",
+                    "Bar.exe|Other|Someone|paused|1|2|Music",
+                    "Spotify.exe| Copper Lantern |Northbound Demo Band|playing|5|214|Music",
+                });
+                Environment.SetEnvironmentVariable("GUADIAN_MEDIA_SESSIONS", path);
+                SampleRecord track = MediaSessionReader.ReadCurrentTrackAsync().Result;
+                Assert.Equal("Copper Lantern", track.Title);
+                Assert.Equal("Northbound Demo Band", track.Subtitle);
+                Assert.Equal("Spotify.exe", track.Source);
+                Assert.True(track.IsActive);
+                Assert.InRange(track.Minimum, 5, 214);
+                Assert.Equal(214, track.Maximum);
+                Assert.Null(track.Target);
+
+                File.Delete(path);
+                Assert.Null(MediaSessionReader.ReadCurrentTrackAsync().Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GUADIAN_MEDIA_SESSIONS", previous);
+                File.Delete(path);
+            }
+        }
+    }
+}
