@@ -124,18 +124,13 @@ namespace Updater
         }
 
         /// <summary>
-        /// Same texts as PlaybackController.CreateNote, with the reading's confidence as threshold.
+        /// PlaybackController.CreateNote's caption, with the reading's confidence as threshold.
         /// </summary>
         private static CaptionInfo CreateCaption(int index, double confidence)
         {
-            return new CaptionInfo
-            {
-                Primary = Fingerprinter.PitchNames[index % 12],
-                PrimaryLabel = index < 12 ? StringTable.LazyString45() : StringTable.LazyString44(),
-                Secondary = StringTable.MK(),
-                SecondaryLabel = StringTable.LoadText603(),
-                Threshold = confidence
-            };
+            CaptionInfo caption = PlaybackController.CreateNote(index);
+            caption.Threshold = confidence;
+            return caption;
         }
     }
 }

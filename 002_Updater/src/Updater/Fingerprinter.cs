@@ -16,7 +16,7 @@ namespace Updater
         /// <summary>
         /// Pitch names as SettingsFile.TryParseKey reads them; index 0 is C.
         /// </summary>
-        internal static readonly string[] PitchNames = { "C", "C#", "D", "D#", "E", "F", "F#", "G", "G#", "A", "A#", "B" };
+        internal static readonly string[] PitchNames = StringTable.MN().Split(new char[0]);
         private static readonly double[] MajorProfile = { 5.0, 2.0, 3.5, 2.0, 4.5, 4.0, 2.0, 4.5, 2.0, 3.5, 1.5, 4.0 };
         private static readonly double[] MinorProfile = { 5.0, 2.0, 3.5, 4.5, 2.0, 4.0, 2.0, 4.5, 3.5, 2.0, 1.5, 4.0 };
         private const int BlockSize = 8192;

@@ -326,8 +326,8 @@ namespace Updater
         }
 
         /// <summary>
-        /// The panel: the reading's percent (or its error, or the held knob's percent) above the
-        /// slider track and knob.
+        /// The panel: the reading's percent (or its translated error, or the held knob's percent)
+        /// above the slider track and knob.
         /// </summary>
         private void DrawPanel(Graphics graphics)
         {
@@ -335,7 +335,7 @@ namespace Updater
             Color accent = skin != null ? skin.TintColor : secondaryLabel.ForeColor;
             string text = sliderHeld || (reading != null && reading.IsSuccess())
                 ? string.Format(CultureInfo.CurrentCulture, "{0:0}%", sliderHeld ? sliderPercent : reading.Percent)
-                : reading == null ? string.Empty : reading.Error;
+                : reading == null ? string.Empty : Localizer.Translate(reading.Error);
             int left = panel.Left + SliderInset, right = panel.Right - SliderInset, y = panel.Top + 24;
             float knob = left + (float)(sliderPercent / 100 * (right - left));
             using (GraphicsPath path = Pill(panel))

@@ -160,8 +160,7 @@ namespace Updater
 
         internal static void ShowUpdateDialog(Version version)
         {
-            string text = string.Format("需要更新到 {0} 版才能继续使用。是否打开主页下载？\n"
-                + "Version {0} is required to continue. Open the homepage to download it?", version);
+            string text = Localizer.Translate(StringTable.LazyString342() + version + StringTable.LazyString117() + StringTable.LazyString118());
             if (MessageBox.Show(text, Localizer.Translate(StringTable.LazyString21()), MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
             {
                 Website.OpenHomepage();
