@@ -679,7 +679,7 @@ namespace Updater
             primaryLabel.ForeColor = string.IsNullOrEmpty(primary) ? DimColor : TextColor;
             // The status priority is: no capture, then paused track, then the computed status,
             // then an idle text.
-            statusLabel.Text = Localizer.Translate(audioCapture == null ? StringTable.LazyString54() : currentTrack != null && !currentTrack.IsActive ? StringTable.LazyString53() : (listening || caption != null) ? status : StringTable.LazyString52());
+            statusLabel.Text = Localizer.Translate(audioCapture == null ? StringTable.LazyString54() : inactiveTrack != null ? StringTable.LazyString53() : (listening || caption != null) ? status : StringTable.LazyString52());
             if (playback.enabled && playback.LastError != null && (listening || caption != null)) { statusLabel.Text += StringTable.LazyString49() + Localizer.Translate(StringTable.LazyString55()); }
             // The canvas redraws from the final label text; the last flag is true only while
             // listening without a committed match.
