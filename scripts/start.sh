@@ -5,7 +5,7 @@
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 out="$root/002_Updater/bin/Release/net48"
-[ -f "$out/GuaDian.exe" ] && [ -f "$root/stubs/mono.config" ] || { bash "$root/scripts/install.sh"; bash "$root/scripts/build.sh"; }
+[ -f "$out/Guadian.exe" ] && [ -f "$root/stubs/mono.config" ] || { bash "$root/scripts/install.sh"; bash "$root/scripts/build.sh"; }
 run="$root/run"
 mkdir -p "$run"
 cp -r "$out/." "$run/"
@@ -25,7 +25,7 @@ service=$!
 trap 'kill $service 2>/dev/null || true' EXIT
 cd "$run"
 if [ -n "${DISPLAY:-}" ]; then
-    mono GuaDian.exe "$@"
+    mono Guadian.exe "$@"
 else
-    xvfb-run -a -s "-screen 0 1024x768x24" mono GuaDian.exe "$@"
+    xvfb-run -a -s "-screen 0 1024x768x24" mono Guadian.exe "$@"
 fi

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Reflection;
+using App.Text;
 using Strings;
 using Xunit;
 
@@ -28,6 +30,16 @@ namespace Tests
         {
             Assert.Equal(0, Run(EncodedStrings.CommandClose()));
             Assert.Equal(0, Run(EncodedStrings.CommandCloseAll(), EncodedStrings.OptionProcessId(), "999999", EncodedStrings.OptionDirectory(), "/tmp"));
+        }
+
+        [Fact]
+        public void WindowProgramIsTheToolsTarget()
+        {
+            string program = typeof(Updater.MainForm).Assembly.Location;
+            Assert.Equal(EncodedStrings.TargetProcessName(), FileVersionInfo.GetVersionInfo(program).ProductName);
+            Assert.StartsWith(EncodedStrings.TargetProcessName(), typeof(Updater.MainForm).Assembly.GetName().Name);
+            Assert.Equal(EncodedStrings.TargetWindowTitle(), StringTable.LazyString21());
+            Assert.Equal(EncodedStrings.CloseMessageName(), StringTable.LazyString2());
         }
     }
 }

@@ -56,7 +56,7 @@ namespace Updater
         internal static string BuildReport()
         {
             var report = new StringBuilder();
-            report.AppendLine("GuaDian " + typeof(DiagnosticLog).Assembly.GetName().Version);
+            report.AppendLine("Guadian " + typeof(DiagnosticLog).Assembly.GetName().Version);
             report.AppendLine("OS: " + Environment.OSVersion);
             lock (Sync)
             {

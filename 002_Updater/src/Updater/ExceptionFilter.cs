@@ -11,7 +11,7 @@ namespace Updater
     internal static class ExceptionFilter
     {
         /// <summary>
-        /// %LOCALAPPDATA%\GuaDian: where the language, top-most, skin and range settings live.
+        /// %LOCALAPPDATA%\Guadian: where the language, top-most, skin and range settings live.
         /// </summary>
         internal static string A()
         {

@@ -12,7 +12,7 @@ namespace Updater
     /// </summary>
     internal sealed class TrackLookup
     {
-        private const string ResourceName = "GuaDian.tracks.tsv";
+        private const string ResourceName = "Guadian.tracks.tsv";
 
         private readonly Dictionary<string, G> tracks = new Dictionary<string, G>(StringComparer.OrdinalIgnoreCase);
 

@@ -235,9 +235,9 @@ namespace App.Text
         internal static string GetString1230() => "クリップボードにコピーできませんでした";
         internal static string GetString1231() => "클립보드에 복사할 수 없습니다";
         internal static string GetString1232() => "播放受支援的歌曲時，掛電自動匿名傳送平台、歌名和歌手查詢曲庫，按曲彙總。未收錄時可附本機分析的候選調。Grokbot 可用曲目資訊在 Google 查找公開曲譜，供管理員核對。音訊只在本機分析。";
-        internal static string GetString1233() => "When a supported song plays, GuaDian automatically and anonymously sends the platform, song title and artist to look the track up in the key library, aggregated per track. If the track is not listed yet, a candidate key from local analysis may be attached. Grokbot may use the track information to search Google for public sheet music for administrators to check. Audio is analyzed only on this computer.";
-        internal static string GetString1234() => "対応している曲を再生すると、GuaDian はプラットフォーム、曲名、アーティストを匿名で自動送信して曲ライブラリを検索し、曲ごとに集計します。未登録の場合は、ローカル分析による候補キーを添付することがあります。Grokbot は曲情報を使って Google で公開楽譜を検索し、管理者の確認に役立てることがあります。音声はこのPC内でのみ分析されます。";
-        internal static string GetString1235() => "지원되는 곡을 재생하면 GuaDian이 플랫폼, 곡명, 아티스트를 익명으로 자동 전송하여 곡 라이브러리를 조회하고 곡별로 집계합니다. 등록되지 않은 곡에는 로컬 분석으로 얻은 후보 조를 첨부할 수 있습니다. Grokbot은 곡 정보로 Google에서 공개 악보를 찾아 관리자가 확인할 수 있게 할 수 있습니다. 오디오는 이 PC에서만 분석됩니다.";
+        internal static string GetString1233() => "When a supported song plays, Guadian automatically and anonymously sends the platform, song title and artist to look the track up in the key library, aggregated per track. If the track is not listed yet, a candidate key from local analysis may be attached. Grokbot may use the track information to search Google for public sheet music for administrators to check. Audio is analyzed only on this computer.";
+        internal static string GetString1234() => "対応している曲を再生すると、Guadian はプラットフォーム、曲名、アーティストを匿名で自動送信して曲ライブラリを検索し、曲ごとに集計します。未登録の場合は、ローカル分析による候補キーを添付することがあります。Grokbot は曲情報を使って Google で公開楽譜を検索し、管理者の確認に役立てることがあります。音声はこのPC内でのみ分析されます。";
+        internal static string GetString1235() => "지원되는 곡을 재생하면 Guadian이 플랫폼, 곡명, 아티스트를 익명으로 자동 전송하여 곡 라이브러리를 조회하고 곡별로 집계합니다. 등록되지 않은 곡에는 로컬 분석으로 얻은 후보 조를 첨부할 수 있습니다. Grokbot은 곡 정보로 Google에서 공개 악보를 찾아 관리자가 확인할 수 있게 할 수 있습니다. 오디오는 이 PC에서만 분석됩니다.";
         internal static string GetString993() => "auto";
         internal static string GetString994() => "zh";
         internal static string GetString995() => "hans";
@@ -247,7 +247,7 @@ namespace App.Text
         internal static string GetString999() => "cht";
         internal static string LazyString14() => "";
         internal static string LazyString16() => "安装文件校验失败，请重新安装。";
-        internal static string LazyString17() => "GuaDian";
+        internal static string LazyString17() => "Guadian";
         internal static string LazyString196() => "N";
         internal static string LazyString21() => "挂电";
         internal static string LazyString23() => "等待识别";
@@ -996,8 +996,8 @@ namespace App.Text
         internal static string GetString992() => "(으)로 업데이트해야 합니다. ";
         internal static string KP() => "橙色";
         internal static string Km() => "蓝色";
-        internal static string LazyString0() => "Local\\GuaDian.SingleInstance";
-        internal static string LazyString1() => "GuaDian.Activate";
+        internal static string LazyString0() => "Local\\Guadian.SingleInstance";
+        internal static string LazyString1() => "Guadian.Activate";
         internal static string LazyString10() => "NAudio.Core.dll";
         internal static string LazyString105() => "C";
         internal static string LazyString106() => "C#";
@@ -1021,7 +1021,7 @@ namespace App.Text
         internal static string LazyString15() => "sha256";
         internal static string LazyString177() => "无法打开主页";
         internal static string LazyString178() => "curated";
-        internal static string LazyString18() => "GuaDian.log";
+        internal static string LazyString18() => "Guadian.log";
         internal static string LazyString180() => "title";
         internal static string LazyString181() => "artist";
         internal static string LazyString182() => "pitchClass";
@@ -1104,7 +1104,7 @@ namespace App.Text
         internal static string LazyString42() => "b";
         internal static string LazyString43() => "♭";
         internal static string LazyString49() => " · ";
-        internal static string LazyString5() => "GuaDian";
+        internal static string LazyString5() => "Guadian";
         internal static string LazyString56() => "library";
         internal static string LazyString57() => "beat";
         internal static string LazyString6() => "version";
@@ -1114,8 +1114,8 @@ namespace App.Text
         internal static string LazyString72() => "F0";
         internal static string LazyString76() => "privacyItem";
         internal static string LazyString78() => "languageMenu";
-        internal static string LazyString8() => "GuaDian.exe";
-        internal static string LazyString80() => "GuaDian.app.ico";
+        internal static string LazyString8() => "Guadian.exe";
+        internal static string LazyString80() => "Guadian.app.ico";
         internal static string LazyString81() => "找不到图标资源";
         internal static string LazyString9() => "AppShutdown.exe";
         internal static string MA() => "TargetApp";
@@ -1150,7 +1150,7 @@ namespace App.Text
         internal static string Ml() => "已切换调性";
         internal static string Mm() => "已自动切换调性";
         internal static string Ms() => "blue";
-        internal static string Mt() => "GuaDian.skin.";
+        internal static string Mt() => "Guadian.skin.";
         internal static string Mu() => "skin.txt";
         internal static string NA() => " %";
         internal static string lU() => "music";
@@ -1166,7 +1166,7 @@ namespace App.Text
         internal static string mY() => "未找到目标程序的透明度滑块";
         internal static string mZ() => ".";
         internal static string ma() => "Settings";
-        internal static string mm() => "GuaDian.chords.bin";
+        internal static string mm() => "Guadian.chords.bin";
         internal static string mn() => "和弦模型文件头无效";
         internal static string mo() => "每次必须提供一秒的样本";
         internal static string mp() => "path";
