@@ -1292,8 +1292,8 @@ namespace Updater
         {
             if (closing || IsDisposed) { return; }
             EnsureTrayIcon();
-            Hide();
             ShowInTaskbar = false;
+            Hide();
         }
 
         /// <summary>
