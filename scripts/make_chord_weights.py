@@ -9,11 +9,15 @@ Layout (ChordRecognizer.LoadWeights/Classify): uint 827540551, int 49, int 48, t
   [2544, 2548) output biases
 Each block is scaled to sum 6 by Classify. Hidden unit 2b (major) and 2b+1 (minor) correlate
 block b with the zero-mean Krumhansl-Kessler key profile; they stay near tanh's linear range,
-so a key's logit is GAIN times the weighted correlation (plus MINOR_PRIOR for minor keys). The
+so a key's logit is GAIN times the weighted correlation (plus MINOR_PRIOR for minor keys). A
+three-second window of I-vi-IV (A, F#m, D) correlates better with F# minor than with A major, so
+the prior is large enough for the relative major to win such a window; units 8 and 9 (all-frames
+blocks) give a minor key LEAD per unit of its raised seventh (G# in A minor) less its major third
+(C# in A minor), so a minor key that sounds its leading tone still wins. The
 bands are weighted 0.35 low / 0.65 high like ChordRecognizer's own key profile. Flat or silent
-chroma gives every key the logit 0 (minor -1), below the constant no-key logit NO_KEY, so only
+chroma gives every key the logit 0 (minor MINOR_PRIOR), below the constant no-key logit NO_KEY, so only
 tonal input names a key. Checked on scripts/make_demo_wav.py's pieces: C major stays C major,
-and the C -> A major piece is reported as A major about six seconds after the change.
+and the C -> A major piece is reported as A major (never F# minor) from six seconds after the change.
 Usage: python3 scripts/make_chord_weights.py [output path]
 """
 import os
@@ -27,7 +31,8 @@ BLOCK_WEIGHTS = [ALL * 0.35, ALL * 0.65, (1 - ALL) * 0.35, (1 - ALL) * 0.65]
 SCALE = 0.1      # hidden pre-activation per unit of correlation (keeps tanh near linear)
 GAIN = 3.0       # logit per unit of weighted correlation
 NO_KEY = 6.0     # constant logit of the no-key output
-MINOR_PRIOR = -1.0  # minor keys need a clearer lead than their relative major
+MINOR_PRIOR = -3.0  # minor keys need a clearer lead than their relative major
+LEAD = 8.0       # minor logit per unit of raised seventh minus major third (all-frames blocks)
 
 
 def zero_mean(profile):
@@ -46,6 +51,11 @@ def build():
             for pitch in range(12):
                 w1[(block * 12 + pitch) * 48 + unit] = SCALE * profile[pitch]
             w2[unit * 4 + mode] = GAIN * BLOCK_WEIGHTS[block] / SCALE
+    for block in range(2):
+        unit = 8 + block
+        w1[(block * 12 + 11) * 48 + unit] = SCALE
+        w1[(block * 12 + 4) * 48 + unit] = -SCALE
+        w2[unit * 4 + 1] = LEAD * BLOCK_WEIGHTS[block] / SCALE
     return w1 + b1 + w2 + b2
 
 

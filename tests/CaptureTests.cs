@@ -21,6 +21,8 @@ namespace Tests
             for (int second = 0; second < 48; second++)
             {
                 recognizer.AddSamples(Chord(second < 24 ? 0 : 9, Progression[second % 4]));
+                // MainForm misses a frame when a tick is busy; the change then lands on an A, F#m, D window.
+                if (second == 27) { continue; }
                 // As MainForm drives it: called once a frame with the key shown so far; the first
                 // key comes from the opening's stable index, later ones from the returned change.
                 int change = recognizer.DetectChordChange(current, anchor);
