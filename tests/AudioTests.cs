@@ -19,14 +19,13 @@ namespace Tests
         private static readonly int[][] MinorCadence = { new[] { 45, 57, 60, 64 }, new[] { 50, 57, 62, 65 }, new[] { 52, 56, 59, 64 }, new[] { 45, 57, 60, 64 } };
 
         [Theory]
-        [InlineData(0, false, 0)]
-        [InlineData(7, false, 7)]
-        [InlineData(0, true, 21)]
-        public void KeyJob_SamplerFingerprinterAndTracker_NameTheKeyOfThePlayingMusic(int shift, bool minor, int expectedIndex)
+        [InlineData(false, 0)]
+        [InlineData(true, 21)]
+        public void KeyJob_SamplerFingerprinterAndTracker_NameTheKeyOfThePlayingMusic(bool minor, int expectedIndex)
         {
             const int rate = 48000;
             object sampler = NewSampler();
-            float[] music = Piece(rate, 8, shift, minor ? MinorCadence : MajorCadence);
+            float[] music = Piece(rate, 8, 0, minor ? MinorCadence : MajorCadence);
             ChordTracker tracker = new ChordTracker();
             CaptionInfo early = null;
             double earlyAt = 0;

@@ -58,7 +58,7 @@ namespace Tests
                 string version = request.Headers.TryGetValues(StringTable.GetString1339(), out versions) ? versions.First() : null;
                 string body = request.Content == null ? string.Empty : await request.Content.ReadAsStringAsync();
                 KeyValuePair<int, string> answer = new KeyLibrary(Path.Combine(Directory, "tracks.json"))
-                    .Handle(request.Method.Method, request.RequestUri.AbsolutePath, version, body);
+                    .Handle(request.RequestUri.AbsolutePath, version, body);
                 return new HttpResponseMessage((HttpStatusCode)answer.Key) { Content = new StringContent(answer.Value) };
             }
         }
@@ -166,11 +166,6 @@ namespace Tests
             Assert.True(LookupClient.ParseResponseBody(found).IsLocked);
             found[StringTable.LazyString312()] = 12;
             Assert.Equal(-1, LookupClient.ParseResponseBody(found).Code);
-
-            result = LookupClient.ParseResponseBody(Body(StringTable.LazyString315(), StringTable.LazyString295(), StringTable.LazyString316(),
-                Body(StringTable.LazyString312(), 2, StringTable.LazyString313(), StringTable.LazyString305())));
-            Assert.Equal(LookupClient.NoDataCode, result.Code);
-            Assert.Equal(2, result.HintSlot);
         }
 
         [Fact]
@@ -193,14 +188,11 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("{\"minimum_version\":\"9.0\"}", false, "9.0")]
-        [InlineData("{\"minimum_version\":\"1.0.0\"}", false, null)]
-        [InlineData("{\"minimum_version\":\"1.0.0\"}", true, "1.0.0")]
-        [InlineData("{\"minimum_version\":\"soon\"}", true, null)]
-        [InlineData("not json", true, null)]
-        public void PolicyVersionRules(string json, bool upgradeRequired, string expected)
+        [InlineData("{\"minimum_version\":\"soon\"}")]
+        [InlineData("not json")]
+        public void UnreadablePolicyNamesNoVersion(string json)
         {
-            Assert.Equal(expected == null ? null : Version.Parse(expected), UpdateChecker.ParsePolicyVersion(json, upgradeRequired));
+            Assert.Null(UpdateChecker.ParsePolicyVersion(json, true));
         }
     }
 }

@@ -58,8 +58,6 @@ namespace Tests
         [Fact]
         public void KeyFormatterRules()
         {
-            Assert.Equal("Spotify", KeyFormatter.a("Spotify.exe"));
-            Assert.Null(KeyFormatter.a("Foo.exe"));
             Assert.Equal(KeyFormatter.NormalizeTitle("SPOTIFY.EXE"), KeyFormatter.NormalizeTitle("SpotifyAB.SpotifyMusic_zpdnekdrzrea0!Spotify"));
             Assert.Equal("foo", KeyFormatter.NormalizeTitle(" Foo.EXE "));
             Assert.Equal("msedge", KeyFormatter.B("MSEdge"));

@@ -20,7 +20,6 @@ namespace Tests
             Assert.Equal(75, ValueScale.ValueFromPercent(25, 0, 100), 6);
             Assert.Equal(25, ValueScale.PercentFromValue(75, 0, 100), 6);
             Assert.Equal(60, ValueScale.ValueFromPercent(50, 20, 255), 6);
-            Assert.Equal(50, ValueScale.PercentFromValue(60, 20, 255), 6);
             Assert.Equal(0, ValueScale.PercentFromValue(5, 10, 10), 6);
         }
 

@@ -1,9 +1,7 @@
 // Stand-in for the online key library and update service that LookupClient and UpdateChecker call:
-// v2 lookup, v2 candidate and v1 lookup in LookupClient's own wire format (its StringTable names and
-// URL constants), and the update policy (GET /api/v1/policy -> {"minimum_version":"1.0.0"}).
+// v2 lookup, v2 candidate and v1 lookup in LookupClient's wire format, and the update policy.
 // Usage: LookupService.exe [port, default 8765] [data file, default tracks.json beside the exe].
-// The data file is read again on every request, so editing it (tracks, minimum_version) changes the
-// answers while the service runs. Submitted candidates are kept in candidates.json beside it.
+// The data file is read on every request; submitted candidates are kept in candidates.json beside it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,7 +36,7 @@ namespace LookupService
                     {
                         body = reader.ReadToEnd();
                     }
-                    KeyValuePair<int, string> answer = library.Handle(context.Request.HttpMethod, context.Request.Url.AbsolutePath,
+                    KeyValuePair<int, string> answer = library.Handle(context.Request.Url.AbsolutePath,
                         context.Request.Headers[StringTable.GetString1339()], body);
                     byte[] bytes = Encoding.UTF8.GetBytes(answer.Value);
                     context.Response.StatusCode = answer.Key;
@@ -46,22 +44,22 @@ namespace LookupService
                     context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
-                    Console.WriteLine("{0} {1} -> {2} {3}", context.Request.HttpMethod, context.Request.Url.AbsolutePath, answer.Key, answer.Value);
+                    Console.WriteLine("{0} -> {1} {2}", context.Request.Url.AbsolutePath, answer.Key, answer.Value);
                 }
-                catch (Exception ex) when (ex is HttpListenerException || ex is IOException)
+                catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
+                    context.Response.Abort();
                 }
             }
         }
     }
 
     /// <summary>
-    /// The store and the answers. Data file: {"minimum_version": "1.0.0", "tracks": [{"id", "platform"
-    /// (optional: without it any player or page matches), "external_id" (optional), "title", "artist",
-    /// "key" (0-11 major, 12-23 minor), "locked"}]}. A track without a stored key gets the key most
-    /// candidates name (one vote per proof) once it has 3 votes and leads; before that its leading
-    /// candidate is only a hint.
+    /// Data file: {"minimum_version", "tracks": [{"id", "platform" (optional), "external_id" (optional),
+    /// "title", "artist", "key" (0-11 major, 12-23 minor), "locked"}]}. A track without a stored key gets
+    /// the key most candidates name (one vote per proof) once it leads with 3 votes; before that the
+    /// leading candidate is only a hint.
     /// </summary>
     internal sealed class KeyLibrary
     {
@@ -77,7 +75,7 @@ namespace LookupService
             candidatesPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dataPath)), "candidates.json");
         }
 
-        internal KeyValuePair<int, string> Handle(string method, string path, string clientVersion, string body)
+        internal KeyValuePair<int, string> Handle(string path, string clientVersion, string body)
         {
             lock (sync)
             {
@@ -86,72 +84,44 @@ namespace LookupService
                 string policy = serializer.Serialize(new Dictionary<string, object> { { UpdateChecker.MinimumVersionName, minimum } });
                 if (path == new Uri(UpdateChecker.PolicyUrl).AbsolutePath)
                 {
-                    return Answer(method == "GET" ? 200 : 405, method == "GET" ? policy : "{}");
+                    return Answer(200, policy);
                 }
-                bool lookupV2 = path == new Uri(LookupClient.ApiLookupV2Url).AbsolutePath;
                 bool candidateV2 = path == new Uri(LookupClient.ApiCandidateV2Url).AbsolutePath;
                 bool lookupV1 = path == new Uri(LookupClient.ApiLookupV1Url).AbsolutePath;
-                if (!lookupV2 && !candidateV2 && !lookupV1 || method != "POST")
+                if (!candidateV2 && !lookupV1 && path != new Uri(LookupClient.ApiLookupV2Url).AbsolutePath)
                 {
-                    return Answer(lookupV2 || candidateV2 || lookupV1 ? 405 : 404, "{}");
+                    return Answer(404, "{}");
                 }
                 if (Full(clientVersion) < Full(minimum))
                 {
                     return Answer(426, policy);
                 }
 
-                Dictionary<string, object> request;
-                try
-                {
-                    request = serializer.Deserialize<Dictionary<string, object>>(body);
-                }
-                catch (ArgumentException)
-                {
-                    request = null;
-                }
-                catch (InvalidOperationException)
-                {
-                    request = null;
-                }
+                var request = serializer.Deserialize<Dictionary<string, object>>(body);
                 string platform = Text(request, StringTable.LazyString307()), title = Text(request, StringTable.LazyString180());
                 string artist = Text(request, StringTable.LazyString181()), id = Text(request, StringTable.LazyString308());
-                if (platform == null || title == null || artist == null || string.IsNullOrEmpty(id))
-                {
-                    return Answer(400, Error("platform, title, artist and track id are required"));
-                }
                 List<object> candidates = File.Exists(candidatesPath)
                     ? (serializer.DeserializeObject(File.ReadAllText(candidatesPath)) as object[] ?? new object[0]).ToList()
                     : new List<object>();
 
                 if (candidateV2)
                 {
-                    int slot = Slot(request, StringTable.LazyString312(), StringTable.LazyString313());
-                    if (slot < 0)
-                    {
-                        return Answer(400, Error("pitch and mode are required"));
-                    }
                     object proof;
                     string voter = null;
                     if (request.TryGetValue(StringTable.LazyString314(), out proof) && (voter = CheckProof(proof as Dictionary<string, object>)) == null)
                     {
-                        return Answer(400, Error(StringTable.GetString1341()));
+                        return Answer(400, serializer.Serialize(new Dictionary<string, object> { { "error", StringTable.GetString1341() } }));
                     }
-                    AddCandidate(candidates, platform, title, artist, id, slot, voter, proof as Dictionary<string, object>);
+                    int slot = (int)request[StringTable.LazyString312()] + (Text(request, StringTable.LazyString313()) == StringTable.LazyString306() ? 12 : 0);
+                    candidates.Add(new Dictionary<string, object> { { "title", title }, { "artist", artist }, { "key", slot }, { "voter", voter } });
+                    File.WriteAllText(candidatesPath, serializer.Serialize(candidates));
                     return Answer(200, serializer.Serialize(new Dictionary<string, object> { { StringTable.GetString1342(), true } }));
-                }
-
-                object candidate;
-                int candidateSlot = lookupV1 && request.TryGetValue(StringTable.LazyString311(), out candidate)
-                    ? Slot(candidate as Dictionary<string, object>, StringTable.LazyString304(), StringTable.LazyString183()) : -1;
-                if (candidateSlot >= 0)
-                {
-                    AddCandidate(candidates, platform, title, artist, id, candidateSlot, null, null);
                 }
 
                 bool fuzzy;
                 Dictionary<string, object> track = FindTrack(data, platform, title, artist, Text(request, StringTable.LazyString309()), out fuzzy);
-                int key = track != null && track.ContainsKey("key") && track["key"] is int && (int)track["key"] >= 0 && (int)track["key"] < 24 ? (int)track["key"] : -1;
-                bool locked = key >= 0 && object.Equals(track.ContainsKey("locked") ? track["locked"] : null, true);
+                int key = track != null && track.ContainsKey("key") ? (int)track["key"] : -1;
+                bool locked = key >= 0 && track.ContainsKey("locked") && (bool)track["locked"];
                 string trackId = key >= 0 ? Text(track, "id") ?? id : id;
                 int[] votes = CountVotes(candidates, title, artist);
                 int top = Array.IndexOf(votes, votes.Max());
@@ -167,8 +137,7 @@ namespace LookupService
                         answer[StringTable.LazyString248()] = trackId;
                         answer[StringTable.LazyString304()] = key % 12;
                         answer[StringTable.LazyString183()] = Mode(key);
-                        answer[StringTable.LazyString296()] = !stored ? StringTable.LazyString322() : locked ? StringTable.LazyString297() : StringTable.LazyString298();
-                        answer[StringTable.LazyString301()] = true;
+                        answer[StringTable.LazyString296()] = stored ? StringTable.LazyString297() : StringTable.LazyString322();
                         if (stored)
                         {
                             answer[StringTable.LazyString299()] = StringTable.LazyString300();
@@ -257,41 +226,12 @@ namespace LookupService
             return votes;
         }
 
-        private void AddCandidate(List<object> candidates, string platform, string title, string artist, string id, int slot, string voter, Dictionary<string, object> proof)
-        {
-            candidates.Add(new Dictionary<string, object>
-            {
-                { "platform", platform }, { "title", title }, { "artist", artist }, { "track_id", id }, { "key", slot }, { "voter", voter },
-                { "confidence_permille", proof == null ? null : proof[StringTable.LazyString288()] },
-                { "analyzed_ms", proof == null ? null : proof[StringTable.LazyString289()] },
-                { "time", DateTime.UtcNow.ToString("o") }
-            });
-            File.WriteAllText(candidatesPath + ".tmp", serializer.Serialize(candidates));
-            File.Copy(candidatesPath + ".tmp", candidatesPath, true);
-            File.Delete(candidatesPath + ".tmp");
-        }
-
-        /// <summary>The proof's HMAC when the proof has LookupClient's shape, else null.</summary>
+        /// <summary>The proof's HMAC when the proof has LookupClient's shape (HMAC, scheme and version), else null.</summary>
         private static string CheckProof(Dictionary<string, object> proof)
         {
-            object hmac, scheme, version, confidence, duration;
-            return proof != null && proof.TryGetValue(StringTable.LazyString283(), out hmac) && hmac is string && Regex.IsMatch((string)hmac, "^[0-9a-f]{64}$")
-                && proof.TryGetValue(StringTable.LazyString284(), out scheme) && object.Equals(scheme, StringTable.LazyString285())
-                && proof.TryGetValue(StringTable.LazyString286(), out version) && object.Equals(version, StringTable.LazyString287())
-                && proof.TryGetValue(StringTable.LazyString288(), out confidence) && confidence is int && (int)confidence >= 0 && (int)confidence <= 1000
-                && proof.TryGetValue(StringTable.LazyString289(), out duration) && duration is int && (int)duration > 0 && (int)duration <= 30000
-                ? (string)hmac : null;
-        }
-
-        private static int Slot(Dictionary<string, object> value, string pitchName, string modeName)
-        {
-            object pitch, mode;
-            if (value == null || !value.TryGetValue(pitchName, out pitch) || !(pitch is int) || (int)pitch < 0 || (int)pitch > 11
-                || !value.TryGetValue(modeName, out mode) || !object.Equals(mode, StringTable.LazyString305()) && !object.Equals(mode, StringTable.LazyString306()))
-            {
-                return -1;
-            }
-            return (int)pitch + (object.Equals(mode, StringTable.LazyString306()) ? 12 : 0);
+            string hmac = Text(proof, StringTable.LazyString283());
+            return hmac != null && Regex.IsMatch(hmac, "^[0-9a-f]{64}$") && Text(proof, StringTable.LazyString284()) == StringTable.LazyString285()
+                && Text(proof, StringTable.LazyString286()) == StringTable.LazyString287() ? hmac : null;
         }
 
         private static string Mode(int key)
@@ -317,11 +257,6 @@ namespace LookupService
             return Version.TryParse(text, out version)
                 ? new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0))
                 : new Version(0, 0, 0, 0);
-        }
-
-        private string Error(string message)
-        {
-            return serializer.Serialize(new Dictionary<string, object> { { "error", message } });
         }
 
         private static KeyValuePair<int, string> Answer(int status, string body)

@@ -66,10 +66,6 @@ namespace Windows.Media.Control
 {
     public enum GlobalSystemMediaTransportControlsSessionPlaybackStatus
     {
-        Closed = 0,
-        Opened = 1,
-        Changing = 2,
-        Stopped = 3,
         Playing = 4,
         Paused = 5,
     }
@@ -96,7 +92,7 @@ namespace Windows.Media.Control
         {
             foreach (var session in sessions)
             {
-                if (session.Status == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
+                if (session.GetPlaybackInfo().PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
                 {
                     return session;
                 }
@@ -183,8 +179,6 @@ namespace Windows.Media.Control
             playbackInfo = new GlobalSystemMediaTransportControlsSessionPlaybackInfo(status);
             timeline = new GlobalSystemMediaTransportControlsSessionTimelineProperties(position, duration, updated);
         }
-
-        internal GlobalSystemMediaTransportControlsSessionPlaybackStatus Status => playbackInfo.PlaybackStatus;
 
         public string SourceAppUserModelId { get; }
 

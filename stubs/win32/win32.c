@@ -3,7 +3,9 @@
  * DllImports name. Mono on Linux has none of them; this library answers as a Windows system
  * that has no windows at all: window messages get registered ids, enumeration finds nothing,
  * posting reaches nobody, device contexts and layered windows are unavailable, and process
- * tokens cannot be opened. stubs/mono.config maps the DLL names onto this library.
+ * tokens cannot be opened. stubs/mono.config maps the DLL names onto this library. Mono binds a
+ * CharSet.Unicode import to its "W" name first and any other import to its plain name, so each
+ * function has the one name that Mono binds.
  */
 #include <stdint.h>
 #include <stddef.h>
@@ -55,31 +57,24 @@ uint32_t RegisterWindowMessageW(const WCHAR *name)
     pthread_mutex_unlock(&lock);
     return id;
 }
-uint32_t RegisterWindowMessage(const WCHAR *name) { return RegisterWindowMessageW(name); }
 
 /* No window exists, so posting or sending to one never arrives. */
-BOOL PostMessageW(HANDLE window, uint32_t message, intptr_t wParam, intptr_t lParam) { return 0; }
 BOOL PostMessage(HANDLE window, uint32_t message, intptr_t wParam, intptr_t lParam) { return 0; }
-BOOL PostThreadMessageW(uint32_t thread, uint32_t message, intptr_t wParam, intptr_t lParam) { return 0; }
 BOOL PostThreadMessage(uint32_t thread, uint32_t message, intptr_t wParam, intptr_t lParam) { return 0; }
-intptr_t SendMessageTimeoutW(HANDLE window, uint32_t message, uintptr_t wParam, intptr_t lParam,
-    uint32_t flags, uint32_t timeout, uintptr_t *result) { if (result) *result = 0; return 0; }
 intptr_t SendMessageTimeout(HANDLE window, uint32_t message, uintptr_t wParam, intptr_t lParam,
-    uint32_t flags, uint32_t timeout, uintptr_t *result) { return SendMessageTimeoutW(window, message, wParam, lParam, flags, timeout, result); }
+    uint32_t flags, uint32_t timeout, uintptr_t *result) { if (result) *result = 0; return 0; }
 
 /* Enumeration finds no top-level windows. */
 BOOL EnumWindows(void *callback, intptr_t parameter) { return 1; }
 uint32_t GetWindowThreadProcessId(HANDLE window, uint32_t *processId) { if (processId) *processId = 0; return 0; }
 HANDLE GetWindow(HANDLE window, uint32_t command) { return 0; }
 int GetWindowTextW(HANDLE window, WCHAR *text, int maxCount) { if (text && maxCount > 0) text[0] = 0; return 0; }
-int GetWindowText(HANDLE window, WCHAR *text, int maxCount) { return GetWindowTextW(window, text, maxCount); }
 HANDLE GetForegroundWindow(void) { return 0; }
 BOOL IsWindowVisible(HANDLE window) { return 0; }
 HANDLE GetSystemMenu(HANDLE window, BOOL revert) { return 0; }
 int GetMenuItemCount(HANDLE menu) { return -1; }
 uint32_t GetMenuItemID(HANDLE menu, int position) { return 0xFFFFFFFFu; }
 int GetMenuStringW(HANDLE menu, uint32_t item, WCHAR *text, int maxCount, uint32_t flags) { if (text && maxCount > 0) text[0] = 0; return 0; }
-int GetMenuString(HANDLE menu, uint32_t item, WCHAR *text, int maxCount, uint32_t flags) { return GetMenuStringW(menu, item, text, maxCount, flags); }
 
 /* Window styles and device contexts are unavailable; layered windows cannot be updated. */
 intptr_t GetWindowLongPtrW(HANDLE window, int index) { return 0; }

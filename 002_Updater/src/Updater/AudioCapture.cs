@@ -20,12 +20,6 @@ namespace Updater
         private WaveFormat lastFormat;
         private float[] samples = new float[0];
 
-        /// <summary>
-        /// App id of the current track's player; the loopback capture hears the whole device, so it
-        /// is only kept.
-        /// </summary>
-        private string source;
-
         internal AudioCapture(Action<float[], int, int> push, Action<string> onError, Action onReset)
         {
             this.push = push;
@@ -33,9 +27,11 @@ namespace Updater
             this.onReset = onReset;
         }
 
+        /// <summary>
+        /// The current track's app id; unused, since the loopback capture hears the whole device.
+        /// </summary>
         internal void A(string source)
         {
-            this.source = source;
         }
 
         /// <summary>

@@ -22,9 +22,8 @@ namespace Updater
         /// <summary>Records one step: its name and the reading's error or its values.</summary>
         internal static void LogStatus(string step, SliderReading reading)
         {
-            string result = reading == null ? "no reading"
-                : reading.Error ?? string.Format(CultureInfo.InvariantCulture, "{0:0.#}% (value {1:0.##} in {2:0.##}..{3:0.##})",
-                    reading.Percent, reading.Current, reading.Minimum, reading.Maximum);
+            string result = reading.Error ?? string.Format(CultureInfo.InvariantCulture, "{0:0.#}% (value {1:0.##} in {2:0.##}..{3:0.##})",
+                reading.Percent, reading.Current, reading.Minimum, reading.Maximum);
             Add(step + ": " + result);
         }
 

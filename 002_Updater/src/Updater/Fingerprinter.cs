@@ -1,5 +1,4 @@
 using System;
-using App.Text;
 
 namespace Updater
 {
@@ -13,10 +12,6 @@ namespace Updater
     /// </summary>
     internal sealed class Fingerprinter
     {
-        /// <summary>
-        /// Pitch names as SettingsFile.TryParseKey reads them; index 0 is C.
-        /// </summary>
-        internal static readonly string[] PitchNames = StringTable.MN().Split(new char[0]);
         private static readonly double[] MajorProfile = { 5.0, 2.0, 3.5, 2.0, 4.5, 4.0, 2.0, 4.5, 2.0, 3.5, 1.5, 4.0 };
         private static readonly double[] MinorProfile = { 5.0, 2.0, 3.5, 4.5, 2.0, 4.0, 2.0, 4.5, 3.5, 2.0, 1.5, 4.0 };
         private const int BlockSize = 8192;
@@ -168,9 +163,10 @@ namespace Updater
                 if (score > bestScore) { secondScore = bestScore; bestScore = score; best = key; }
                 else if (score > secondScore) { secondScore = score; }
             }
-            if (double.IsNaN(bestScore) || bestScore <= 0) { return evidence; }
-            evidence.Primary = PitchNames[best % 12];
-            evidence.PrimaryLabel = best < 12 ? StringTable.LazyString45() : StringTable.LazyString44();
+            if (bestScore <= 0) { return evidence; }
+            CaptionInfo note = PlaybackController.CreateNote(best);
+            evidence.Primary = note.Primary;
+            evidence.PrimaryLabel = note.PrimaryLabel;
             evidence.Confidence = Math.Max(0, Math.Min(1, bestScore * Math.Min(1, contrast / 0.4)));
             evidence.b = bestScore - secondScore;
             evidence.C = Math.Max(0, secondScore) / bestScore;

@@ -27,7 +27,7 @@ namespace Updater
         /// <summary>Normalized raw title (the app id), so a later key without a page address can reuse this one's.</summary>
         internal string TitleKey { get; private set; }
 
-        /// <summary>The same track whichever title variant (raw title or override) or letter case it came with.</summary>
+        /// <summary>Resolved title, artist and album ignoring letter case; LookupClient passes the current key's title as the override to keep it.</summary>
         internal string Identity { get; private set; }
 
         internal int CarriedCode { get; set; } = -1;

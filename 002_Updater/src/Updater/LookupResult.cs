@@ -8,7 +8,7 @@ namespace Updater
     /// </summary>
     internal sealed class LookupResult
     {
-        /// <summary>confirmed is not kept: nothing reads it apart from IsLocked.</summary>
+        /// <summary>confirmed is not kept: no caller reads it.</summary>
         internal LookupResult(int code, bool confirmed, bool isLocked)
         {
             Code = code;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using App.Text;
 
 namespace Updater
 {
@@ -12,8 +13,8 @@ namespace Updater
     /// </summary>
     internal static class ProcessLocator
     {
-        /// <summary>Process names of the target application's own builds.</summary>
-        internal static readonly string[] TargetProcessNames = { "TargetApp" };
+        /// <summary>Process names of the target application's own builds (its name, as its settings folder has).</summary>
+        internal static readonly string[] TargetProcessNames = { StringTable.MA() };
 
         private delegate bool EnumWindowsProc(IntPtr window, IntPtr parameter);
 

@@ -21,7 +21,6 @@ namespace Updater
         /// </summary>
         public void Add(float[] samples, int count, int rate)
         {
-            if (samples == null || count <= 0 || rate <= 0) { return; }
             lock (sync)
             {
                 if (ring == null || this.rate != rate)

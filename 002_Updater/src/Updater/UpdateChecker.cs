@@ -34,8 +34,7 @@ namespace Updater
         private readonly string cacheDirectory;
 
         internal UpdateChecker()
-            : this(SharedClient, Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.LazyString17()))
+            : this(SharedClient, ExceptionFilter.A())
         {
         }
 
