@@ -1,5 +1,3 @@
-using App.Text;
-
 namespace Updater
 {
     /// <summary>
@@ -111,8 +109,7 @@ namespace Updater
 
         private static int IndexOf(ChordEvidence evidence)
         {
-            int pitch, mode;
-            return evidence != null && SettingsFile.TryParseKey(evidence.Primary, evidence.PrimaryLabel, out pitch, out mode) ? pitch + 12 * mode : -1;
+            return evidence == null ? -1 : PlaybackController.GetNoteIndex(new CaptionInfo { Primary = evidence.Primary, PrimaryLabel = evidence.PrimaryLabel });
         }
 
         /// <summary>
