@@ -160,7 +160,7 @@ namespace Updater
             if (skin != null)
             {
                 SkinPlacement placement = Placement();
-                DrawShadow(graphics, placement.bounds);
+                DrawShadow(graphics, placement);
                 placement.Draw(graphics);
             }
             DrawPanel(graphics);
@@ -301,26 +301,24 @@ namespace Updater
         }
 
         /// <summary>
-        /// Draws the skin's blurred image under the skin, turned like it: the placement's bounds
-        /// are the box around the turned skin, so their centre is the skin's centre and their width
-        /// gives the scale.
+        /// Draws the skin's blurred image under the skin, turned and scaled like it: the
+        /// placement's bounds are the box around the turned skin, so their centre is the skin's.
         /// </summary>
-        private void DrawShadow(Graphics graphics, RectangleF bounds)
+        private void DrawShadow(Graphics graphics, SkinPlacement placement)
         {
             if (skin.BlurredImage == null)
             {
                 return;
             }
-            double angle = SkinAngle * Math.PI / 180;
+            RectangleF bounds = placement.bounds;
             Size source = skin.SourceBounds.Size;
-            float scale = bounds.Width / (float)(Math.Cos(angle) * source.Width + Math.Sin(angle) * source.Height);
             Bitmap blurred = skin.BlurredImage;
             float width = blurred.Width * (float)source.Width / (blurred.Width - 2 * Skin.BlurRadius);
             float height = blurred.Height * (float)source.Height / (blurred.Height - 2 * Skin.BlurRadius);
             GraphicsState state = graphics.Save();
             graphics.TranslateTransform(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2 + 2);
             graphics.RotateTransform(SkinAngle);
-            graphics.ScaleTransform(scale, scale);
+            graphics.ScaleTransform(placement.scale, placement.scale);
             graphics.DrawImage(blurred, new RectangleF(-width / 2, -height / 2, width, height));
             graphics.Restore(state);
         }

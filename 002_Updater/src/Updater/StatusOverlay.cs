@@ -100,7 +100,7 @@ namespace Updater {
     sealed class SkinPlacement {
         private readonly Skin skin;
         private readonly PointF[] corners;
-        private readonly float scale;
+        internal readonly float scale;
         internal readonly RectangleF bounds;
 
         private static readonly float CosAngle = (float) Math.Cos(26.0 * Math.PI / 180);
