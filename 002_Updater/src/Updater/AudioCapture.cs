@@ -1,4 +1,5 @@
 using System;
+using App.Text;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
@@ -111,7 +112,7 @@ namespace Updater
             bool isFloat = standard.Encoding == WaveFormatEncoding.IeeeFloat && bits == 32;
             if (!isFloat && (standard.Encoding != WaveFormatEncoding.Pcm || (bits != 16 && bits != 24 && bits != 32)))
             {
-                throw new NotSupportedException("Unsupported capture format: " + format);
+                throw new NotSupportedException(StringTable.LazyString332());
             }
             int width = bits / 8;
             int channels = Math.Max(1, (int)standard.Channels);
