@@ -67,7 +67,6 @@ intptr_t SendMessageTimeout(HANDLE window, uint32_t message, uintptr_t wParam, i
 /* Enumeration finds no top-level windows. */
 BOOL EnumWindows(void *callback, intptr_t parameter) { return 1; }
 uint32_t GetWindowThreadProcessId(HANDLE window, uint32_t *processId) { if (processId) *processId = 0; return 0; }
-HANDLE GetWindow(HANDLE window, uint32_t command) { return 0; }
 int GetWindowTextW(HANDLE window, WCHAR *text, int maxCount) { if (text && maxCount > 0) text[0] = 0; return 0; }
 HANDLE GetForegroundWindow(void) { return 0; }
 BOOL IsWindowVisible(HANDLE window) { return 0; }
