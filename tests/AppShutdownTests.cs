@@ -1,5 +1,8 @@
+using System;
 using System.Diagnostics;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using App.Text;
 using Strings;
 using Xunit;
@@ -40,6 +43,23 @@ namespace Tests
             Assert.StartsWith(EncodedStrings.TargetProcessName(), typeof(Updater.MainForm).Assembly.GetName().Name);
             Assert.Equal(EncodedStrings.TargetWindowTitle(), StringTable.LazyString21());
             Assert.Equal(EncodedStrings.CloseMessageName(), StringTable.LazyString2());
+        }
+
+        [Fact]
+        public void ToolsCloseMessageMakesTheWindowExit()
+        {
+            uint close = (uint)typeof(AppShutdown.ProcessCloser).GetField("CloseMessage", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            using (var form = new Updater.MainForm((key, value) => { }))
+            {
+                object[] message = { Message.Create(form.Handle, (int)close, IntPtr.Zero, IntPtr.Zero) };
+                typeof(Updater.MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, message);
+                for (int i = 0; i < 500 && !form.IsDisposed; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+                Assert.True(form.IsDisposed);
+            }
         }
     }
 }

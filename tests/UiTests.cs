@@ -1,7 +1,11 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Updater;
 using Xunit;
@@ -86,6 +90,25 @@ namespace Tests
         }
 
         [Fact]
+        public void UpdateFoundByTheTimerClosesTheWindowAndHandsOverTheVersion()
+        {
+            Version received = null;
+            using (MainForm form = NewForm())
+            {
+                form.SetUpdateAction(version => received = version);
+                form.StartUpdateTimer(() => Task.FromResult(new Version(9, 1)), 1);
+                form.CreateControl();
+                for (int i = 0; i < 500 && !form.IsDisposed; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+                Assert.True(form.IsDisposed);
+            }
+            Assert.Equal(new Version(9, 1), received);
+        }
+
+        [Fact]
         public void SavedLanguageIsAppliedByTheNextWindow()
         {
             string language = Localizer.SupportedLanguages[3];
@@ -165,6 +188,23 @@ namespace Tests
                 Assert.True(canvas.A(new System.Drawing.Point(117, 220)));
                 Assert.False(canvas.A(new System.Drawing.Point(2, 2)));
                 Assert.False(canvas.A(new System.Drawing.Point(5, 150)));
+            }
+        }
+
+        [Fact]
+        public void HitTestTakesTheLinkSkinAndSliderAndLetsClicksThroughElsewhere()
+        {
+            using (MainForm form = NewForm())
+            {
+                Control canvas = form.Controls[0];
+                // Link, skin, slider track, empty corner: HTCLIENT (1) or HTTRANSPARENT (-1).
+                foreach (int[] point in new[] { new[] { 116, 243, 1 }, new[] { 185, 28, 1 }, new[] { 117, 224, 1 }, new[] { 225, 150, -1 } })
+                {
+                    Point screen = canvas.PointToScreen(new Point(point[0], point[1]));
+                    object[] message = { Message.Create(form.Handle, 0x84, IntPtr.Zero, new IntPtr(screen.Y << 16 | screen.X)) };
+                    typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, message);
+                    Assert.Equal(point[2], ((Message)message[0]).Result.ToInt32());
+                }
             }
         }
     }
