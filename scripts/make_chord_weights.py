@@ -8,31 +8,28 @@ Layout (ChordRecognizer.LoadWeights/Classify): uint 827540551, int 49, int 48, t
   [2352, 2544) W2[k * 4 + o]: hidden k to output o = 0 major key, 1 minor key, 2 no key, 3 unused
   [2544, 2548) output biases
 Each block is scaled to sum 6 by Classify. Hidden unit 2b (major) and 2b+1 (minor) correlate
-block b with the zero-mean Krumhansl-Kessler key profile; they stay near tanh's linear range,
-so a key's logit is GAIN times the weighted correlation (plus MINOR_PRIOR for minor keys). A
-three-second window of I-vi-IV (A, F#m, D) correlates better with F# minor than with A major, so
-the prior is large enough for the relative major to win such a window; units 8 and 9 (all-frames
-blocks) give a minor key LEAD per unit of its raised seventh (G# in A minor) less its major third
-(C# in A minor), so a minor key that sounds its leading tone still wins. The
-bands are weighted 0.35 low / 0.65 high like ChordRecognizer's own key profile. Flat or silent
-chroma gives every key the logit 0 (minor MINOR_PRIOR), below the constant no-key logit NO_KEY, so only
-tonal input names a key. Checked on scripts/make_demo_wav.py's pieces: C major stays C major,
-and the C -> A major piece is reported as A major (never F# minor) from six seconds after the change.
+block b with the zero-mean key profile of its mode; they stay near tanh's linear range, so a key's
+logit is GAIN times the weighted correlation. ChordRecognizer adds a major key's probability to
+its relative minor's to pick the scale, then takes the larger of the two as the key, so the two
+modes need comparable logits: no prior favours either. The profiles are Temperley's (Kostka-Payne
+corpus): the minor one weights the raised seventh (the leading tone of the dominant chord) above
+the natural one and the third below the tonic, so a minor piece that sounds its leading tone is
+read as minor, and a major piece whose window holds its vi chord stays major. The bands are
+weighted 0.35 low / 0.65 high like ChordRecognizer's own key profile. Flat or silent chroma gives
+every key the logit 0, below the constant no-key logit NO_KEY, so only tonal input names a key.
 Usage: python3 scripts/make_chord_weights.py [output path]
 """
 import os
 import struct
 import sys
 
-MAJOR = [6.35, 2.23, 3.48, 2.33, 4.38, 4.09, 2.52, 5.19, 2.39, 3.66, 2.29, 2.88]
-MINOR = [6.33, 2.68, 3.52, 5.38, 2.60, 3.53, 2.54, 4.75, 3.98, 2.69, 3.34, 3.17]
+MAJOR = [5.0, 2.0, 3.5, 2.0, 4.5, 4.0, 2.0, 4.5, 2.0, 3.5, 1.5, 4.0]
+MINOR = [5.0, 2.0, 3.5, 4.5, 2.0, 4.0, 2.0, 4.5, 3.5, 2.0, 1.5, 4.0]
 ALL = 0.9        # share of the all-frames blocks; the last two seconds get the rest
 BLOCK_WEIGHTS = [ALL * 0.35, ALL * 0.65, (1 - ALL) * 0.35, (1 - ALL) * 0.65]
 SCALE = 0.1      # hidden pre-activation per unit of correlation (keeps tanh near linear)
 GAIN = 3.0       # logit per unit of weighted correlation
 NO_KEY = 6.0     # constant logit of the no-key output
-MINOR_PRIOR = -3.0  # minor keys need a clearer lead than their relative major
-LEAD = 8.0       # minor logit per unit of raised seventh minus major third (all-frames blocks)
 
 
 def zero_mean(profile):
@@ -44,18 +41,13 @@ def build():
     w1 = [0.0] * (48 * 48)
     b1 = [0.0] * 48
     w2 = [0.0] * (48 * 4)
-    b2 = [0.0, MINOR_PRIOR, NO_KEY, 0.0]
+    b2 = [0.0, 0.0, NO_KEY, 0.0]
     for block in range(4):
         for mode, profile in enumerate((zero_mean(MAJOR), zero_mean(MINOR))):
             unit = 2 * block + mode
             for pitch in range(12):
                 w1[(block * 12 + pitch) * 48 + unit] = SCALE * profile[pitch]
             w2[unit * 4 + mode] = GAIN * BLOCK_WEIGHTS[block] / SCALE
-    for block in range(2):
-        unit = 8 + block
-        w1[(block * 12 + 11) * 48 + unit] = SCALE
-        w1[(block * 12 + 4) * 48 + unit] = -SCALE
-        w2[unit * 4 + 1] = LEAD * BLOCK_WEIGHTS[block] / SCALE
     return w1 + b1 + w2 + b2
 
 

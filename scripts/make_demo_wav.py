@@ -1,8 +1,7 @@
 #!/usr/bin/env python3
 """Writes a demo piece for the loopback stand-in (GUADIAN_LOOPBACK_WAV): 44.1 kHz 16-bit stereo.
-  c-major (default): I-vi-IV-V in C major, one second a chord, 40 s.
-  c-to-a: 24 s of that progression in C major, then 24 s of it in A major.
-Usage: python3 scripts/make_demo_wav.py OUT.wav [c-major|c-to-a]
+  c-major: I-vi-IV-V in C major, one second a chord, 40 s.
+Usage: python3 scripts/make_demo_wav.py OUT.wav [c-major]
 """
 import math
 import struct
@@ -25,15 +24,9 @@ def tone(buffer, start, midi, amplitude):
             buffer[start + i] += amplitude * weight * envelope * math.sin(step * i)
 
 
-def piece(name):
-    if name == "c-to-a":
-        return [0] * 24 + [9] * 24
-    return [0] * 40
-
-
 def main():
     path = sys.argv[1]
-    tonics = piece(sys.argv[2] if len(sys.argv) > 2 else "c-major")
+    tonics = [0] * 40
     samples = [0.0] * int(len(tonics) * CHORD_SECONDS * RATE)
     for index, tonic in enumerate(tonics):
         bass, triad = PROGRESSION[index % 4]

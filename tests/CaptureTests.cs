@@ -12,30 +12,37 @@ namespace Tests
         // I-vi-IV-V as bass root and triad, in semitones above the tonic; one chord a second.
         private static readonly int[][] Progression = { new[] { 0, 0, 4, 7 }, new[] { 9, 9, 12, 16 }, new[] { 5, 5, 9, 12 }, new[] { 7, 7, 11, 14 } };
 
+        // i-iv-V-i, the V with its leading tone.
+        private static readonly int[][] MinorProgression = { new[] { 0, 0, 3, 7 }, new[] { 5, 5, 8, 12 }, new[] { 7, 7, 11, 14 }, new[] { 0, 0, 3, 7 } };
+
         [Fact]
-        public void KeyJob_EmbeddedWeights_FindCMajorThenFollowTheChangeToAMajor()
+        public void KeyJob_EmbeddedWeights_FindCMajorThenFollowTheChangeToAMajor_AndFindDMinor()
         {
-            ChordRecognizer recognizer = new ChordRecognizer(Rate);
-            int current = -1, firstAt = -1, changedAt = -1;
-            double anchor = 0;
-            for (int second = 0; second < 48; second++)
+            // C major then A major from second 24; then a D minor piece, which must not be read as its parallel D major.
+            foreach (bool minor in new[] { false, true })
             {
-                recognizer.AddSamples(Chord(second < 24 ? 0 : 9, Progression[second % 4]));
-                // MainForm misses a frame when a tick is busy; the change then lands on an A, F#m, D window.
-                if (second == 27) { continue; }
-                // As MainForm drives it: called once a frame with the key shown so far; the first
-                // key comes from the opening's stable index, later ones from the returned change.
-                int change = recognizer.DetectChordChange(current, anchor);
-                int found = current < 0 ? recognizer.GetStableBassIndex() : change;
-                if (found < 0) { continue; }
-                if (current < 0) { firstAt = second; Assert.Equal(0, found); }
-                else { Assert.True(second >= 24, "no change while the piece is in C major"); changedAt = changedAt < 0 ? second : changedAt; }
-                current = found;
-                anchor = recognizer.GetFrameCount();
+                ChordRecognizer recognizer = new ChordRecognizer(Rate);
+                int current = -1, firstAt = -1, changedAt = -1;
+                double anchor = 0;
+                for (int second = 0; second < 48; second++)
+                {
+                    recognizer.AddSamples(minor ? Chord(2, MinorProgression[second % 4]) : Chord(second < 24 ? 0 : 9, Progression[second % 4]));
+                    // MainForm misses a frame when a tick is busy; the change then lands on an A, F#m, D window.
+                    if (second == 27) { continue; }
+                    // As MainForm drives it: called once a frame with the key shown so far; the first
+                    // key comes from the opening's stable index, later ones from the returned change.
+                    int change = recognizer.DetectChordChange(current, anchor);
+                    int found = current < 0 ? recognizer.GetStableBassIndex() : change;
+                    if (found < 0) { continue; }
+                    if (current < 0) { firstAt = second; Assert.Equal(minor ? 14 : 0, found); }
+                    else { Assert.True(!minor && second >= 24, "no change while the piece stays in its key"); changedAt = changedAt < 0 ? second : changedAt; }
+                    current = found;
+                    anchor = recognizer.GetFrameCount();
+                }
+                Assert.InRange(firstAt, 0, 3);
+                Assert.Equal(minor ? 14 : 9, current);
+                if (!minor) { Assert.InRange(changedAt, 25, 34); }
             }
-            Assert.InRange(firstAt, 0, 3);
-            Assert.Equal(9, current);
-            Assert.InRange(changedAt, 25, 34);
         }
 
         [Fact]
