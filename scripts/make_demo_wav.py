@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Writes a demo piece for the loopback stand-in (GUADIAN_LOOPBACK_WAV): 44.1 kHz 16-bit stereo.
   c-major: I-vi-IV-V in C major, one second a chord, 40 s.
-Usage: python3 scripts/make_demo_wav.py OUT.wav [c-major]
+Usage: python3 scripts/make_demo_wav.py OUT.wav
 """
 import math
 import struct
@@ -10,6 +10,7 @@ import wave
 
 RATE = 44100
 CHORD_SECONDS = 1.0
+SECONDS = 40
 # I, vi, IV, V as (bass root, triad) offsets from the tonic, in semitones.
 PROGRESSION = [(0, (0, 4, 7)), (9, (9, 12, 16)), (5, (5, 9, 12)), (7, (7, 11, 14))]
 
@@ -26,14 +27,13 @@ def tone(buffer, start, midi, amplitude):
 
 def main():
     path = sys.argv[1]
-    tonics = [0] * 40
-    samples = [0.0] * int(len(tonics) * CHORD_SECONDS * RATE)
-    for index, tonic in enumerate(tonics):
+    samples = [0.0] * int(SECONDS * RATE)
+    for index in range(int(SECONDS / CHORD_SECONDS)):
         bass, triad = PROGRESSION[index % 4]
         start = int(index * CHORD_SECONDS * RATE)
-        tone(samples, start, 36 + (tonic + bass) % 12, 0.18)
+        tone(samples, start, 36 + bass % 12, 0.18)
         for note in triad:
-            tone(samples, start, 60 + (tonic + note) % 12, 0.1)
+            tone(samples, start, 60 + note % 12, 0.1)
     frames = bytearray()
     for value in samples:
         frames += struct.pack("<hh", *([int(max(-1.0, min(1.0, value)) * 32767)] * 2))

@@ -15,7 +15,7 @@ export MONO_CONFIG="$root/stubs/mono.config" MONO_IOMAP=all
 export GUADIAN_MEDIA_SESSIONS="${GUADIAN_MEDIA_SESSIONS:-$root/stubs/WindowsMedia/sessions.txt}"
 if [ -z "${GUADIAN_LOOPBACK_WAV:-}" ]; then
     GUADIAN_LOOPBACK_WAV="$run/demo-c-major.wav"
-    [ -f "$GUADIAN_LOOPBACK_WAV" ] || python3 "$root/scripts/make_demo_wav.py" "$GUADIAN_LOOPBACK_WAV" c-major
+    [ -f "$GUADIAN_LOOPBACK_WAV" ] || python3 "$root/scripts/make_demo_wav.py" "$GUADIAN_LOOPBACK_WAV"
 fi
 export GUADIAN_LOOPBACK_WAV
 port="${GUADIAN_SERVICE_PORT:-8765}"
