@@ -541,6 +541,7 @@ namespace Updater
                 string path = Path.Combine(pendingDirectory, key.Id + StringTable.LazyString293());
                 string tempPath = path + StringTable.LazyString197();
                 File.WriteAllText(tempPath, new JavaScriptSerializer().Serialize(body));
+                File.Delete(path);
                 File.Move(tempPath, path);
                 if (nextRevalidation == DateTime.MinValue)
                 {
