@@ -34,7 +34,7 @@ namespace Tests
             {
                 Push(sampler, music.Skip(second * rate).Take(rate).ToArray(), rate);
                 double seconds = (double)Get(sampler, "CapturedSeconds");
-                ChordEvidence evidence = ((Fingerprinter)Get(sampler, "CurrentFingerprinter")).a();
+                ChordEvidence evidence = ((Fingerprinter)Get(sampler, "CurrentFingerprinter")).ReadKey();
                 tracker.Observe(evidence, seconds);
                 if (early == null && (early = tracker.GetResult(seconds, -1, evidence)) != null) { earlyAt = seconds; }
             }
@@ -100,7 +100,7 @@ namespace Tests
             Assert.Equal(StringTable.LazyString112(), switched.Primary);
             Assert.Equal(StringTable.LazyString45(), switched.PrimaryLabel);
             // A reading whose runner-up comes within 0.85 of the best never switches.
-            ChordEvidence unclear = new ChordEvidence { Primary = shortReading.Primary, PrimaryLabel = shortReading.PrimaryLabel, Confidence = shortReading.Confidence, Duration = shortReading.Duration, b = shortReading.b, C = 0.9, zi = shortReading.zi };
+            ChordEvidence unclear = new ChordEvidence { Primary = shortReading.Primary, PrimaryLabel = shortReading.PrimaryLabel, Confidence = shortReading.Confidence, Duration = shortReading.Duration, Clarity = shortReading.Clarity, RunnerUpRatio = 0.9, AudibleBlocks = shortReading.AudibleBlocks };
             detector.Start(cMajor, 0);
             for (int time = 2; time <= 30; time += 2) { Assert.Null(detector.Detect(unclear, longReading, time)); }
         }

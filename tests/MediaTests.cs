@@ -60,29 +60,29 @@ namespace Tests
         {
             Assert.Equal(KeyFormatter.NormalizeTitle("SPOTIFY.EXE"), KeyFormatter.NormalizeTitle("SpotifyAB.SpotifyMusic_zpdnekdrzrea0!Spotify"));
             Assert.Equal("foo", KeyFormatter.NormalizeTitle(" Foo.EXE "));
-            Assert.Equal("msedge", KeyFormatter.B("MSEdge"));
-            Assert.Null(KeyFormatter.B("Spotify.exe"));
-            Assert.True(KeyFormatter.C("Copper Lantern - Google Chrome"));
-            Assert.False(KeyFormatter.C("[InPrivate] Copper Lantern - Microsoft Edge"));
-            Assert.True(KeyFormatter.A("Copper Lantern - Demo Site", " copper lantern "));
-            Assert.False(KeyFormatter.A("Other Page", "Copper Lantern"));
+            Assert.Equal("msedge", KeyFormatter.BrowserProcessName("MSEdge"));
+            Assert.Null(KeyFormatter.BrowserProcessName("Spotify.exe"));
+            Assert.True(KeyFormatter.IsReadableWindow("Copper Lantern - Google Chrome"));
+            Assert.False(KeyFormatter.IsReadableWindow("[InPrivate] Copper Lantern - Microsoft Edge"));
+            Assert.True(KeyFormatter.ContainsTitle("Copper Lantern - Demo Site", " copper lantern "));
+            Assert.False(KeyFormatter.ContainsTitle("Other Page", "Copper Lantern"));
             const string value = "music.example.com/watch?list=9&v=ab%2Dc#t=3";
-            string url = KeyFormatter.c(value);
+            string url = KeyFormatter.PageAddress(value);
             Assert.Equal("https://music.example.com/watch", url);
-            Assert.Equal("ab-c", KeyFormatter.a(value, url));
-            Assert.Null(KeyFormatter.a("https://music.example.com/watch", url));
-            Assert.Null(KeyFormatter.c("copper lantern lyrics"));
-            Assert.Null(KeyFormatter.c("file:///C:/music/song.mp3"));
+            Assert.Equal("ab-c", KeyFormatter.ExternalId(value, url));
+            Assert.Null(KeyFormatter.ExternalId("https://music.example.com/watch", url));
+            Assert.Null(KeyFormatter.PageAddress("copper lantern lyrics"));
+            Assert.Null(KeyFormatter.PageAddress("file:///C:/music/song.mp3"));
         }
 
         [Fact]
         public void LocalTrackKeys()
         {
             var lookup = new TrackLookup();
-            G key = lookup.A(" copper lantern", "Northbound Demo Band ");
-            Assert.Equal("A", key.b);
-            Assert.Equal(App.Text.StringTable.LazyString44(), key.C);
-            Assert.Null(lookup.A("Copper Lantern", "Someone Else"));
+            KnownKey key = lookup.Find(" copper lantern", "Northbound Demo Band ");
+            Assert.Equal("A", key.Pitch);
+            Assert.Equal(App.Text.StringTable.LazyString44(), key.Mode);
+            Assert.Null(lookup.Find("Copper Lantern", "Someone Else"));
         }
 
         [Fact]

@@ -112,7 +112,7 @@ namespace Tests
         public void SavedLanguageIsAppliedByTheNextWindow()
         {
             string language = Localizer.SupportedLanguages[3];
-            Localizer.SaveLanguage(new AppSettings().yi, language);
+            Localizer.SaveLanguage(new AppSettings().SettingsDirectory, language);
             Localizer.LoadSavedLanguage(Path.Combine(home, "elsewhere"));
             Assert.NotEqual(language, Localizer.GetOverrideLanguage());
             using (NewForm())
@@ -135,8 +135,8 @@ namespace Tests
         public void MissingOrDamagedRangeLoadsAsNone()
         {
             Assert.Null(new RangeStore().Load());
-            Directory.CreateDirectory(new AppSettings().yi);
-            File.WriteAllText(Path.Combine(new AppSettings().yi, "range.txt"), "62.5 x");
+            Directory.CreateDirectory(new AppSettings().SettingsDirectory);
+            File.WriteAllText(Path.Combine(new AppSettings().SettingsDirectory, "range.txt"), "62.5 x");
             Assert.Null(new RangeStore().Load());
         }
 
@@ -144,17 +144,17 @@ namespace Tests
         public void StartUpToggleKeepsItsStateInTheRunKey()
         {
             AppSettings settings = new AppSettings();
-            bool before = settings.yj();
+            bool before = settings.IsStartupEnabled();
             try
             {
-                settings.a(true);
-                Assert.True(new AppSettings().yj());
-                settings.a(false);
-                Assert.False(new AppSettings().yj());
+                settings.SetStartupEnabled(true);
+                Assert.True(new AppSettings().IsStartupEnabled());
+                settings.SetStartupEnabled(false);
+                Assert.False(new AppSettings().IsStartupEnabled());
             }
             finally
             {
-                settings.a(before);
+                settings.SetStartupEnabled(before);
             }
         }
 
@@ -167,7 +167,7 @@ namespace Tests
         public void SettingsFailuresAreShownOnlyWhenRecoverable(Type type, bool shown)
         {
             Exception exception = (Exception)Activator.CreateInstance(type);
-            Assert.Equal(shown, ExceptionFilter.A(exception));
+            Assert.Equal(shown, ExceptionFilter.IsRecoverable(exception));
             Assert.Equal(shown, ExceptionPolicy.IsRecoverable(exception));
         }
 
@@ -184,10 +184,10 @@ namespace Tests
                 Assert.Equal(50, canvas.PercentAt(117));
                 Assert.Equal(100, canvas.PercentAt(204));
                 Assert.Equal(100, canvas.PercentAt(233));
-                Assert.True(canvas.A(new System.Drawing.Point(117, 111)));
-                Assert.True(canvas.A(new System.Drawing.Point(117, 220)));
-                Assert.False(canvas.A(new System.Drawing.Point(2, 2)));
-                Assert.False(canvas.A(new System.Drawing.Point(5, 150)));
+                Assert.True(canvas.HitTest(new System.Drawing.Point(117, 111)));
+                Assert.True(canvas.HitTest(new System.Drawing.Point(117, 220)));
+                Assert.False(canvas.HitTest(new System.Drawing.Point(2, 2)));
+                Assert.False(canvas.HitTest(new System.Drawing.Point(5, 150)));
             }
         }
 

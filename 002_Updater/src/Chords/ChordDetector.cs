@@ -95,13 +95,13 @@ internal sealed class ChordDetector
 
     private static bool IsReliable(ChordEvidence evidence, double minLevel, double minConfidence, double minClarity)
     {
-        if (evidence == null || !IsFinite(evidence.Duration) || evidence.Duration < minLevel || !IsFinite(evidence.Confidence) || evidence.Confidence < minConfidence || !IsFinite(evidence.b) || evidence.b < minClarity || evidence.zi < 2)
+        if (evidence == null || !IsFinite(evidence.Duration) || evidence.Duration < minLevel || !IsFinite(evidence.Confidence) || evidence.Confidence < minConfidence || !IsFinite(evidence.Clarity) || evidence.Clarity < minClarity || evidence.AudibleBlocks < 2)
         {
             return false;
         }
-        if (IsFinite(evidence.C))
+        if (IsFinite(evidence.RunnerUpRatio))
         {
-            return evidence.C <= 0.85;
+            return evidence.RunnerUpRatio <= 0.85;
         }
         return false;
     }

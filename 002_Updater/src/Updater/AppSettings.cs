@@ -7,7 +7,7 @@ using Microsoft.Win32;
 namespace Updater
 {
     /// <summary>
-    /// The window's own settings. yi is the settings directory (language and top-most files); the
+    /// The window's own settings: the settings directory (language and top-most files); the
     /// start-up toggle is the program's value under the current user's Run key, where Windows
     /// keeps the programs it starts at sign-in.
     /// </summary>
@@ -16,22 +16,22 @@ namespace Updater
         private const string TopMostFileName = "topmost.txt";
         private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-        internal readonly string yi;
+        internal readonly string SettingsDirectory;
 
         internal AppSettings()
         {
-            yi = ExceptionFilter.A();
+            SettingsDirectory = ExceptionFilter.SettingsDirectory();
         }
 
         /// <summary>
         /// The saved top-most choice; false when nothing was saved or the file cannot be read,
         /// because BuildLayout reads it without a catch.
         /// </summary>
-        internal bool a()
+        internal bool LoadTopMost()
         {
             try
             {
-                return File.ReadAllText(Path.Combine(yi, TopMostFileName)).Trim() == "1";
+                return File.ReadAllText(Path.Combine(SettingsDirectory, TopMostFileName)).Trim() == "1";
             }
             catch (Exception ex) when (ExceptionPolicy.IsRecoverable(ex))
             {
@@ -42,16 +42,16 @@ namespace Updater
         /// <summary>
         /// Saves the top-most choice; failures reach the caller's ExceptionFilter.
         /// </summary>
-        internal void A(bool topMost)
+        internal void SaveTopMost(bool topMost)
         {
-            Directory.CreateDirectory(yi);
-            File.WriteAllText(Path.Combine(yi, TopMostFileName), topMost ? "1" : "0");
+            Directory.CreateDirectory(SettingsDirectory);
+            File.WriteAllText(Path.Combine(SettingsDirectory, TopMostFileName), topMost ? "1" : "0");
         }
 
         /// <summary>
         /// True while the Run key holds the program's value.
         /// </summary>
-        internal bool yj()
+        internal bool IsStartupEnabled()
         {
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKeyPath))
             {
@@ -62,7 +62,7 @@ namespace Updater
         /// <summary>
         /// Adds the quoted executable path to the Run key, or removes the value.
         /// </summary>
-        internal void a(bool enabled)
+        internal void SetStartupEnabled(bool enabled)
         {
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKeyPath))
             {

@@ -31,7 +31,7 @@ namespace Updater
         /// <summary>
         /// The current track's app id; unused, since the loopback capture hears the whole device.
         /// </summary>
-        internal void A(string source)
+        internal void SetSource(string source)
         {
         }
 
@@ -39,7 +39,7 @@ namespace Updater
         /// Opens the default output device for loopback and starts capturing. Throws when there is
         /// no device, its format cannot be converted, or it does not start.
         /// </summary>
-        internal void b()
+        internal void Start()
         {
             WasapiLoopbackCapture device = new WasapiLoopbackCapture();
             try
@@ -62,7 +62,7 @@ namespace Updater
         /// Forgets the last buffer's format: the caller resets recognition itself, so the next
         /// buffer does not count as a format change.
         /// </summary>
-        internal void B()
+        internal void ForgetFormat()
         {
             lock (sync) { lastFormat = null; }
         }

@@ -259,7 +259,7 @@ namespace Updater {
             this.previousLag = this.currentLag;
         }
 
-        private int FindJump(ChordTracker2 tracker, int slotIndex, int chord, out int sourceRoot)
+        private int FindJump(KeyTracker tracker, int slotIndex, int chord, out int sourceRoot)
         {
             sourceRoot = -1;
             if (slotIndex <= 45 || chord < 0 || !this.repeatConfirmed || this.bestBin == 0)
@@ -347,7 +347,7 @@ namespace Updater {
             return first >= minFirst && third >= minThird && first - this.AverageSimilarity(currentFrame, pastFrame, 0, shift) >= minFirstMargin && third - this.AverageSimilarity(currentFrame, pastFrame, 48, 0) >= minThirdMargin;
         }
 
-        internal int ProcessSlot(ChordTracker2 tracker, int slotIndex, int chord, double energy, bool allowJump, int fallback)
+        internal int ProcessSlot(KeyTracker tracker, int slotIndex, int chord, double energy, bool allowJump, int fallback)
         {
             if (this.frameCount == 0 || this.frameCount != slotIndex * 5)
             {

@@ -2,8 +2,8 @@ namespace Updater
 {
     /// <summary>
     /// Fingerprinter's key reading of the audio fed so far: the best key as pitch name and mode
-    /// label, its confidence (0..1), the seconds analysed, the clarity b (best minus runner-up key
-    /// score), the ratio C (runner-up over best score; 0.85 or less counts as distinct) and zi, the
+    /// label, its confidence (0..1), the seconds analysed, the clarity (best minus runner-up key
+    /// score), the runner-up ratio (runner-up over best score; 0.85 or less counts as distinct) and the
     /// number of audible analysis blocks.
     /// </summary>
     internal sealed class ChordEvidence
@@ -12,8 +12,8 @@ namespace Updater
         public string PrimaryLabel;
         public double Confidence;
         public double Duration;
-        public double b;
-        public double C = double.NaN;
-        public int zi;
+        public double Clarity;
+        public double RunnerUpRatio = double.NaN;
+        public int AudibleBlocks;
     }
 }

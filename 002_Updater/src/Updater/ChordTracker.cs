@@ -41,7 +41,7 @@ namespace Updater
         public CaptionInfo GetResult(double seconds, int bassIndex, ChordEvidence evidence)
         {
             int key = IndexOf(evidence);
-            if (key < 0 || key != streakKey || !IsUsable(evidence) || evidence.Confidence < 0.6 || evidence.b < 0.1 || !(evidence.C <= 0.85)) { return null; }
+            if (key < 0 || key != streakKey || !IsUsable(evidence) || evidence.Confidence < 0.6 || evidence.Clarity < 0.1 || !(evidence.RunnerUpRatio <= 0.85)) { return null; }
             bool bassAgrees = bassIndex == key;
             if (streak < (bassAgrees ? 2 : bassIndex < 0 ? 3 : 5) || seconds < (bassAgrees ? 3 : 6)) { return null; }
             return CreateCaption(key, evidence.Confidence);

@@ -13,12 +13,12 @@ namespace Updater
         /// <summary>
         /// %LOCALAPPDATA%\Guadian: where the language, top-most, skin and range settings live.
         /// </summary>
-        internal static string A()
+        internal static string SettingsDirectory()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.LazyString17());
         }
 
-        internal static bool A(Exception exception)
+        internal static bool IsRecoverable(Exception exception)
         {
             return ExceptionPolicy.IsRecoverable(exception);
         }

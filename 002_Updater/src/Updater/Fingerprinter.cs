@@ -3,11 +3,11 @@ using System;
 namespace Updater
 {
     /// <summary>
-    /// Works out the musical key of all audio fed so far. A() decimates the samples to 11-12 kHz
+    /// Works out the musical key of all audio fed so far. Feed() decimates the samples to 11-12 kHz
     /// and, every 4,096 decimated samples, takes an 8,192-point spectrum, keeps its peaks between
-    /// 55 Hz and 1,760 Hz and adds them, normalized per block, to a 12-bin pitch-class profile. a()
+    /// 55 Hz and 1,760 Hz and adds them, normalized per block, to a 12-bin pitch-class profile. ReadKey()
     /// correlates that profile with the 24 rotated major and minor key profiles (Temperley's
-    /// Kostka-Payne weights). A() runs under AudioSampler's lock while a() may run on the thread
+    /// Kostka-Payne weights). Feed() runs under AudioSampler's lock while ReadKey() may run on the thread
     /// pool, so both take sync.
     /// </summary>
     internal sealed class Fingerprinter
@@ -48,7 +48,7 @@ namespace Updater
         /// <summary>
         /// Feeds the first count samples (mono, at the constructor's rate).
         /// </summary>
-        public void A(float[] samples, int count)
+        public void Feed(float[] samples, int count)
         {
             lock (sync)
             {
@@ -138,7 +138,7 @@ namespace Updater
         /// when the profile is nearly flat (noise, speech); without an audible block there is no
         /// key and the confidence is 0.
         /// </summary>
-        public ChordEvidence a()
+        public ChordEvidence ReadKey()
         {
             double[] profile = new double[12];
             int count;
@@ -149,7 +149,7 @@ namespace Updater
                 count = blocks;
                 fed = samplesFed;
             }
-            ChordEvidence evidence = new ChordEvidence { Duration = fed / (double)sampleRate, zi = count };
+            ChordEvidence evidence = new ChordEvidence { Duration = fed / (double)sampleRate, AudibleBlocks = count };
             if (count == 0) { return evidence; }
             double mean = 0, deviation = 0;
             for (int pitch = 0; pitch < 12; pitch++) { mean += profile[pitch] / 12; }
@@ -168,8 +168,8 @@ namespace Updater
             evidence.Primary = note.Primary;
             evidence.PrimaryLabel = note.PrimaryLabel;
             evidence.Confidence = Math.Max(0, Math.Min(1, bestScore * Math.Min(1, contrast / 0.4)));
-            evidence.b = bestScore - secondScore;
-            evidence.C = Math.Max(0, secondScore) / bestScore;
+            evidence.Clarity = bestScore - secondScore;
+            evidence.RunnerUpRatio = Math.Max(0, secondScore) / bestScore;
             return evidence;
         }
 

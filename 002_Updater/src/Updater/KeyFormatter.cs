@@ -49,11 +49,11 @@ namespace Updater
             {
                 return null;
             }
-            return a(appId) ?? StripExe(appId).ToLowerInvariant();
+            return PlayerName(appId) ?? StripExe(appId).ToLowerInvariant();
         }
 
         /// <summary>Name of the known player an app id belongs to, or null.</summary>
-        internal static string a(string appId)
+        internal static string PlayerName(string appId)
         {
             if (string.IsNullOrWhiteSpace(appId))
             {
@@ -64,7 +64,7 @@ namespace Updater
         }
 
         /// <summary>Process name of the browser an app id belongs to, or null.</summary>
-        internal static string B(string appId)
+        internal static string BrowserProcessName(string appId)
         {
             if (string.IsNullOrWhiteSpace(appId))
             {
@@ -76,14 +76,14 @@ namespace Updater
         }
 
         /// <summary>A browser window may be read when it has a title and is not a private window.</summary>
-        internal static bool C(string windowTitle)
+        internal static bool IsReadableWindow(string windowTitle)
         {
             return !string.IsNullOrWhiteSpace(windowTitle)
                 && !PrivateMarks.Any(mark => windowTitle.IndexOf(mark, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         /// <summary>Whether a window title or document name contains the track title (ignoring case).</summary>
-        internal static bool A(string name, string trackTitle)
+        internal static bool ContainsTitle(string name, string trackTitle)
         {
             return !string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(trackTitle)
                 && name.IndexOf(trackTitle.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
@@ -93,7 +93,7 @@ namespace Updater
         /// Page address from an address bar value ("https://" is assumed when the scheme is hidden):
         /// scheme, host and path without query or fragment; null for search text or a non-web page.
         /// </summary>
-        internal static string c(string value)
+        internal static string PageAddress(string value)
         {
             Uri uri = ParseAddress(value);
             return uri == null ? null : uri.GetLeftPart(UriPartial.Path);
@@ -103,7 +103,7 @@ namespace Updater
         /// External id of the page at url: the first id parameter (v, id, songid, trackid) of the
         /// address bar value's query; null when there is none.
         /// </summary>
-        internal static string a(string value, string url)
+        internal static string ExternalId(string value, string url)
         {
             Uri uri = ParseAddress(value);
             if (uri == null || url == null || uri.GetLeftPart(UriPartial.Path) != url)

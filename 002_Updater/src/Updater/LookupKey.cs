@@ -38,18 +38,6 @@ namespace Updater
 
         internal bool Restarted { get; set; }
 
-        /// <summary>MainForm's name for Restarted.</summary>
-        internal bool afd
-        {
-            get { return Restarted; }
-        }
-
-        /// <summary>MainForm's name for ExternalId.</summary>
-        internal string C
-        {
-            get { return ExternalId; }
-        }
-
         internal static string ResolveTitle(string title, string titleOverride)
         {
             return (string.IsNullOrWhiteSpace(titleOverride) ? title ?? string.Empty : titleOverride).Trim();

@@ -58,7 +58,7 @@ namespace Updater
         /// currentTrack is set.
         /// </summary>
         private SampleRecord inactiveTrack;
-        private G cachedTrackInfo;
+        private KnownKey cachedTrackInfo;
         private ChordEvidence lastEvidence;
         private Fingerprinter lastFingerprinter;
         /// <summary>
@@ -113,7 +113,7 @@ namespace Updater
         /// </summary>
         private SampleRecord lastSelectionTrack;
         private ChordRecognizer chordRecognizer;
-        private ChordTracker2 keyTracker;
+        private KeyTracker keyTracker;
         /// <summary>
         /// Starts at -1 so the first batch of frames from any sampler always counts as a new
         /// generation.
@@ -223,7 +223,7 @@ namespace Updater
             alignmentEnabled = true;
             lastAlignmentTime = -100;
             this.settings = settings;
-            Localizer.LoadSavedLanguage(settings.yi);
+            Localizer.LoadSavedLanguage(settings.SettingsDirectory);
             this.lookupClient = lookupClient;
             // The lookup client is switched on before the first track poll, because ApplyTrack
             // only resolves keys while it is active.
@@ -239,7 +239,7 @@ namespace Updater
             ApplyLanguage();
             // A saved opacity reading is shown at once, before the first live read after Shown.
             SliderReading savedReading = this.rangeStore == null ? null : this.rangeStore.Load();
-            if (savedReading != null) { canvas.A(savedReading); }
+            if (savedReading != null) { canvas.ShowReading(savedReading); }
             ApplyWindowIcon();
             pollTimer.Tick += (sender, e) => OnTick();
             // Capture, polling and the tray start only after the window is shown, so the handle
@@ -325,9 +325,9 @@ namespace Updater
                     OnCaptureError(message);
                 }),
                 () => newSampler.Reset(captureSeconds));
-            audioCapture.A(currentTrack?.Source);
+            audioCapture.SetSource(currentTrack?.Source);
             // A failure to start goes through the same backoff as a runtime error.
-            try { audioCapture.b(); }
+            try { audioCapture.Start(); }
             catch (Exception ex) { OnCaptureError(ex.Message); }
             UpdateDisplay();
         }
@@ -368,7 +368,7 @@ namespace Updater
         {
             noMatchShown = false;
             if (!keepSamples) { chordRecognizer = null; keyTracker = null; frameSource = null; processedFrames = 0; elapsedSeconds = anchorSeconds = 0; }
-            audioCapture?.B();
+            audioCapture?.ForgetFormat();
             sampler?.Reset(captureSeconds, keepSamples);
             lastEvidence = null;
             lastFingerprinter = null;
@@ -410,7 +410,7 @@ namespace Updater
                 // A key change counts only if the key differs and either a stored result exists or
                 // the new key is non-null with one of the two checked members set; only then are
                 // playback, matches and recognition wiped.
-                bool keyChanged = !lookupClient.IsSameKey(key) && (lookupClient.CurrentResultCode >= 0 || key != null && (key.afd || key.C != null));
+                bool keyChanged = !lookupClient.IsSameKey(key) && (lookupClient.CurrentResultCode >= 0 || key != null && (key.Restarted || key.ExternalId != null));
                 // The key update runs without waiting; AwaitQuietly swallows its failure.
                 AwaitQuietly(lookupClient.SetCurrentKeyAsync(key));
                 if (keyChanged)
@@ -455,12 +455,12 @@ namespace Updater
             currentTrack = track;
             // The capture is told the current track's source on every update, including null when
             // no track is active.
-            audioCapture?.A(track?.Source);
+            audioCapture?.SetSource(track?.Source);
             if (trackChanged)
             {
                 // Cached track info is looked up only when the track changes and has a subtitle;
                 // without one it is cleared.
-                cachedTrackInfo = track == null || string.IsNullOrWhiteSpace(track.Subtitle) ? null : trackLookup.A(track.Title, track.Subtitle);
+                cachedTrackInfo = track == null || string.IsNullOrWhiteSpace(track.Subtitle) ? null : trackLookup.Find(track.Title, track.Subtitle);
             }
             // Recognition restarts on a new track or a play/pause change, unless a committed match
             // is being kept.
@@ -533,7 +533,7 @@ namespace Updater
                 double seconds = source.CapturedSeconds;
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 // The fingerprint runs on the thread pool; the await resumes on the UI thread.
-                ChordEvidence evidence = await Task.Run(() => fingerprinter.a());
+                ChordEvidence evidence = await Task.Run(() => fingerprinter.ReadKey());
                 // The result is dropped if, during the await, the sampler or fingerprinter was
                 // replaced, a match committed, a full lookup began or listening stopped.
                 if (closing || sampler != source || !ReferenceEquals(fingerprinter, source.CurrentFingerprinter) || activeMatch != null || pendingFingerprinter != null || !IsListening()) { return; }
@@ -588,7 +588,7 @@ namespace Updater
             finally { inTick = false; }
             // Every 20 ticks (about 4 s) the opacity is read back, unless the canvas check is
             // true.
-            if (tickCount % 20 == 0 && !canvas.a()) { ReadOpacity(); }
+            if (tickCount % 20 == 0 && !canvas.IsSliderHeld()) { ReadOpacity(); }
             UpdateDisplay();
             // Skipped while recognition or a full lookup is busy; those paths call FollowBeat
             // themselves when they finish.
@@ -657,7 +657,7 @@ namespace Updater
                 primary = slotCaption.Primary;
                 label = slotCaption.PrimaryLabel;
             }
-            if (listening && activeMatch == null && string.IsNullOrEmpty(primary) && cachedTrackInfo != null) { primary = cachedTrackInfo.b; label = cachedTrackInfo.C; status = StringTable.LazyString31(); }
+            if (listening && activeMatch == null && string.IsNullOrEmpty(primary) && cachedTrackInfo != null) { primary = cachedTrackInfo.Pitch; label = cachedTrackInfo.Mode; status = StringTable.LazyString31(); }
             if (listening && activeMatch == null)
             {
                 // State word: has a caption, still waiting, or a chord from another source; a
@@ -683,7 +683,7 @@ namespace Updater
             if (playback.enabled && playback.LastError != null && (listening || caption != null)) { statusLabel.Text += StringTable.LazyString49() + Localizer.Translate(StringTable.LazyString55()); }
             // The canvas redraws from the final label text; the last flag is true only while
             // listening without a committed match.
-            canvas.A(primaryLabel.Text, secondaryLabel.Text, statusLabel.Text, listening && activeMatch == null);
+            canvas.ShowText(primaryLabel.Text, secondaryLabel.Text, statusLabel.Text, listening && activeMatch == null);
             UpdateStatusText();
         }
 
@@ -715,7 +715,7 @@ namespace Updater
             if (frames.Length == 0) { return; }
             // The analyzers are built lazily with the frame size of the first batch, which the
             // sampler sets to its sample rate.
-            if (chordRecognizer == null) { chordRecognizer = new ChordRecognizer(frameSize); keyTracker = new ChordTracker2(frameSize); }
+            if (chordRecognizer == null) { chordRecognizer = new ChordRecognizer(frameSize); keyTracker = new KeyTracker(frameSize); }
             foreach (float[] frame in frames) { chordRecognizer.AddSamples(frame); keyTracker.Analyze(frame); }
         }
 
@@ -845,7 +845,7 @@ namespace Updater
             MatchSnapshot snapshot = new MatchSnapshot { Track = currentTrack, Seconds = source.FingerprintSeconds };
             double seconds = source.FingerprintSeconds;
             string keyId = lookupClient.CurrentKeyId;
-            Task<ChordEvidence> fingerprintTask = Task.Run(() => fingerprinter.a());
+            Task<ChordEvidence> fingerprintTask = Task.Run(() => fingerprinter.ReadKey());
             // The evidence is submitted independently of the wait below, so a slow fingerprint is
             // still sent.
             AwaitQuietly(SubmitEvidenceAsync(fingerprintTask, keyId));
@@ -1034,11 +1034,11 @@ namespace Updater
                 Padding = new Padding(0, 0, 0, 16),
                 TabIndex = 0
             };
-            canvas.A(new Action<double>(OnOpacityChanged));
-            canvas.A(dragLink);
+            canvas.SetOpacityHandler(OnOpacityChanged);
+            canvas.SetDragLink(dragLink);
             Controls.Add(canvas);
             skin = SkinCatalog.LoadSelectedSkin(SkinCatalog.GetSettingsPath());
-            canvas.A(skin);
+            canvas.ShowSkin(skin);
 
             ToolStripMenuItem skinMenu = new ToolStripMenuItem(StringTable.LazyString64());
             // One item per skin; choosing one applies it, moves the check mark and saves the
@@ -1049,7 +1049,7 @@ namespace Updater
                 item.Click += (sender, e) =>
                 {
                     skin = candidate;
-                    canvas.A(candidate);
+                    canvas.ShowSkin(candidate);
                     foreach (ToolStripMenuItem other in skinMenu.DropDownItems) { other.Checked = ReferenceEquals(other, item); }
                     SkinCatalog.SaveSelectedSkin(candidate, SkinCatalog.GetSettingsPath());
                 };
@@ -1059,15 +1059,15 @@ namespace Updater
             contextMenu.Items.Add(StringTable.LazyString65(), null, (sender, e) => RefreshLookup());
             contextMenu.Items.Add(new ToolStripSeparator());
 
-            TopMost = settings.a();
+            TopMost = settings.LoadTopMost();
             ToolStripMenuItem topMostItem = new ToolStripMenuItem(StringTable.LazyString66()) { CheckOnClick = true, Checked = TopMost };
             topMostItem.Click += (sender, e) =>
             {
                 TopMost = topMostItem.Checked;
                 // On a save failure that passes the exception filter, TopMost keeps the clicked
                 // value and only a message is shown.
-                try { settings.A(TopMost); }
-                catch (Exception ex) when (ExceptionFilter.A(ex))
+                try { settings.SaveTopMost(TopMost); }
+                catch (Exception ex) when (ExceptionFilter.IsRecoverable(ex))
                 {
                     MessageBox.Show(string.Concat(Localizer.Translate(StringTable.GetCachedString1123()), StringTable.LazyString28(), Localizer.Translate(ex.Message)), Localizer.Translate(StringTable.LazyString21()));
                 }
@@ -1187,8 +1187,8 @@ namespace Updater
                 var item = new ToolStripMenuItem(Localizer.GetDisplayName(language)) { Name = language };
                 item.Click += (sender, e) =>
                 {
-                    try { Localizer.SaveLanguage(settings.yi, item.Name); }
-                    catch (Exception ex) when (ExceptionFilter.A(ex))
+                    try { Localizer.SaveLanguage(settings.SettingsDirectory, item.Name); }
+                    catch (Exception ex) when (ExceptionFilter.IsRecoverable(ex))
                     {
                         MessageBox.Show(this, string.Concat(Localizer.Translate(StringTable.GetCachedString1118()), StringTable.LazyString28(), Localizer.Translate(ex.Message)), Localizer.Translate(StringTable.LazyString21()));
                         return;
@@ -1240,8 +1240,8 @@ namespace Updater
             trayMenu.Opening += (sender, e) => UpdateToggleItem(toggleItem);
             toggleItem.Click += (sender, e) =>
             {
-                try { settings.a(!toggleItem.Checked); }
-                catch (Exception ex) when (ExceptionFilter.A(ex))
+                try { settings.SetStartupEnabled(!toggleItem.Checked); }
+                catch (Exception ex) when (ExceptionFilter.IsRecoverable(ex))
                 {
                     MessageBox.Show(string.Concat(Localizer.Translate(StringTable.GetCachedString1128()), StringTable.LazyString28(), Localizer.Translate(ex.Message)), Localizer.Translate(StringTable.LazyString21()));
                 }
@@ -1264,11 +1264,11 @@ namespace Updater
         {
             try
             {
-                item.Checked = settings.yj();
+                item.Checked = settings.IsStartupEnabled();
                 item.Enabled = true;
                 item.ToolTipText = StringTable.LazyString14();
             }
-            catch (Exception ex) when (ExceptionFilter.A(ex))
+            catch (Exception ex) when (ExceptionFilter.IsRecoverable(ex))
             {
                 item.Checked = false;
                 item.Enabled = false;
@@ -1383,7 +1383,7 @@ namespace Updater
             if (opacityReader == null)
             {
                 pendingOpacity = null;
-                canvas.A(new SliderReading { Error = StringTable.GetCachedString1333() });
+                canvas.ShowReading(new SliderReading { Error = StringTable.GetCachedString1333() });
                 return;
             }
             opacityBusy = true;
@@ -1401,7 +1401,7 @@ namespace Updater
             }
             catch (Exception)
             {
-                if (!closing) { canvas.A(new SliderReading { Error = StringTable.LoadText598() }); }
+                if (!closing) { canvas.ShowReading(new SliderReading { Error = StringTable.LoadText598() }); }
             }
             finally { opacityBusy = false; }
         }
@@ -1412,16 +1412,16 @@ namespace Updater
         /// </summary>
         private async void ReadOpacity()
         {
-            if (opacityReader == null || opacityBusy || closing || canvas.a()) { return; }
+            if (opacityReader == null || opacityBusy || closing || canvas.IsSliderHeld()) { return; }
             opacityBusy = true;
             try
             {
                 SliderReading reading = await opacityReader.ReadOpacityAsync();
-                if (!closing && !canvas.a() && !pendingOpacity.HasValue) { ApplyReading(reading); }
+                if (!closing && !canvas.IsSliderHeld() && !pendingOpacity.HasValue) { ApplyReading(reading); }
             }
             catch (Exception)
             {
-                if (!closing) { canvas.A(new SliderReading { Error = StringTable.LoadText598() }); }
+                if (!closing) { canvas.ShowReading(new SliderReading { Error = StringTable.LoadText598() }); }
             }
             finally
             {
@@ -1437,7 +1437,7 @@ namespace Updater
         private void ApplyReading(SliderReading reading)
         {
             if (rangeStore != null && reading.IsSuccess()) { rangeStore.Save(reading); }
-            canvas.A(reading);
+            canvas.ShowReading(reading);
         }
 
         /// <summary>
@@ -1537,8 +1537,8 @@ namespace Updater
         private static ChordEvidence Fingerprint(float[] samples, int sampleRate)
         {
             Fingerprinter fingerprinter = new Fingerprinter(sampleRate);
-            fingerprinter.A(samples, samples.Length);
-            return fingerprinter.a();
+            fingerprinter.Feed(samples, samples.Length);
+            return fingerprinter.ReadKey();
         }
 
         /// <summary>
@@ -1801,7 +1801,7 @@ namespace Updater
                     // chunks add none.
                     count = Math.Min(count, fingerprintRate * fingerprintSeconds - fingerprintSamples);
                     if (count <= 0) { return; }
-                    fingerprinter.A(samples, count);
+                    fingerprinter.Feed(samples, count);
                     recentAverage.Add(samples, count, rate);
                     fingerprintSamples += count;
                 }

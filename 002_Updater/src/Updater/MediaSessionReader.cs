@@ -29,7 +29,7 @@ namespace Updater {
         /// Whether an app id belongs to a known player app.
         /// </summary>
         internal static bool IsKnownPlayerApp(string appId) {
-            if (KeyFormatter.a(appId) != null) {
+            if (KeyFormatter.PlayerName(appId) != null) {
                 return true;
             }
             return !String.IsNullOrEmpty(appId)
@@ -168,7 +168,7 @@ namespace Updater {
                     Maximum = duration,
                 };
                 // For a playing browser session, try to read the page address of the foreground window.
-                var processName = KeyFormatter.B(track.Source);
+                var processName = KeyFormatter.BrowserProcessName(track.Source);
                 if (processName != null && track.IsActive && track.Subtitle.Length > 0
                     && mediaProperties.PlaybackType != MediaPlaybackType.Video) {
                     var urlResult = await BrowserUrlReader.ReadBrowserUrlAsync(processName, track.Title, token).ConfigureAwait(false);
@@ -275,18 +275,18 @@ namespace Updater {
                 var titleBuilder = new StringBuilder(512);
                 GetWindowText(window, titleBuilder, titleBuilder.Capacity);
                 var title = titleBuilder.ToString();
-                if (!KeyFormatter.C(title) || !KeyFormatter.A(title, windowTitle)) {
+                if (!KeyFormatter.IsReadableWindow(title) || !KeyFormatter.ContainsTitle(title, windowTitle)) {
                     return null;
                 }
                 var root = AutomationElement.FromHandle(window);
                 var document = root.FindFirst(TreeScope.Descendants, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Document));
-                if (document == null || document.Current.IsOffscreen || !KeyFormatter.A(document.Current.Name, windowTitle)
+                if (document == null || document.Current.IsOffscreen || !KeyFormatter.ContainsTitle(document.Current.Name, windowTitle)
                     || !document.TryGetCurrentPattern(ValuePattern.Pattern, out var pattern)) {
                     return null;
                 }
                 var value = ((ValuePattern)pattern).Current.Value;
-                var url = KeyFormatter.c(value);
-                return url == null || window != GetForegroundWindow() ? null : Tuple.Create(url, KeyFormatter.a(value, url));
+                var url = KeyFormatter.PageAddress(value);
+                return url == null || window != GetForegroundWindow() ? null : Tuple.Create(url, KeyFormatter.ExternalId(value, url));
             }
 
             [DllImport("user32.dll")]

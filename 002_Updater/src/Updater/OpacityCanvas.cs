@@ -8,11 +8,11 @@ using System.Windows.Forms;
 namespace Updater
 {
     /// <summary>
-    /// The whole face of the window, drawn by A(Graphics) so WindowOverlay can render it as one
+    /// The whole face of the window, drawn by Draw(Graphics) so WindowOverlay can render it as one
     /// per-pixel-alpha bitmap: a dial holding the key (the primary label's text, font and colour),
     /// its label and the status; the chosen skin perched on the dial's upper right with its blurred
     /// shadow; a panel with the opacity reading and a slider; and the drag link below. Everything
-    /// else is transparent and, through A(Point), lets clicks through. Moving the slider reports a
+    /// else is transparent and, through HitTest(Point), lets clicks through. Moving the slider reports a
     /// percent (0-100, ValueScale's scale) to the opacity callback; dragging the link or the skin
     /// reports the window's new location to the moved handlers.
     /// </summary>
@@ -46,12 +46,12 @@ namespace Updater
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
         }
 
-        internal void A(Action<double> onOpacity)
+        internal void SetOpacityHandler(Action<double> onOpacity)
         {
             opacityChanged = onOpacity;
         }
 
-        internal void A(LinkLabel link)
+        internal void SetDragLink(LinkLabel link)
         {
             dragLink = link;
             link.MouseDown += (sender, e) => StartDrag(e.Button);
@@ -61,7 +61,7 @@ namespace Updater
             PerformLayout();
         }
 
-        internal void A(Skin image)
+        internal void ShowSkin(Skin image)
         {
             skin = image;
             Invalidate();
@@ -71,7 +71,7 @@ namespace Updater
         /// A successful reading moves the knob unless the user holds it; an error keeps the knob
         /// where it was and shows the error text instead of the percent.
         /// </summary>
-        internal void A(SliderReading value)
+        internal void ShowReading(SliderReading value)
         {
             reading = value;
             if (value.IsSuccess() && !sliderHeld)
@@ -81,7 +81,7 @@ namespace Updater
             Invalidate();
         }
 
-        internal void A(string primary, string secondary, string status, bool isListening)
+        internal void ShowText(string primary, string secondary, string status, bool isListening)
         {
             if (primary == primaryText && secondary == secondaryText && status == statusText && isListening == listening)
             {
@@ -97,17 +97,17 @@ namespace Updater
         /// <summary>
         /// True while the user holds the slider, so live reads do not move the knob under them.
         /// </summary>
-        internal bool a()
+        internal bool IsSliderHeld()
         {
             return sliderHeld;
         }
 
-        internal void A(Action<Point> handler)
+        internal void AddMovedHandler(Action<Point> handler)
         {
             moved += handler;
         }
 
-        internal void a(Action<Point> handler)
+        internal void RemoveMovedHandler(Action<Point> handler)
         {
             moved -= handler;
         }
@@ -116,7 +116,7 @@ namespace Updater
         /// Whether the point lies on something drawn: the dial, the slider panel, the link or an
         /// opaque pixel of the skin.
         /// </summary>
-        internal bool A(Point point)
+        internal bool HitTest(Point point)
         {
             RectangleF dial = DialBounds();
             float dx = point.X + 0.5f - (dial.X + dial.Width / 2), dy = point.Y + 0.5f - (dial.Y + dial.Height / 2);
@@ -137,7 +137,7 @@ namespace Updater
             return (int)Math.Round(100.0 * Math.Max(0, Math.Min(width, x - left)) / width);
         }
 
-        internal void A(Graphics graphics)
+        internal void Draw(Graphics graphics)
         {
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
@@ -180,7 +180,7 @@ namespace Updater
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            A(e.Graphics);
+            Draw(e.Graphics);
         }
 
         protected override void OnLayout(LayoutEventArgs levent)

@@ -15,7 +15,7 @@ namespace Updater
         [STAThread]
         static void Main(string[] args)
         {
-            Localizer.LoadSavedLanguage(ExceptionFilter.A());
+            Localizer.LoadSavedLanguage(ExceptionFilter.SettingsDirectory());
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             if (!ManifestVerifier.TryVerifyInstallation())

@@ -17,7 +17,7 @@ namespace Updater
 
         internal RangeStore()
         {
-            path = Path.Combine(ExceptionFilter.A(), FileName);
+            path = Path.Combine(ExceptionFilter.SettingsDirectory(), FileName);
         }
 
         /// <summary>

@@ -255,7 +255,7 @@ namespace Updater {
             form.Resize += OnFormChanged;
             canvas.Invalidated += OnInvalidated;
             linkOwner.Invalidated += OnInvalidated;
-            canvas.A(OnCanvasMoved);
+            canvas.AddMovedHandler(OnCanvasMoved);
         }
 
         void OnHandleCreated(object sender, EventArgs args) {
@@ -292,7 +292,7 @@ namespace Updater {
             Bitmap bitmap = new Bitmap(canvas.Width, canvas.Height, PixelFormat.Format32bppPArgb);
             using (Graphics graphics = Graphics.FromImage(bitmap)) {
                 graphics.Clear(Color.Transparent);
-                canvas.A(graphics);
+                canvas.Draw(graphics);
             }
 
             return bitmap;
@@ -387,7 +387,7 @@ namespace Updater {
             long coords = message.LParam.ToInt64();
             Point screen = new Point((short) (coords & 0xFFFF), (short) (coords >> 16 & 0xFFFF));
             Point client = canvas.PointToClient(screen);
-            message.Result = new IntPtr(canvas.A(client) ? 0x1 /* HTCLIENT */ : -0x1 /* HTTRANSPARENT */);
+            message.Result = new IntPtr(canvas.HitTest(client) ? 0x1 /* HTCLIENT */ : -0x1 /* HTTRANSPARENT */);
 
             return true;
         }
@@ -405,7 +405,7 @@ namespace Updater {
             form.Resize -= OnFormChanged;
             canvas.Invalidated -= OnInvalidated;
             linkedControl.Invalidated -= OnInvalidated;
-            canvas.a(OnCanvasMoved);
+            canvas.RemoveMovedHandler(OnCanvasMoved);
         }
     }
 

@@ -14,7 +14,7 @@ namespace Updater
     {
         private const string ResourceName = "Guadian.tracks.tsv";
 
-        private readonly Dictionary<string, G> tracks = new Dictionary<string, G>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, KnownKey> tracks = new Dictionary<string, KnownKey>(StringComparer.OrdinalIgnoreCase);
 
         internal TrackLookup()
         {
@@ -35,16 +35,16 @@ namespace Updater
                             continue;
                         }
                         bool minor = string.Equals(fields[3].Trim(), "minor", StringComparison.OrdinalIgnoreCase);
-                        tracks[Key(fields[0], fields[1])] = new G { b = fields[2].Trim(), C = minor ? StringTable.LazyString44() : StringTable.LazyString45() };
+                        tracks[Key(fields[0], fields[1])] = new KnownKey { Pitch = fields[2].Trim(), Mode = minor ? StringTable.LazyString44() : StringTable.LazyString45() };
                     }
                 }
             }
         }
 
         /// <summary>The key known for the title and artist (ignoring case and outer spaces), or null.</summary>
-        internal G A(string title, string artist)
+        internal KnownKey Find(string title, string artist)
         {
-            G key;
+            KnownKey key;
             return title != null && artist != null && tracks.TryGetValue(Key(title, artist), out key) ? key : null;
         }
 
@@ -54,10 +54,10 @@ namespace Updater
         }
     }
 
-    /// <summary>A locally known key: b is the pitch name, C the mode label.</summary>
-    internal sealed class G
+    /// <summary>A locally known key: its pitch name and mode label.</summary>
+    internal sealed class KnownKey
     {
-        public string b;
-        public string C;
+        public string Pitch;
+        public string Mode;
     }
 }

@@ -34,7 +34,7 @@ namespace Updater
         private readonly string cacheDirectory;
 
         internal UpdateChecker()
-            : this(SharedClient, ExceptionFilter.A())
+            : this(SharedClient, ExceptionFilter.SettingsDirectory())
         {
         }
 

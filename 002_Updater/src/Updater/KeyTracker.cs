@@ -4,8 +4,8 @@ using System.Linq;
 using App.Text;
 
 namespace Updater {
-	sealed class ChordTracker2 {
-		static ChordTracker2() {
+	sealed class KeyTracker {
+		static KeyTracker() {
 			scaleTemplates=Enumerable.Range(0, 12).Select((key) => Enumerable.Range(0, 12).Select((pitch) => new[] { 0, 2, 4, 5, 7, 9, 11 }.Contains((pitch-key+12)%12)?1:0).ToArray()).ToArray();
 			triadTemplates=Enumerable.Range(0, 24).Select((root) => Enumerable.Range(0, 12).Select((pitch) => new[] { 0, root<12?4:3, 7 }.Contains((pitch-root%12+12)%12)?1:0).ToArray()).ToArray();
 			keyChordTemplates=scaleTemplates.Select((scale) => triadTemplates.Select((triad) => Enumerable.Range(0, 12).Sum((pitch) => scale[pitch]*triad[pitch])
@@ -32,7 +32,7 @@ namespace Updater {
 		int confirmedCount;
 		double keyCheckTime, profileDistance;
 		bool keyEstablished;
-		internal ChordTracker2(int sampleRate) {
+		internal KeyTracker(int sampleRate) {
 			if(sampleRate<4000||sampleRate>384000) {
 				throw new ArgumentOutOfRangeException(StringTable.LazyString120());
 			}
