@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Writes 002_Updater/Resources/chords.bin, the key classifier that ChordRecognizer loads.
+"""Writes Updater/Resources/chords.bin, the key classifier that ChordRecognizer loads.
 
 Layout (ChordRecognizer.LoadWeights/Classify): uint 827540551, int 49, int 48, then 2548 float32:
   [0, 2304)    W1[j * 48 + k]: input j (4 chroma blocks of 12, rotated so the candidate tonic is at 0)
@@ -53,7 +53,7 @@ def build():
 
 def main():
     root = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
-    path = sys.argv[1] if len(sys.argv) > 1 else os.path.join(root, "002_Updater", "Resources", "chords.bin")
+    path = sys.argv[1] if len(sys.argv) > 1 else os.path.join(root, "Updater", "Resources", "chords.bin")
     values = build()
     assert len(values) == 2548
     os.makedirs(os.path.dirname(os.path.abspath(path)), exist_ok=True)

@@ -4,7 +4,7 @@
 # 127.0.0.1 (GUADIAN_SERVICE_URL). Runs under Xvfb when there is no display. Builds first if nothing is built yet.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
-out="$root/002_Updater/bin/Release/net48"
+out="$root/Updater/bin/Release/net48"
 [ -f "$out/Guadian.exe" ] && [ -f "$root/stubs/mono.config" ] || { bash "$root/scripts/install.sh"; bash "$root/scripts/build.sh"; }
 run="$root/run"
 mkdir -p "$run"

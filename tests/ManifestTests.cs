@@ -13,7 +13,7 @@ namespace Tests
         private static string BuiltDirectory()
         {
             string here = Path.GetDirectoryName(typeof(ManifestVerifier).Assembly.Location);
-            return here.Replace(Path.Combine("tests", "bin"), Path.Combine("002_Updater", "bin"));
+            return here.Replace(Path.Combine("tests", "bin"), Path.Combine("Updater", "bin"));
         }
 
         [Fact]

@@ -18,10 +18,6 @@ namespace AppShutdown
 
             public Process Process;
 
-            public WindowEnumState()
-            {
-            }
-
             public bool CollectMatchingWindow(IntPtr window, IntPtr parameter)
             {
                 uint windowProcessId;
@@ -40,7 +36,7 @@ namespace AppShutdown
             }
         }
 
-        private delegate bool EnumWindowsProc(IntPtr p0, IntPtr p1);
+        private delegate bool EnumWindowsProc(IntPtr window, IntPtr parameter);
 
         private const int ExitCodeInstancesFound = 10;
 
@@ -49,34 +45,34 @@ namespace AppShutdown
         private static readonly uint CloseMessage = RegisterWindowMessage(EncodedStrings.CloseMessageName());
 
         [DllImport("user32.dll", EntryPoint = "EnumWindows")]
-        private static extern bool EnumWindows(EnumWindowsProc p0, IntPtr p1);
+        private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr parameter);
 
         [DllImport("user32.dll", EntryPoint = "RegisterWindowMessage", CharSet = CharSet.Unicode)]
-        private static extern uint RegisterWindowMessage(string p0);
+        private static extern uint RegisterWindowMessage(string name);
 
         [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-        private static extern uint GetWindowThreadProcessId(IntPtr p0, out uint p1);
+        private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
 
         [DllImport("user32.dll", EntryPoint = "GetWindow")]
-        private static extern IntPtr GetWindow(IntPtr p0, uint p1);
+        private static extern IntPtr GetWindow(IntPtr window, uint command);
 
         [DllImport("user32.dll", EntryPoint = "GetWindowText", CharSet = CharSet.Unicode)]
-        private static extern int GetWindowText(IntPtr p0, StringBuilder p1, int p2);
+        private static extern int GetWindowText(IntPtr window, StringBuilder text, int maxCount);
 
         [DllImport("user32.dll", EntryPoint = "PostMessage")]
-        private static extern bool PostMessage(IntPtr p0, uint p1, IntPtr p2, IntPtr p3);
+        private static extern bool PostMessage(IntPtr window, uint message, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", EntryPoint = "PostThreadMessage")]
-        private static extern bool PostThreadMessage(uint p0, uint p1, IntPtr p2, IntPtr p3);
+        private static extern bool PostThreadMessage(uint threadId, uint message, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", EntryPoint = "SendMessageTimeout", SetLastError = true)]
-        private static extern IntPtr SendMessageTimeout(IntPtr p0, uint p1, UIntPtr p2, IntPtr p3, uint p4, uint p5, out UIntPtr p6);
+        private static extern IntPtr SendMessageTimeout(IntPtr window, uint message, UIntPtr wParam, IntPtr lParam, uint flags, uint timeout, out UIntPtr result);
 
         [DllImport("advapi32.dll", EntryPoint = "OpenProcessToken")]
-        private static extern bool OpenProcessToken(IntPtr p0, uint p1, out IntPtr p2);
+        private static extern bool OpenProcessToken(IntPtr process, uint desiredAccess, out IntPtr token);
 
         [DllImport("kernel32.dll", EntryPoint = "CloseHandle")]
-        private static extern bool CloseHandle(IntPtr p0);
+        private static extern bool CloseHandle(IntPtr handle);
 
         private static int Main(string[] args)
         {
@@ -99,9 +95,7 @@ namespace AppShutdown
                 if (args[i] == EncodedStrings.OptionDirectory() && i + 1 < args.Length)
                 {
                     string fullPath = Path.GetFullPath(args[++i]);
-                    char[] separators = new char[1];
-                    separators[0] = Path.DirectorySeparatorChar;
-                    directory = fullPath.TrimEnd(separators) + Path.DirectorySeparatorChar;
+                    directory = fullPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     continue;
                 }
                 return 2;
@@ -156,13 +150,13 @@ namespace AppShutdown
             }
             if (failed)
             {
-                return 20;
+                return ExitCodeCloseFailed;
             }
-            if (!(args[0] == EncodedStrings.CommandClose()) || !found)
+            if (args[0] != EncodedStrings.CommandClose() || !found)
             {
                 return 0;
             }
-            return 10;
+            return ExitCodeInstancesFound;
         }
 
         private static bool IsOwnedByCurrentUser(Process process)
@@ -193,7 +187,7 @@ namespace AppShutdown
             WindowEnumState state = new WindowEnumState();
             state.Process = process;
             state.Handles = new List<IntPtr>();
-            EnumWindows(new EnumWindowsProc(state.CollectMatchingWindow), IntPtr.Zero);
+            EnumWindows(state.CollectMatchingWindow, IntPtr.Zero);
             return state.Handles;
         }
 
@@ -226,7 +220,7 @@ namespace AppShutdown
                 }
                 UIntPtr queryResult;
                 UIntPtr endResult;
-                if (SendMessageTimeout(window, 17u, UIntPtr.Zero, new IntPtr(1), 3u, 2000u, out queryResult) != IntPtr.Zero && !(queryResult == UIntPtr.Zero) && SendMessageTimeout(window, 22u, new UIntPtr(1u), new IntPtr(1), 3u, 2000u, out endResult) != IntPtr.Zero)
+                if (SendMessageTimeout(window, 17u, UIntPtr.Zero, new IntPtr(1), 3u, 2000u, out queryResult) != IntPtr.Zero && queryResult != UIntPtr.Zero && SendMessageTimeout(window, 22u, new UIntPtr(1u), new IntPtr(1), 3u, 2000u, out endResult) != IntPtr.Zero)
                 {
                     PostThreadMessage(threadId, 18u, IntPtr.Zero, IntPtr.Zero);
                 }
