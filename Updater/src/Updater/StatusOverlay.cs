@@ -28,18 +28,18 @@ namespace Updater {
             return !KeyColor.IsEmpty;
         }
 
-        internal Skin(string resourceName, string processName, Color prefetchedColor,
-            float pixelsPerUnitBelowCenter) {
-            ThemeName = resourceName;
-            this.FilePath = processName;
-            TintColor = prefetchedColor;
-            ScaleFactor = pixelsPerUnitBelowCenter;
+        internal Skin(string themeName, string displayName, Color tintColor,
+            float scaleFactor) {
+            ThemeName = themeName;
+            this.FilePath = displayName;
+            TintColor = tintColor;
+            ScaleFactor = scaleFactor;
         }
 
-        internal Skin(string resourceName, string processName, int lineColorRgb,
-            int pixelsPerUnitBelowCenter)
-            : this(resourceName, processName, Color.FromArgb(-16777216 | pixelsPerUnitBelowCenter), 92f) {
-            KeyColor = Color.FromArgb(-16777216 | lineColorRgb);
+        internal Skin(string themeName, string displayName, int keyColorRgb,
+            int tintColorRgb)
+            : this(themeName, displayName, Color.FromArgb(-16777216 | tintColorRgb), 92f) {
+            KeyColor = Color.FromArgb(-16777216 | keyColorRgb);
         }
 
         internal void BuildBlurredImage(Color color) {
@@ -51,16 +51,16 @@ namespace Updater {
             double[] weights = new double[2 * BlurRadius + 1];
             double weightSum = 0;
             for (int i = -BlurRadius; i <= BlurRadius; i++) {
-                double exponent = Math.Exp(-i * i / 20.480000000000004);
-                weights[i + BlurRadius] = exponent;
-                weightSum += exponent;
+                double weight = Math.Exp(-i * i / 20.480000000000004);
+                weights[i + BlurRadius] = weight;
+                weightSum += weight;
             }
 
             for (int i = 0; i < weights.Length; i++) {
                 weights[i] /= weightSum;
             }
 
-            byte[,] borders = new byte[bitmapHeight, bitmapWidth];
+            byte[,] alpha = new byte[bitmapHeight, bitmapWidth];
             using (Bitmap bitmap = new Bitmap(bitmapWidth, bitmapHeight)) {
                 using (Graphics graphics = Graphics.FromImage(bitmap)) {
                     graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -69,7 +69,7 @@ namespace Updater {
 
                 for (int i = 0; i < bitmapHeight; i++) {
                     for (int j = 0; j < bitmapWidth; j++) {
-                        borders[i, j] = bitmap.GetPixel(j, i).A;
+                        alpha[i, j] = bitmap.GetPixel(j, i).A;
                     }
                 }
             }
@@ -78,7 +78,7 @@ namespace Updater {
             for (int i = 0; i < bitmapHeight; i++) {
                 for (int j = 0; j < bitmapWidth; j++) {
                     for (int k = Math.Max(-BlurRadius, -j); k <= Math.Min(BlurRadius, bitmapWidth - 1 - j); k++) {
-                        rowConvolution[i, j] += borders[i, j + k] * weights[k + BlurRadius];
+                        rowConvolution[i, j] += alpha[i, j + k] * weights[k + BlurRadius];
                     }
                 }
             }
@@ -106,42 +106,42 @@ namespace Updater {
         private static readonly float CosAngle = (float) Math.Cos(26.0 * Math.PI / 180);
         private static readonly float SinAngle = (float) Math.Sin(26.0 * Math.PI / 180);
 
-        internal SkinPlacement(Skin image, RectangleF area, Size clientSize) {
-            skin = image;
-            float pointSide = area.Width / 2;
-            float unitDim = pointSide * (float) Math.Sqrt(0.5);
-            float pointX = area.X + pointSide + unitDim;
-            float pointY = area.Y + pointSide - unitDim;
-            Rectangle crop = image.SourceBounds;
-            float pixelsBelowPageEdge =
-                image.PivotX
+        internal SkinPlacement(Skin skin, RectangleF area, Size clientSize) {
+            this.skin = skin;
+            float radius = area.Width / 2;
+            float rimOffset = radius * (float) Math.Sqrt(0.5);
+            float rimX = area.X + radius + rimOffset;
+            float rimY = area.Y + radius - rimOffset;
+            Rectangle crop = skin.SourceBounds;
+            float pivotInCropX =
+                skin.PivotX
                 - crop.X;
-            float cropCenterY = crop.Height * (1 - 10.0f / image.ScaleFactor);
-            float cropLeftX = -CosAngle * pixelsBelowPageEdge + SinAngle * cropCenterY;
-            float cropLeftY = -SinAngle * pixelsBelowPageEdge - CosAngle * cropCenterY;
-            float cropTopX = cropLeftX - SinAngle * crop.Height;
-            float cropRightX = cropLeftX + CosAngle * crop.Width;
-            float cropRightY = cropLeftY;
-            float cropBottomY = cropLeftY + SinAngle * crop.Width + CosAngle * crop.Height;
-            float blockSize = area.Width / 171.6f * image.ScaleFactor / crop.Height;
+            float pivotInCropY = crop.Height * (1 - 10.0f / skin.ScaleFactor);
+            float originOffsetX = -CosAngle * pivotInCropX + SinAngle * pivotInCropY;
+            float originOffsetY = -SinAngle * pivotInCropX - CosAngle * pivotInCropY;
+            float leftExtent = originOffsetX - SinAngle * crop.Height;
+            float rightExtent = originOffsetX + CosAngle * crop.Width;
+            float topExtent = originOffsetY;
+            float bottomExtent = originOffsetY + SinAngle * crop.Width + CosAngle * crop.Height;
+            float preferredScale = area.Width / 171.6f * skin.ScaleFactor / crop.Height;
             scale = Math.Max(
                 0.001f,
                 Math.Min(
-                    blockSize,
+                    preferredScale,
                     Math.Min(
-                        Math.Min((pointX - 1) / -cropTopX, (clientSize.Width - 1 - pointX) / cropRightX),
-                        Math.Min((pointY - 1) / -cropRightY, (clientSize.Height - 1 - pointY) / cropBottomY)
+                        Math.Min((rimX - 1) / -leftExtent, (clientSize.Width - 1 - rimX) / rightExtent),
+                        Math.Min((rimY - 1) / -topExtent, (clientSize.Height - 1 - rimY) / bottomExtent)
                     )
                 )
             );
-            PointF pivot = new PointF(pointX + cropLeftX * scale, pointY + cropLeftY * scale);
+            PointF origin = new PointF(rimX + originOffsetX * scale, rimY + originOffsetY * scale);
             corners = new PointF[3];
-            corners[0] = pivot;
-            corners[1] = new PointF(pivot.X + CosAngle * crop.Width * scale, pivot.Y + SinAngle * crop.Width * scale);
-            corners[2] = new PointF(pivot.X - SinAngle * crop.Height * scale, pivot.Y + CosAngle * crop.Height * scale);
+            corners[0] = origin;
+            corners[1] = new PointF(origin.X + CosAngle * crop.Width * scale, origin.Y + SinAngle * crop.Width * scale);
+            corners[2] = new PointF(origin.X - SinAngle * crop.Height * scale, origin.Y + CosAngle * crop.Height * scale);
             bounds = RectangleF.FromLTRB(
-                pointX + cropTopX * scale, pointY + cropRightY * scale,
-                pointX + cropRightX * scale, pointY + cropBottomY * scale
+                rimX + leftExtent * scale, rimY + topExtent * scale,
+                rimX + rightExtent * scale, rimY + bottomExtent * scale
             );
         }
 
@@ -173,19 +173,19 @@ namespace Updater {
         };
 
         static SkinCatalog() {
-            foreach (Skin image in Skins) {
-                image.Image = LoadBitmap(StringTable.Mt() + image.ThemeName + StringTable.MU());
+            foreach (Skin skin in Skins) {
+                skin.Image = LoadBitmap(StringTable.Mt() + skin.ThemeName + StringTable.MU());
 
-                if (image.ThemeName == StringTable.Ms()) {
-                    image.BuildBlurredImage(Color.FromArgb(182, 122, 158, 207));
+                if (skin.ThemeName == StringTable.Ms()) {
+                    skin.BuildBlurredImage(Color.FromArgb(182, 122, 158, 207));
                 }
 
-                if (image.ThemeName == StringTable.MT()) {
-                    image.BuildBlurredImage(Color.FromArgb(150, 231, 159, 109));
+                if (skin.ThemeName == StringTable.MT()) {
+                    skin.BuildBlurredImage(Color.FromArgb(150, 231, 159, 109));
                 }
 
-                image.SourceBounds = new Rectangle(Point.Empty, image.Image.Size);
-                image.PivotX = image.Image.Width / 2f;
+                skin.SourceBounds = new Rectangle(Point.Empty, skin.Image.Size);
+                skin.PivotX = skin.Image.Width / 2f;
             }
         }
 
@@ -209,10 +209,10 @@ namespace Updater {
 
         internal static Skin LoadSelectedSkin(string filePath) {
             try {
-                string code = File.ReadAllText(filePath).Trim();
-                foreach (Skin image in Skins) {
-                    if (image.ThemeName == code) {
-                        return image;
+                string themeName = File.ReadAllText(filePath).Trim();
+                foreach (Skin skin in Skins) {
+                    if (skin.ThemeName == themeName) {
+                        return skin;
                     }
                 }
             } catch (IOException) {
@@ -222,10 +222,10 @@ namespace Updater {
             return Skins[0];
         }
 
-        internal static void SaveSelectedSkin(Skin image, string filePath) {
+        internal static void SaveSelectedSkin(Skin skin, string filePath) {
             try {
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath));
-                File.WriteAllText(filePath, image.ThemeName);
+                File.WriteAllText(filePath, skin.ThemeName);
             } catch (IOException) {
             } catch (UnauthorizedAccessException) {
             }
