@@ -245,16 +245,16 @@ namespace Updater {
             return regionFallback;
         }
 
-        internal WindowOverlay(Form form, OpacityCanvas canvas, Control linkOwner) {
+        internal WindowOverlay(Form form, OpacityCanvas canvas, Control linkedControl) {
             this.form = form;
             this.canvas = canvas;
-            linkedControl = linkOwner;
+            this.linkedControl = linkedControl;
             form.HandleCreated += OnHandleCreated;
             form.Shown += OnFormChanged;
             form.VisibleChanged += OnFormChanged;
             form.Resize += OnFormChanged;
             canvas.Invalidated += OnInvalidated;
-            linkOwner.Invalidated += OnInvalidated;
+            linkedControl.Invalidated += OnInvalidated;
             canvas.AddMovedHandler(OnCanvasMoved);
         }
 
@@ -513,9 +513,9 @@ namespace Updater {
         private struct NativeSize {
             internal int Width, Height;
 
-            internal NativeSize(int x, int y) {
-                Width = x;
-                Height = y;
+            internal NativeSize(int width, int height) {
+                Width = width;
+                Height = height;
             }
         }
 
@@ -538,9 +538,9 @@ namespace Updater {
     }
 
     static class ValueScale {
-        public static double ValueFromPercent(double targetArea, double min, double max) {
+        public static double ValueFromPercent(double percent, double min, double max) {
             max = Math.Max(min, Math.Min(100, max));
-            double relAmount = 1 - Math.Max(0, Math.Min(100, targetArea)) / 100;
+            double relAmount = 1 - Math.Max(0, Math.Min(100, percent)) / 100;
             return min + (max - min) * relAmount;
         }
 
