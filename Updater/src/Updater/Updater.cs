@@ -544,6 +544,6 @@ namespace Updater
             return this.SelectNote(note, StringTable.ML(), pendingLock, pendingAutomatic);
         }
 
-        private static readonly string[] pitchNames = StringTable.MN().Split(new char[0]);
+        private static readonly string[] pitchNames = StringTable.MN().Split();
     }
 }
