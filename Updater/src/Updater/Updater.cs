@@ -58,7 +58,7 @@ namespace Updater
         private readonly object sync = new object();
         private const int ControlChangeStatus = 0xB0;
         private const int PitchController = 0x14;
-        private const int SideController = 0x15;
+        private const int ModeController = 0x15;
         private IntPtr handle = IntPtr.Zero;
 
         // Up to 32 UTF-16 code units follow a USHORT wMid, USHORT wPid and UINT vDriverVersion.
@@ -124,11 +124,11 @@ namespace Updater
             }
         }
 
-        /// <summary>Sends the pitch class and the side as two control-change values.</summary>
-        public void SetPan(string pitchClass, string side)
+        /// <summary>Sends the pitch class and the mode as two control-change values.</summary>
+        public void SetKey(string pitchClass, string mode)
         {
             int pitchValue = PitchClassToValue(pitchClass);
-            int sideValue = SideToValue(side);
+            int modeValue = ModeToValue(mode);
             lock (sync)
             {
                 if (handle == IntPtr.Zero)
@@ -136,7 +136,7 @@ namespace Updater
                     throw new ObjectDisposedException(StringTable.lZ());
                 }
                 this.SendControlChange(MidiOutput.PitchController, pitchValue);
-                this.SendControlChange(MidiOutput.SideController, sideValue);
+                this.SendControlChange(MidiOutput.ModeController, modeValue);
             }
         }
 
@@ -210,13 +210,13 @@ namespace Updater
             return (semitone * 127 + 5) / 11;
         }
 
-        internal static int SideToValue(string side)
+        internal static int ModeToValue(string mode)
         {
-            if (string.IsNullOrWhiteSpace(side))
+            if (string.IsNullOrWhiteSpace(mode))
             {
                 throw new ArgumentException(StringTable.GetString767(), StringTable.LazyString183());
             }
-            string text = side.Trim().ToLowerInvariant();
+            string text = mode.Trim().ToLowerInvariant();
             if (text == StringTable.LazyString305() || text == StringTable.LazyString47()) return 0;
             if (text == StringTable.LazyString306() || text == StringTable.LazyString48()) return 127;
             throw new ArgumentException(StringTable.GetString772(), StringTable.LazyString183());
