@@ -115,7 +115,7 @@ namespace Updater
                 throw new NotSupportedException(StringTable.LazyString332());
             }
             int width = bits / 8;
-            int channels = Math.Max(1, (int)standard.Channels);
+            int channels = Math.Max(1, standard.Channels);
             int frames = Math.Min(bytes / (width * channels), output.Length);
             int offset = 0;
             for (int frame = 0; frame < frames; frame++)
