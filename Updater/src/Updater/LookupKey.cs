@@ -44,14 +44,14 @@ namespace Updater
         }
 
         /// <summary>
-        /// A key for a playing track; null when it is paused (partial is false) or has no title or
+        /// A key for a playing track; null when it is paused (playing is false) or has no title or
         /// song title, i.e. when there is nothing to look up.
         /// </summary>
-        internal static LookupKey Create(string title, string artist, string album, bool partial, string titleOverride)
+        internal static LookupKey Create(string title, string artist, string album, bool playing, string titleOverride)
         {
             string resolved = ResolveTitle(title, titleOverride);
             string song = (artist ?? string.Empty).Trim();
-            if (!partial || resolved.Length == 0 || song.Length == 0)
+            if (!playing || resolved.Length == 0 || song.Length == 0)
             {
                 return null;
             }
