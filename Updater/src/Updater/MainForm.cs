@@ -177,7 +177,7 @@ namespace Updater
         /// Each constructor adds one default and forwards, ending in the full constructor; the
         /// internal overloads let callers supply their own readers, settings and client.
         /// </summary>
-        public MainForm() : this(new SettingsFile().Save, (ReaderBase)new OpacityReader(), new RangeStore())
+        public MainForm() : this(new SettingsFile().Save, new OpacityReader(), new RangeStore())
         { }
 
         internal MainForm(Action<string, string> saveSetting, ReaderBase opacityReader = null, RangeStore rangeStore = null) : this(saveSetting, opacityReader, rangeStore, new AppSettings())
@@ -1107,16 +1107,14 @@ namespace Updater
 
         private static TableLayoutPanel CreatePanel(int columns, int rows, Padding padding)
         {
-            var panel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = columns, RowCount = rows, Padding = padding, Margin = new Padding(0) };
-            return panel;
+            return new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = columns, RowCount = rows, Padding = padding, Margin = new Padding(0) };
         }
 
         private static void AddRow(TableLayoutPanel panel, int height) => panel.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
 
         private static Label CreateLabel(string text, float size, Color color, bool bold)
         {
-            var label = new Label { Text = text, Dock = DockStyle.Fill, Margin = new Padding(0), AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, ForeColor = color, Font = new Font(StringTable.LazyString60(), size, bold ? FontStyle.Bold : FontStyle.Regular) };
-            return label;
+            return new Label { Text = text, Dock = DockStyle.Fill, Margin = new Padding(0), AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, ForeColor = color, Font = new Font(StringTable.LazyString60(), size, bold ? FontStyle.Bold : FontStyle.Regular) };
         }
 
         /// <summary>
