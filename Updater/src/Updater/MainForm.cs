@@ -745,12 +745,12 @@ namespace Updater
         /// <summary>
         /// PlaybackController's note mapper; returns -1 to refuse a note.
         /// </summary>
-        private int MapNote(string direction, int index)
+        private int MapNote(string source, int index)
         {
             int current = PlaybackController.GetNoteIndex(playback.CurrentNote);
             if (!IsListening()) { return -1; }
-            // One direction value passes the index through unchanged.
-            if (direction == StringTable.LazyString56()) { return index; }
+            // A request from LookupClient (the source it passes to SelectNote) keeps its index.
+            if (source == StringTable.LazyString56()) { return index; }
             // A note already on the confirmed slot is never moved.
             if (current >= 0 && current == lookupClient.ConfirmedSlot) { return -1; }
             // A slot resolved by the lookup client takes precedence over local analysis.
@@ -761,7 +761,7 @@ namespace Updater
             if (sampler == null || !ReferenceEquals(sampler, frameSource) || sampler.Generation != samplerGeneration) { return -1; }
             // Without a key tracker the index is kept only if nothing is selected or it equals the
             // current note.
-            int chosen = keyTracker == null ? (current >= 0 && current != index ? -1 : index) : keyTracker.SelectChord(current, index, anchorSeconds, direction == StringTable.LazyString57());
+            int chosen = keyTracker == null ? (current >= 0 && current != index ? -1 : index) : keyTracker.SelectChord(current, index, anchorSeconds, source == StringTable.LazyString57());
             return lookupClient.ClampSlot(chosen);
         }
 
