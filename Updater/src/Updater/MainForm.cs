@@ -1231,19 +1231,19 @@ namespace Updater
             ToolStripItem privacyItem = trayMenu.Items.Add(StringTable.LazyString83(), null, (sender, e) => MessageBox.Show(this, Localizer.Translate(PrivacyNotice), Localizer.Translate(StringTable.LazyString87()), MessageBoxButtons.OK, MessageBoxIcon.Asterisk));
             privacyItem.Name = StringTable.LazyString76();
             trayMenu.Items.Add(CreateLanguageMenu());
-            ToolStripMenuItem toggleItem = new ToolStripMenuItem(StringTable.LazyString84());
-            trayMenu.Items.Add(toggleItem);
-            // The toggle's check state is read from settings each time the menu opens and after
-            // each click, so it shows the stored value.
-            trayMenu.Opening += (sender, e) => UpdateToggleItem(toggleItem);
-            toggleItem.Click += (sender, e) =>
+            ToolStripMenuItem startupItem = new ToolStripMenuItem(StringTable.LazyString84());
+            trayMenu.Items.Add(startupItem);
+            // The startup item's check state is read from settings each time the menu opens and
+            // after each click, so it shows the stored value.
+            trayMenu.Opening += (sender, e) => UpdateStartupItem(startupItem);
+            startupItem.Click += (sender, e) =>
             {
-                try { settings.SetStartupEnabled(!toggleItem.Checked); }
+                try { settings.SetStartupEnabled(!startupItem.Checked); }
                 catch (Exception ex) when (ExceptionFilter.IsRecoverable(ex))
                 {
                     MessageBox.Show(string.Concat(Localizer.Translate(StringTable.GetCachedString1128()), StringTable.LazyString28(), Localizer.Translate(ex.Message)), Localizer.Translate(StringTable.LazyString21()));
                 }
-                UpdateToggleItem(toggleItem);
+                UpdateStartupItem(startupItem);
             };
             trayMenu.Items.Add(StringTable.LazyString85(), null, (sender, e) => OpenHomepage());
             trayMenu.Items.Add(new ToolStripSeparator());
@@ -1258,7 +1258,7 @@ namespace Updater
         /// Reflects the stored setting; if reading it fails with a filtered exception the item is
         /// disabled and the message becomes its tooltip.
         /// </summary>
-        private void UpdateToggleItem(ToolStripMenuItem item)
+        private void UpdateStartupItem(ToolStripMenuItem item)
         {
             try
             {
