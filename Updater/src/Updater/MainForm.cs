@@ -1568,12 +1568,12 @@ namespace Updater
         {
             private readonly object sync = new object();
             /// <summary>
-            /// recentAverage gets only the samples fed to the fingerprinter, so CapturedSeconds
-            /// stops at the window length; longAverage gets every chunk, so TotalSeconds keeps
+            /// capturedAudio gets only the samples fed to the fingerprinter, so CapturedSeconds
+            /// stops at the window length; totalAudio gets every chunk, so TotalSeconds keeps
             /// growing.
             /// </summary>
-            private readonly RollingAverager recentAverage = new RollingAverager();
-            private readonly RollingAverager longAverage = new RollingAverager();
+            private readonly RollingAverager capturedAudio = new RollingAverager();
+            private readonly RollingAverager totalAudio = new RollingAverager();
             private readonly Queue<float[]> frames = new Queue<float[]>();
             private Fingerprinter fingerprinter;
             private float[] currentFrame;
@@ -1697,22 +1697,22 @@ namespace Updater
 
             public double CapturedSeconds
             {
-                get { return recentAverage.Average(); }
+                get { return capturedAudio.Average(); }
             }
 
             public SampleSnapshot RecentSnapshot()
             {
-                return recentAverage.Snapshot();
+                return capturedAudio.Snapshot();
             }
 
             public double TotalSeconds
             {
-                get { return longAverage.Average(); }
+                get { return totalAudio.Average(); }
             }
 
             public SampleSnapshot LongSnapshot()
             {
-                return longAverage.Snapshot();
+                return totalAudio.Snapshot();
             }
 
             /// <summary>
@@ -1774,8 +1774,8 @@ namespace Updater
                     if (audible && lastSoundTimestamp != 0 && ToSeconds(now - lastSoundTimestamp) >= 3)
                     {
                         fingerprinter = null;
-                        recentAverage.Reset();
-                        longAverage.Reset();
+                        capturedAudio.Reset();
+                        totalAudio.Reset();
                         ClearFrames();
                     }
                     // Frames are appended before the fingerprint checks, so chord following also
@@ -1789,18 +1789,18 @@ namespace Updater
                     {
                         fingerprintSamples = 0;
                         fingerprintRate = rate;
-                        recentAverage.Reset();
-                        longAverage.Reset();
+                        capturedAudio.Reset();
+                        totalAudio.Reset();
                         fingerprinter = new Fingerprinter(fingerprintRate);
                     }
-                    longAverage.Add(samples, count, rate);
+                    totalAudio.Add(samples, count, rate);
                     // Only the part that still fits the window is fingerprinted: with 1,435,200 of
                     // 1,440,000 samples taken, only 4,800 of a 9,600-sample chunk go in, and later
                     // chunks add none.
                     count = Math.Min(count, fingerprintRate * fingerprintSeconds - fingerprintSamples);
                     if (count <= 0) { return; }
                     fingerprinter.Feed(samples, count);
-                    recentAverage.Add(samples, count, rate);
+                    capturedAudio.Add(samples, count, rate);
                     fingerprintSamples += count;
                 }
             }
@@ -1833,8 +1833,8 @@ namespace Updater
                     lastSoundTimestamp = 0;
                     fingerprintSamples = 0;
                     fingerprintSeconds = seconds;
-                    recentAverage.Reset();
-                    longAverage.Reset();
+                    capturedAudio.Reset();
+                    totalAudio.Reset();
                     if (!keepFrames)
                     {
                         ClearFrames();
