@@ -408,8 +408,8 @@ namespace Updater
             {
                 LookupKey key = lookupClient.ResolveKey(track != null, track != null && track.IsActive, track == null ? null : track.Source, track == null ? null : track.Title, track == null ? null : track.Subtitle, track == null ? double.NaN : track.Minimum, track == null ? double.NaN : track.Maximum, track == null ? null : track.Target, track == null ? null : track.Notes);
                 // A key change counts only if the key differs and either a stored result exists or
-                // the new key is non-null with one of the two checked members set; only then are
-                // playback, matches and recognition wiped.
+                // the new key is non-null with Restarted or ExternalId set; only then are playback,
+                // matches and recognition wiped.
                 bool keyChanged = !lookupClient.IsSameKey(key) && (lookupClient.CurrentResultCode >= 0 || key != null && (key.Restarted || key.ExternalId != null));
                 // The key update runs without waiting; AwaitQuietly swallows its failure.
                 AwaitQuietly(lookupClient.SetCurrentKeyAsync(key));
@@ -586,8 +586,8 @@ namespace Updater
                 else if (tickCount % 5 == 3 && currentCaption == null && activeMatch == null && sampler != null && sampler.CapturedSeconds < 10) { RunRecognition(); }
             }
             finally { inTick = false; }
-            // Every 20 ticks (about 4 s) the opacity is read back, unless the canvas check is
-            // true.
+            // Every 20 ticks (about 4 s) the opacity is read back, unless the user is holding the
+            // slider.
             if (tickCount % 20 == 0 && !canvas.IsSliderHeld()) { ReadOpacity(); }
             UpdateDisplay();
             // Skipped while recognition or a full lookup is busy; those paths call FollowBeat
@@ -1089,8 +1089,8 @@ namespace Updater
         }
 
         /// <summary>
-        /// Adds an extended window style bit to the window's creation parameters unless the overlay
-        /// reports the window as layered.
+        /// Creates the window with the layered extended style (WS_EX_LAYERED, 0x80000) unless the
+        /// overlay has fallen back to a window region, which its IsLayered reports as true.
         /// </summary>
         protected override CreateParams CreateParams
         {
@@ -1405,8 +1405,8 @@ namespace Updater
         }
 
         /// <summary>
-        /// Reads the current opacity back. It is skipped while a set is running or while the canvas
-        /// check is true, and the result is dropped if a new value was requested meanwhile.
+        /// Reads the current opacity back. It is skipped while a set is running or while the user
+        /// holds the slider, and the result is dropped if a new value was requested meanwhile.
         /// </summary>
         private async void ReadOpacity()
         {
