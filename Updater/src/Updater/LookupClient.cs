@@ -241,9 +241,9 @@ namespace Updater
             hadUnlockedResult = HasUnlockedResult;
         }
 
-        internal bool IsSlowResponse(double first, double second)
+        internal bool IsSlowResponse(double listenedSeconds, double positionSeconds)
         {
-            return first >= 10d || !hadUnlockedResult && second >= 10d;
+            return listenedSeconds >= 10d || !hadUnlockedResult && positionSeconds >= 10d;
         }
 
         internal int ClampSlot(int slot)
@@ -339,7 +339,7 @@ namespace Updater
                 }
             }
 
-            await ProbeRecentAsync();
+            await RetryQueuedAsync();
             if (candidateSlot >= 0)
             {
                 await ProbeSlotAsync(candidateSlot);
@@ -367,7 +367,7 @@ namespace Updater
             retryQueue.Enqueue(key);
         }
 
-        private async Task ProbeRecentAsync()
+        private async Task RetryQueuedAsync()
         {
             if (!IsActive || retryCancellation != null || retryQueue.Count == 0 || clock() < nextRetry)
             {
