@@ -769,11 +769,7 @@ namespace Updater
                 return result;
             }
 
-            string[] accepted = new string[4];
-            accepted[0] = StringTable.LazyString317();
-            accepted[1] = StringTable.LazyString318();
-            accepted[2] = StringTable.LazyString319();
-            accepted[3] = StringTable.LazyString320();
+            string[] accepted = { StringTable.LazyString317(), StringTable.LazyString318(), StringTable.LazyString319(), StringTable.LazyString320() };
 
             object id, source, locked;
             if (!accepted.Contains(status as string)
