@@ -63,20 +63,20 @@ namespace WindowOpacity.Readers {
                 return new SliderReading {Error = StringTable.LoadText598()};
             }
             finally {
-                foreach (Process t in processes) {
-                    t.Dispose();
+                foreach (Process process in processes) {
+                    process.Dispose();
                 }
             }
         }
 
-        private static SliderReading FindSlider(IntPtr[] windows, double? value, bool processMatchesBuildInApp) {
+        private static SliderReading FindSlider(IntPtr[] windows, double? value, bool isTargetApp) {
             List<RangeValuePattern> patterns = new List<RangeValuePattern>();
-            HashSet<string> seenTaskIds = new HashSet<string>();
+            HashSet<string> seenRuntimeIds = new HashSet<string>();
             foreach (IntPtr window in windows) {
                 AutomationElement root = AutomationElement.FromHandle(window);
                 Condition titled = new PropertyCondition(AutomationElement.NameProperty, StringTable.GetString1012(),
                     PropertyConditionFlags.IgnoreCase);
-                if (processMatchesBuildInApp) {
+                if (isTargetApp) {
                     titled = new OrCondition(titled,
                         new PropertyCondition(AutomationElement.NameProperty, StringTable.my(),
                             PropertyConditionFlags.IgnoreCase));
@@ -89,16 +89,16 @@ namespace WindowOpacity.Readers {
                         continue;
                     }
 
-                    string taskId =
+                    string runtimeId =
                         string.Join(StringTable.mZ(),
                             slider.GetRuntimeId());
-                    if (!seenTaskIds.Add(taskId) ||
+                    if (!seenRuntimeIds.Add(runtimeId) ||
                         !slider.TryGetCurrentPattern(RangeValuePattern.Pattern, out object patternObject)) {
                         continue;
                     }
 
                     RangeValuePattern pattern = (RangeValuePattern) patternObject;
-                    if (!pattern.Current.IsReadOnly && (!processMatchesBuildInApp || IsPercentSlider(slider, pattern))) {
+                    if (!pattern.Current.IsReadOnly && (!isTargetApp || IsPercentSlider(slider, pattern))) {
                         patterns.Add(pattern);
                     }
                 }
@@ -112,28 +112,28 @@ namespace WindowOpacity.Readers {
                 return new SliderReading {Error = StringTable.LoadText583()};
             }
 
-            RangeValuePattern pattern2 = patterns[0];
-            RangeValuePattern.RangeValuePatternInformation state = pattern2.Current;
+            RangeValuePattern sliderPattern = patterns[0];
+            RangeValuePattern.RangeValuePatternInformation state = sliderPattern.Current;
 
             if (state.Maximum <= state.Minimum) {
                 return new SliderReading {Error = StringTable.LoadText588()};
             }
 
             if (value.HasValue) {
-                pattern2.SetValue(ValueScale.ValueFromPercent(value.Value, state.Minimum, state.Maximum));
+                sliderPattern.SetValue(ValueScale.ValueFromPercent(value.Value, state.Minimum, state.Maximum));
             }
 
-            RangeValuePattern.RangeValuePatternInformation state2 = pattern2.Current;
+            RangeValuePattern.RangeValuePatternInformation finalState = sliderPattern.Current;
             if (value.HasValue &&
-                Math.Abs(state2.Value - ValueScale.ValueFromPercent(value.Value, state.Minimum, state.Maximum)) > 0.51) {
+                Math.Abs(finalState.Value - ValueScale.ValueFromPercent(value.Value, state.Minimum, state.Maximum)) > 0.51) {
                 return new SliderReading {Error = StringTable.LoadText593()};
             }
 
             return new SliderReading {
-                Percent = ValueScale.PercentFromValue(state2.Value, state2.Minimum, state2.Maximum),
-                Current = state2.Value,
-                Minimum = state2.Minimum,
-                Maximum = state2.Maximum
+                Percent = ValueScale.PercentFromValue(finalState.Value, finalState.Minimum, finalState.Maximum),
+                Current = finalState.Value,
+                Minimum = finalState.Minimum,
+                Maximum = finalState.Maximum
             };
         }
 
