@@ -194,8 +194,7 @@ namespace Updater
 
             if (!Translations.TryGetValue(text, out string[] translations))
             {
-                string converted = VariantConverter.ConvertVariant(text, language);
-                return converted ?? text;
+                return VariantConverter.ConvertVariant(text, language) ?? text;
             }
 
             return translations[Array.IndexOf(SupportedLanguages, language) - 2];
