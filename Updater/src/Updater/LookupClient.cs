@@ -704,7 +704,7 @@ namespace Updater
             return new LookupResult(slot, confirmed, false);
         }
 
-        private static Dictionary<string, object> BuildRequestBody(LookupKey key, int slot, bool candidateFormat)
+        private static Dictionary<string, object> BuildRequestBody(LookupKey key, int slot, bool v1Format)
         {
             var body = new Dictionary<string, object>
             {
@@ -717,13 +717,13 @@ namespace Updater
             {
                 body[StringTable.LazyString309()] = key.ExternalId;
             }
-            if (!candidateFormat && key.DurationMs > 0)
+            if (!v1Format && key.DurationMs > 0)
             {
                 body[StringTable.LazyString310()] = key.DurationMs;
             }
             if (slot >= 0)
             {
-                if (candidateFormat)
+                if (v1Format)
                 {
                     body[StringTable.LazyString311()] = new Dictionary<string, object>
                     {
@@ -736,7 +736,7 @@ namespace Updater
                     body[StringTable.LazyString312()] = slot % 12;
                     body[StringTable.LazyString313()] = slot < 12 ? StringTable.LazyString305() : StringTable.LazyString306();
                 }
-                if (!candidateFormat && key.CandidateProof != null)
+                if (!v1Format && key.CandidateProof != null)
                 {
                     body[StringTable.LazyString314()] = key.CandidateProof;
                 }
@@ -796,12 +796,12 @@ namespace Updater
                 LookupResult fallback = null;
                 for (int attempt = 0; attempt < 2; attempt++)
                 {
-                    bool candidateFormat = attempt == 1;
-                    string url = UpdateChecker.ServiceUrl(candidateFormat ? ApiLookupV1Url : slot < 0 ? ApiLookupV2Url : ApiCandidateV2Url);
+                    bool v1Format = attempt == 1;
+                    string url = UpdateChecker.ServiceUrl(v1Format ? ApiLookupV1Url : slot < 0 ? ApiLookupV2Url : ApiCandidateV2Url);
                     using (var request = new HttpRequestMessage(HttpMethod.Post, url))
                     {
                         request.Headers.Add(StringTable.GetString1339(), UpdateChecker.CurrentVersion.ToString(3));
-                        Dictionary<string, object> body = BuildRequestBody(key, slot, candidateFormat);
+                        Dictionary<string, object> body = BuildRequestBody(key, slot, v1Format);
                         if (!sendProof)
                         {
                             body.Remove(StringTable.LazyString314());
@@ -820,11 +820,11 @@ namespace Updater
                             {
                                 return new LookupResult(RetryCode, false, false);
                             }
-                            if (!candidateFormat && (statusCode == 404 || statusCode == 405))
+                            if (!v1Format && (statusCode == 404 || statusCode == 405))
                             {
                                 continue;
                             }
-                            if (statusCode == 400 && !candidateFormat && sendProof && body.ContainsKey(StringTable.LazyString314()))
+                            if (statusCode == 400 && !v1Format && sendProof && body.ContainsKey(StringTable.LazyString314()))
                             {
                                 string error = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                                 if (error.Contains(StringTable.GetString1341()))
@@ -840,7 +840,7 @@ namespace Updater
                             }
 
                             string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                            if (candidateFormat)
+                            if (v1Format)
                             {
                                 LookupResult parsed = ParseLookupResponse(text);
                                 return parsed.Code == NoDataCode && fallback != null ? fallback : parsed;
