@@ -84,9 +84,8 @@ namespace Updater {
                 return;
             }
             try {
-                var appId = session.SourceAppUserModelId;
                 entries.Add(new SessionEntry {
-                    AppId = appId,
+                    AppId = session.SourceAppUserModelId,
                     IsPlaying = IsPlayingStatus(TryGetPlaybackInfo(session)),
                     TrackReader = readToken => ReadTrackAsync(session, readToken),
                 });
