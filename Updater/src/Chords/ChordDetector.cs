@@ -47,18 +47,18 @@ internal sealed class ChordDetector
             this.ResetCandidate();
             return null;
         }
-        int outputOctave;
-        int degree;
-        if (!IsReliable(first, 7.5, 0.72, 0.1) || !IsReliable(second, 15.5, 0.72, 0.1) || !SettingsFile.TryParseKey(first.Primary, first.PrimaryLabel, out outputOctave, out degree) || !SettingsFile.TryParseKey(second.Primary, second.PrimaryLabel, out var octave2, out var degree2) || outputOctave != octave2 || degree != degree2 || this.currentKey == outputOctave && this.currentMode == degree)
+        int key;
+        int mode;
+        if (!IsReliable(first, 7.5, 0.72, 0.1) || !IsReliable(second, 15.5, 0.72, 0.1) || !SettingsFile.TryParseKey(first.Primary, first.PrimaryLabel, out key, out mode) || !SettingsFile.TryParseKey(second.Primary, second.PrimaryLabel, out var secondKey, out var secondMode) || key != secondKey || mode != secondMode || this.currentKey == key && this.currentMode == mode)
         {
             this.ResetCandidate();
             return null;
         }
-        if (this.candidateKey != outputOctave || this.candidateMode != degree)
+        if (this.candidateKey != key || this.candidateMode != mode)
         {
             this.ResetCandidate();
-            this.candidateKey = outputOctave;
-            this.candidateMode = degree;
+            this.candidateKey = key;
+            this.candidateMode = mode;
             this.candidateStart = time;
             elapsed = 0.0;
         }
@@ -69,8 +69,8 @@ internal sealed class ChordDetector
         {
             return null;
         }
-        this.currentKey = outputOctave;
-        this.currentMode = degree;
+        this.currentKey = key;
+        this.currentMode = mode;
         this.lastChangeTime = time;
         this.ResetCandidate();
         return new CaptionInfo
@@ -93,9 +93,9 @@ internal sealed class ChordDetector
         this.candidateStart = this.candidateScore = 0.0;
     }
 
-    private static bool IsReliable(ChordEvidence evidence, double minLevel, double minConfidence, double minClarity)
+    private static bool IsReliable(ChordEvidence evidence, double minDuration, double minConfidence, double minClarity)
     {
-        if (evidence == null || !IsFinite(evidence.Duration) || evidence.Duration < minLevel || !IsFinite(evidence.Confidence) || evidence.Confidence < minConfidence || !IsFinite(evidence.Clarity) || evidence.Clarity < minClarity || evidence.AudibleBlocks < 2)
+        if (evidence == null || !IsFinite(evidence.Duration) || evidence.Duration < minDuration || !IsFinite(evidence.Confidence) || evidence.Confidence < minConfidence || !IsFinite(evidence.Clarity) || evidence.Clarity < minClarity || evidence.AudibleBlocks < 2)
         {
             return false;
         }
