@@ -6,9 +6,9 @@ namespace Updater {
     {
         private struct BeatSlot
         {
-            internal int Frame;
-            internal int Bin;
-            internal double Energy;
+            internal int Index;
+            internal int Chord;
+            internal double KeyTime;
             internal bool Strong;
         }
 
@@ -34,15 +34,15 @@ namespace Updater {
 
         private int frameCount;
 
-        private int previousBestBin;
+        private int previousBestShift;
 
-        private int previousLag;
+        private int previousMatchFrame;
 
-        private int currentLag;
+        private int matchFrame;
 
         private int lastStoredSlot = -1;
 
-        private int bestBin;
+        private int bestShift;
 
         private int lastCheckedSlot = -1;
 
@@ -78,13 +78,13 @@ namespace Updater {
             }
             for (int slotIndex = 0; slotIndex < this.slots.Length; slotIndex++)
             {
-                this.slots[slotIndex].Frame = -1;
+                this.slots[slotIndex].Index = -1;
             }
         }
 
-        private static int NormalizeBin(int bin)
+        private static int ChordKey(int chord)
         {
-            return (bin + ((bin >= 12) ? 3 : 0)) % 12;
+            return (chord + ((chord >= 12) ? 3 : 0)) % 12;
         }
 
         private static void Normalize(float[] values, int offset, double minNorm)
@@ -123,15 +123,15 @@ namespace Updater {
                 }
                 Normalize(features, featureOffset, 0.0);
             }
-            for (int l = 0; l < 12; l++)
+            for (int pitch = 0; pitch < 12; pitch++)
             {
-                features[48 + l] = 0.75f * features[48 + l] + 0.25f * features[24 + l];
+                features[48 + pitch] = 0.75f * features[48 + pitch] + 0.25f * features[24 + pitch];
             }
             Normalize(features, 48, 0.0);
             float[] previous = (frame >= 2) ? this.frames[(frame - 2) % 1231] : null;
-            for (int m = 0; m < 12; m++)
+            for (int pitch = 0; pitch < 12; pitch++)
             {
-                features[72 + m] = features[48 + m] - ((previous == null) ? 0f : previous[48 + m]);
+                features[72 + pitch] = features[48 + pitch] - ((previous == null) ? 0f : previous[48 + pitch]);
             }
             Normalize(features, 72, 0.35);
             float[] contribution = this.contributions[frame % 25];
@@ -140,9 +140,9 @@ namespace Updater {
             {
                 float[] past = this.frames[(frame - lag) % 1231];
                 int index = lag * 12;
-                for (int bin = 0; bin < 12; bin++)
+                for (int shift = 0; shift < 12; shift++)
                 {
-                    float score = 0.28f * Dot(features, bin, past, 0) + 0.26f * Dot(features, 24 + bin, past, 24) + 0.36f * Dot(features, 48 + bin, past, 48) + 0.1f * Dot(features, 72 + bin, past, 72);
+                    float score = 0.28f * Dot(features, shift, past, 0) + 0.26f * Dot(features, 24 + shift, past, 24) + 0.36f * Dot(features, 48 + shift, past, 48) + 0.1f * Dot(features, 72 + shift, past, 72);
                     this.similarity[index] += (double)score - (double)contribution[index];
                     contribution[index] = score;
                     index++;
@@ -216,76 +216,76 @@ namespace Updater {
             }
             for (int lag = 60; lag <= maxLag; lag++)
             {
-                for (int bin = 0; bin < 12; bin++)
+                for (int shift = 0; shift < 12; shift++)
                 {
-                    double score = this.similarity[lag * 12 + bin];
-                    if (score > this.bestScores[bin])
+                    double score = this.similarity[lag * 12 + shift];
+                    if (score > this.bestScores[shift])
                     {
-                        this.bestScores[bin] = score;
-                        this.bestLags[bin] = lag;
+                        this.bestScores[shift] = score;
+                        this.bestLags[shift] = lag;
                     }
                 }
             }
-            this.bestBin = 0;
-            for (int l = 1; l < 12; l++)
+            this.bestShift = 0;
+            for (int shift = 1; shift < 12; shift++)
             {
-                if (this.bestScores[l] > this.bestScores[this.bestBin])
+                if (this.bestScores[shift] > this.bestScores[this.bestShift])
                 {
-                    this.bestBin = l;
+                    this.bestShift = shift;
                 }
             }
-            this.currentLag = this.frameCount - this.bestLags[this.bestBin];
+            this.matchFrame = this.frameCount - this.bestLags[this.bestShift];
             double runnerUp = double.NegativeInfinity;
-            for (int m = 0; m < 12; m++)
+            for (int shift = 0; shift < 12; shift++)
             {
-                if (m != this.bestBin)
+                if (shift != this.bestShift)
                 {
-                    runnerUp = Math.Max(runnerUp, this.bestScores[m]);
+                    runnerUp = Math.Max(runnerUp, this.bestScores[shift]);
                 }
             }
-            double strength = this.bestScores[this.bestBin] / 25.0;
-            double margin = (this.bestScores[this.bestBin] - runnerUp) / 25.0;
+            double strength = this.bestScores[this.bestShift] / 25.0;
+            double margin = (this.bestScores[this.bestShift] - runnerUp) / 25.0;
             bool candidate = false;
             if (strength >= 0.48 && margin >= 0.055)
             {
                 int activeFrames;
                 int peaks = this.CountPeaks(48, out activeFrames);
-                double blendedMatch = this.AverageSimilarity(this.frameCount, this.currentLag, 48, this.bestBin);
-                candidate = (activeFrames >= 18 && peaks >= 3 && blendedMatch >= 0.43 && this.AverageSimilarity(this.frameCount, this.currentLag, 24, this.bestBin) >= 0.36);
-                this.repeatConfirmed = (candidate && this.wasCandidate && this.previousBestBin == this.bestBin && Math.Abs(this.currentLag - this.previousLag - 5) <= 5 && margin >= 0.075 && blendedMatch >= 0.5 && this.CountPeaks(0, out activeFrames) >= 2 && this.AverageSimilarity(this.frameCount, this.currentLag, 0, this.bestBin) >= 0.47 && this.AverageSimilarity(this.frameCount, this.currentLag, 72, this.bestBin) >= 0.13);
+                double blendedMatch = this.AverageSimilarity(this.frameCount, this.matchFrame, 48, this.bestShift);
+                candidate = (activeFrames >= 18 && peaks >= 3 && blendedMatch >= 0.43 && this.AverageSimilarity(this.frameCount, this.matchFrame, 24, this.bestShift) >= 0.36);
+                this.repeatConfirmed = (candidate && this.wasCandidate && this.previousBestShift == this.bestShift && Math.Abs(this.matchFrame - this.previousMatchFrame - 5) <= 5 && margin >= 0.075 && blendedMatch >= 0.5 && this.CountPeaks(0, out activeFrames) >= 2 && this.AverageSimilarity(this.frameCount, this.matchFrame, 0, this.bestShift) >= 0.47 && this.AverageSimilarity(this.frameCount, this.matchFrame, 72, this.bestShift) >= 0.13);
             }
             this.wasCandidate = candidate;
-            this.previousBestBin = this.bestBin;
-            this.previousLag = this.currentLag;
+            this.previousBestShift = this.bestShift;
+            this.previousMatchFrame = this.matchFrame;
         }
 
         private int FindJump(KeyTracker tracker, int slotIndex, int chord, out int sourceRoot)
         {
             sourceRoot = -1;
-            if (slotIndex <= 45 || chord < 0 || !this.repeatConfirmed || this.bestBin == 0)
+            if (slotIndex <= 45 || chord < 0 || !this.repeatConfirmed || this.bestShift == 0)
             {
                 return -1;
             }
-            int lagSlot = this.currentLag / 5;
-            if (this.lastJumpSlot >= 0 && (lagSlot >= this.lastJumpSlot || slotIndex - this.lastJumpSlot < 20))
+            int matchSlot = this.matchFrame / 5;
+            if (this.lastJumpSlot >= 0 && (matchSlot >= this.lastJumpSlot || slotIndex - this.lastJumpSlot < 20))
             {
                 return -1;
             }
-            BeatSlot lagged = this.slots[lagSlot % this.slots.Length];
-            if (lagged.Frame != lagSlot || lagged.Bin < 0)
+            BeatSlot matched = this.slots[matchSlot % this.slots.Length];
+            if (matched.Index != matchSlot || matched.Chord < 0)
             {
                 return -1;
             }
-            sourceRoot = NormalizeBin(lagged.Bin);
-            if (this.usedTransitions[sourceRoot, this.bestBin])
+            sourceRoot = ChordKey(matched.Chord);
+            if (this.usedTransitions[sourceRoot, this.bestShift])
             {
                 return -1;
             }
             int strongCount = 0;
-            for (int i = lagSlot - 5; i <= lagSlot; i++)
+            for (int i = matchSlot - 5; i <= matchSlot; i++)
             {
                 BeatSlot slot = this.slots[i % this.slots.Length];
-                if (slot.Frame != i || slot.Bin < 0 || NormalizeBin(slot.Bin) != sourceRoot || slot.Energy > (double)(lagSlot - 5))
+                if (slot.Index != i || slot.Chord < 0 || ChordKey(slot.Chord) != sourceRoot || slot.KeyTime > (double)(matchSlot - 5))
                 {
                     return -1;
                 }
@@ -294,13 +294,13 @@ namespace Updater {
                     strongCount++;
                 }
             }
-            int targetRoot = (sourceRoot + this.bestBin) % 12;
-            int currentRoot = NormalizeBin(chord);
+            int targetRoot = (sourceRoot + this.bestShift) % 12;
+            int currentRoot = ChordKey(chord);
             if (strongCount < 2 || targetRoot == currentRoot || !tracker.IsPivotChord(currentRoot, targetRoot))
             {
                 return -1;
             }
-            return (lagged.Bin + this.bestBin) % 12 + ((lagged.Bin >= 12) ? 12 : 0);
+            return (matched.Chord + this.bestShift) % 12 + ((matched.Chord >= 12) ? 12 : 0);
         }
 
         private bool HasSupport(int fromRoot, int toRoot)
@@ -323,7 +323,7 @@ namespace Updater {
             {
                 int slotIndex = i / 5;
                 BeatSlot slot = this.slots[slotIndex % this.slots.Length];
-                if (slot.Frame == slotIndex && slot.Bin >= 0 && NormalizeBin(slot.Bin) == fromRoot && !(slot.Energy > (double)(slotIndex - 2)))
+                if (slot.Index == slotIndex && slot.Chord >= 0 && ChordKey(slot.Chord) == fromRoot && !(slot.KeyTime > (double)(slotIndex - 2)))
                 {
                     double score = 0.6 * this.AverageSimilarity(this.frameCount, i, 0, 0) + 0.4 * this.AverageSimilarity(this.frameCount, i, 48, shift);
                     if (score > bestScore)
@@ -347,7 +347,7 @@ namespace Updater {
             return first >= minFirst && third >= minThird && first - this.AverageSimilarity(currentFrame, pastFrame, 0, shift) >= minFirstMargin && third - this.AverageSimilarity(currentFrame, pastFrame, 48, 0) >= minThirdMargin;
         }
 
-        internal int ProcessSlot(KeyTracker tracker, int slotIndex, int chord, double energy, bool allowJump, int fallback)
+        internal int ProcessSlot(KeyTracker tracker, int slotIndex, int chord, double keyTime, bool allowJump, int fallback)
         {
             if (this.frameCount == 0 || this.frameCount != slotIndex * 5)
             {
@@ -357,10 +357,10 @@ namespace Updater {
             {
                 this.slots[slotIndex % this.slots.Length] = new BeatSlot
                 {
-                    Frame = slotIndex,
-                    Bin = chord,
-                    Energy = energy,
-                    Strong = (chord >= 0 && tracker.IsDominantChord(NormalizeBin(chord)))
+                    Index = slotIndex,
+                    Chord = chord,
+                    KeyTime = keyTime,
+                    Strong = (chord >= 0 && tracker.IsDominantChord(ChordKey(chord)))
                 };
                 this.lastStoredSlot = slotIndex;
             }
@@ -372,17 +372,17 @@ namespace Updater {
                 jump = this.FindJump(tracker, slotIndex, chord, out jumpRoot);
             }
             int result = (jump >= 0) ? jump : fallback;
-            if (result < 0 || chord < 0 || NormalizeBin(chord) == NormalizeBin(result))
+            if (result < 0 || chord < 0 || ChordKey(chord) == ChordKey(result))
             {
                 return result;
             }
-            if (this.HasSupport(NormalizeBin(chord), NormalizeBin(result)))
+            if (this.HasSupport(ChordKey(chord), ChordKey(result)))
             {
                 return -1;
             }
             if (jump >= 0)
             {
-                this.usedTransitions[jumpRoot, this.bestBin] = true;
+                this.usedTransitions[jumpRoot, this.bestShift] = true;
                 this.lastJumpSlot = slotIndex;
             }
             return result;
