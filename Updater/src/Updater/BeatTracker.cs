@@ -52,11 +52,11 @@ namespace Updater {
 
         private bool repeatConfirmed;
 
-        private readonly float[][] frames = new float[1231][];
+        private readonly float[][] frames = new float[HistoryLength][];
 
-        private readonly float[][] contributions = new float[25][];
+        private readonly float[][] contributions = new float[WindowLength][];
 
-        private readonly double[] similarity = new double[14412];
+        private readonly double[] similarity = new double[LagBinCount];
 
         private readonly double[] bestScores = new double[12];
 
@@ -74,7 +74,7 @@ namespace Updater {
             }
             for (int windowIndex = 0; windowIndex < this.contributions.Length; windowIndex++)
             {
-                this.contributions[windowIndex] = new float[14412];
+                this.contributions[windowIndex] = new float[LagBinCount];
             }
             for (int slotIndex = 0; slotIndex < this.slots.Length; slotIndex++)
             {
@@ -92,7 +92,7 @@ namespace Updater {
             double sumOfSquares = 0.0;
             for (int i = 0; i < 12; i++)
             {
-                sumOfSquares += (double)(values[offset + i] * values[offset + i]);
+                sumOfSquares += values[offset + i] * values[offset + i];
             }
             double norm = Math.Sqrt(sumOfSquares);
             float scale = (norm < minNorm) ? 0f : ((float)(1.0 / Math.Max(1E-07, norm)));
@@ -106,7 +106,7 @@ namespace Updater {
         internal void AddFrame(double[] chroma)
         {
             int frame = this.frameCount;
-            float[] features = this.frames[frame % 1231];
+            float[] features = this.frames[frame % HistoryLength];
             for (int band = 0; band < 3; band++)
             {
                 int inputOffset = band * 12;
@@ -125,31 +125,31 @@ namespace Updater {
             }
             for (int pitch = 0; pitch < 12; pitch++)
             {
-                features[48 + pitch] = 0.75f * features[48 + pitch] + 0.25f * features[24 + pitch];
+                features[ThirdBandOffset + pitch] = 0.75f * features[ThirdBandOffset + pitch] + 0.25f * features[SecondBandOffset + pitch];
             }
-            Normalize(features, 48, 0.0);
-            float[] previous = (frame >= 2) ? this.frames[(frame - 2) % 1231] : null;
+            Normalize(features, ThirdBandOffset, 0.0);
+            float[] previous = (frame >= 2) ? this.frames[(frame - 2) % HistoryLength] : null;
             for (int pitch = 0; pitch < 12; pitch++)
             {
-                features[72 + pitch] = features[48 + pitch] - ((previous == null) ? 0f : previous[48 + pitch]);
+                features[DeltaOffset + pitch] = features[ThirdBandOffset + pitch] - ((previous == null) ? 0f : previous[ThirdBandOffset + pitch]);
             }
-            Normalize(features, 72, 0.35);
-            float[] contribution = this.contributions[frame % 25];
-            int maxLag = Math.Min(1200, frame);
-            for (int lag = 60; lag <= maxLag; lag++)
+            Normalize(features, DeltaOffset, 0.35);
+            float[] contribution = this.contributions[frame % WindowLength];
+            int maxLag = Math.Min(MaxLag, frame);
+            for (int lag = MinLag; lag <= maxLag; lag++)
             {
-                float[] past = this.frames[(frame - lag) % 1231];
+                float[] past = this.frames[(frame - lag) % HistoryLength];
                 int index = lag * 12;
                 for (int shift = 0; shift < 12; shift++)
                 {
-                    float score = 0.28f * Dot(features, shift, past, 0) + 0.26f * Dot(features, 24 + shift, past, 24) + 0.36f * Dot(features, 48 + shift, past, 48) + 0.1f * Dot(features, 72 + shift, past, 72);
+                    float score = 0.28f * Dot(features, shift, past, FirstBandOffset) + 0.26f * Dot(features, SecondBandOffset + shift, past, SecondBandOffset) + 0.36f * Dot(features, ThirdBandOffset + shift, past, ThirdBandOffset) + 0.1f * Dot(features, DeltaOffset + shift, past, DeltaOffset);
                     this.similarity[index] += (double)score - (double)contribution[index];
                     contribution[index] = score;
                     index++;
                 }
             }
             this.frameCount++;
-            if (this.frameCount % 5 == 0)
+            if (this.frameCount % FramesPerSlot == 0)
             {
                 this.UpdateRepeat();
             }
@@ -163,20 +163,20 @@ namespace Updater {
         private double AverageSimilarity(int currentFrame, int pastFrame, int offset, int shift)
         {
             double sum = 0.0;
-            for (int i = 1; i <= 25; i++)
+            for (int i = 1; i <= WindowLength; i++)
             {
-                sum += (double)Dot(this.frames[(currentFrame - i) % 1231], offset + shift, this.frames[(pastFrame - i) % 1231], offset);
+                sum += Dot(this.frames[(currentFrame - i) % HistoryLength], offset + shift, this.frames[(pastFrame - i) % HistoryLength], offset);
             }
-            return sum / 25.0;
+            return sum / WindowLength;
         }
 
         private int CountPeaks(int offset, out int activeFrames)
         {
             activeFrames = 0;
             int[] counts = new int[12];
-            for (int i = 1; i <= 25; i++)
+            for (int i = 1; i <= WindowLength; i++)
             {
-                float[] features = this.frames[(this.frameCount - i) % 1231];
+                float[] features = this.frames[(this.frameCount - i) % HistoryLength];
                 if (!(Dot(features, offset, features, offset) <= 0.25f))
                 {
                     int peak = 0;
@@ -205,8 +205,8 @@ namespace Updater {
         private void UpdateRepeat()
         {
             this.repeatConfirmed = false;
-            int maxLag = Math.Min(this.frameCount - 25, 1200);
-            if (maxLag < 60)
+            int maxLag = Math.Min(this.frameCount - WindowLength, MaxLag);
+            if (maxLag < MinLag)
             {
                 return;
             }
@@ -214,7 +214,7 @@ namespace Updater {
             {
                 this.bestScores[i] = double.NegativeInfinity;
             }
-            for (int lag = 60; lag <= maxLag; lag++)
+            for (int lag = MinLag; lag <= maxLag; lag++)
             {
                 for (int shift = 0; shift < 12; shift++)
                 {
@@ -243,16 +243,16 @@ namespace Updater {
                     runnerUp = Math.Max(runnerUp, this.bestScores[shift]);
                 }
             }
-            double strength = this.bestScores[this.bestShift] / 25.0;
-            double margin = (this.bestScores[this.bestShift] - runnerUp) / 25.0;
+            double strength = this.bestScores[this.bestShift] / WindowLength;
+            double margin = (this.bestScores[this.bestShift] - runnerUp) / WindowLength;
             bool candidate = false;
             if (strength >= 0.48 && margin >= 0.055)
             {
                 int activeFrames;
-                int peaks = this.CountPeaks(48, out activeFrames);
-                double blendedMatch = this.AverageSimilarity(this.frameCount, this.matchFrame, 48, this.bestShift);
-                candidate = (activeFrames >= 18 && peaks >= 3 && blendedMatch >= 0.43 && this.AverageSimilarity(this.frameCount, this.matchFrame, 24, this.bestShift) >= 0.36);
-                this.repeatConfirmed = (candidate && this.wasCandidate && this.previousBestShift == this.bestShift && Math.Abs(this.matchFrame - this.previousMatchFrame - 5) <= 5 && margin >= 0.075 && blendedMatch >= 0.5 && this.CountPeaks(0, out activeFrames) >= 2 && this.AverageSimilarity(this.frameCount, this.matchFrame, 0, this.bestShift) >= 0.47 && this.AverageSimilarity(this.frameCount, this.matchFrame, 72, this.bestShift) >= 0.13);
+                int peaks = this.CountPeaks(ThirdBandOffset, out activeFrames);
+                double blendedMatch = this.AverageSimilarity(this.frameCount, this.matchFrame, ThirdBandOffset, this.bestShift);
+                candidate = (activeFrames >= 18 && peaks >= 3 && blendedMatch >= 0.43 && this.AverageSimilarity(this.frameCount, this.matchFrame, SecondBandOffset, this.bestShift) >= 0.36);
+                this.repeatConfirmed = (candidate && this.wasCandidate && this.previousBestShift == this.bestShift && Math.Abs(this.matchFrame - this.previousMatchFrame - 5) <= 5 && margin >= 0.075 && blendedMatch >= 0.5 && this.CountPeaks(FirstBandOffset, out activeFrames) >= 2 && this.AverageSimilarity(this.frameCount, this.matchFrame, FirstBandOffset, this.bestShift) >= 0.47 && this.AverageSimilarity(this.frameCount, this.matchFrame, DeltaOffset, this.bestShift) >= 0.13);
             }
             this.wasCandidate = candidate;
             this.previousBestShift = this.bestShift;
@@ -266,7 +266,7 @@ namespace Updater {
             {
                 return -1;
             }
-            int matchSlot = this.matchFrame / 5;
+            int matchSlot = this.matchFrame / FramesPerSlot;
             if (this.lastJumpSlot >= 0 && (matchSlot >= this.lastJumpSlot || slotIndex - this.lastJumpSlot < 20))
             {
                 return -1;
@@ -285,7 +285,7 @@ namespace Updater {
             for (int i = matchSlot - 5; i <= matchSlot; i++)
             {
                 BeatSlot slot = this.slots[i % this.slots.Length];
-                if (slot.Index != i || slot.Chord < 0 || ChordKey(slot.Chord) != sourceRoot || slot.KeyTime > (double)(matchSlot - 5))
+                if (slot.Index != i || slot.Chord < 0 || ChordKey(slot.Chord) != sourceRoot || slot.KeyTime > matchSlot - 5)
                 {
                     return -1;
                 }
@@ -305,14 +305,14 @@ namespace Updater {
 
         private bool HasSupport(int fromRoot, int toRoot)
         {
-            int start = Math.Max(30, this.frameCount - 1200);
-            int end = this.frameCount - 60;
+            int start = Math.Max(30, this.frameCount - MaxLag);
+            int end = this.frameCount - MinLag;
             if (start > end)
             {
                 return false;
             }
             int activeFrames;
-            if (this.CountPeaks(0, out activeFrames) < 2 || activeFrames < 18 || this.CountPeaks(48, out activeFrames) < 3 || activeFrames < 18)
+            if (this.CountPeaks(FirstBandOffset, out activeFrames) < 2 || activeFrames < 18 || this.CountPeaks(ThirdBandOffset, out activeFrames) < 3 || activeFrames < 18)
             {
                 return false;
             }
@@ -321,11 +321,11 @@ namespace Updater {
             double bestScore = double.NegativeInfinity;
             for (int i = start; i <= end; i++)
             {
-                int slotIndex = i / 5;
+                int slotIndex = i / FramesPerSlot;
                 BeatSlot slot = this.slots[slotIndex % this.slots.Length];
-                if (slot.Index == slotIndex && slot.Chord >= 0 && ChordKey(slot.Chord) == fromRoot && !(slot.KeyTime > (double)(slotIndex - 2)))
+                if (slot.Index == slotIndex && slot.Chord >= 0 && ChordKey(slot.Chord) == fromRoot && !(slot.KeyTime > slotIndex - 2))
                 {
-                    double score = 0.6 * this.AverageSimilarity(this.frameCount, i, 0, 0) + 0.4 * this.AverageSimilarity(this.frameCount, i, 48, shift);
+                    double score = 0.6 * this.AverageSimilarity(this.frameCount, i, FirstBandOffset, 0) + 0.4 * this.AverageSimilarity(this.frameCount, i, ThirdBandOffset, shift);
                     if (score > bestScore)
                     {
                         bestScore = score;
@@ -342,14 +342,14 @@ namespace Updater {
 
         private bool MatchesAt(int currentFrame, int pastFrame, int shift, double minFirst, double minThird, double minFirstMargin, double minThirdMargin)
         {
-            double first = this.AverageSimilarity(currentFrame, pastFrame, 0, 0);
-            double third = this.AverageSimilarity(currentFrame, pastFrame, 48, shift);
-            return first >= minFirst && third >= minThird && first - this.AverageSimilarity(currentFrame, pastFrame, 0, shift) >= minFirstMargin && third - this.AverageSimilarity(currentFrame, pastFrame, 48, 0) >= minThirdMargin;
+            double first = this.AverageSimilarity(currentFrame, pastFrame, FirstBandOffset, 0);
+            double third = this.AverageSimilarity(currentFrame, pastFrame, ThirdBandOffset, shift);
+            return first >= minFirst && third >= minThird && first - this.AverageSimilarity(currentFrame, pastFrame, FirstBandOffset, shift) >= minFirstMargin && third - this.AverageSimilarity(currentFrame, pastFrame, ThirdBandOffset, 0) >= minThirdMargin;
         }
 
         internal int ProcessSlot(KeyTracker tracker, int slotIndex, int chord, double keyTime, bool allowJump, int fallback)
         {
-            if (this.frameCount == 0 || this.frameCount != slotIndex * 5)
+            if (this.frameCount == 0 || this.frameCount != slotIndex * FramesPerSlot)
             {
                 return fallback;
             }
