@@ -95,17 +95,17 @@ namespace Updater
 
 		private bool IsRecent(ChromaFrame frame)
 		{
-			return frame.Time >= (double)Math.Max(0, GetFrameCount() - 3) + 0.32 - 1E-07;
+			return frame.Time >= Math.Max(0, GetFrameCount() - 3) + 0.32 - 1E-07;
 		}
 
 		private bool IsInLongWindow(ChromaFrame frame)
 		{
-			return frame.Time >= (double)Math.Max(0, GetFrameCount() - 8) + 0.32 - 1E-07;
+			return frame.Time >= Math.Max(0, GetFrameCount() - 8) + 0.32 - 1E-07;
 		}
 
 		private bool IsExpired(ChromaFrame frame)
 		{
-			return frame.Time < (double)GetFrameCount() + 1.0 - 8.0;
+			return frame.Time < GetFrameCount() + 1.0 - 8.0;
 		}
 
 		private double Magnitude(int bin)
@@ -153,7 +153,7 @@ namespace Updater
 				}
 				return -1;
 			}
-			double elapsed = (double)GetFrameCount() - lastChangeTime;
+			double elapsed = GetFrameCount() - lastChangeTime;
 			double keyGain = keyProfile[candidate] - keyProfile[current];
 			int newNotes = 0;
 			for (int pitch = 0; pitch < 12; pitch++)
@@ -172,7 +172,7 @@ namespace Updater
 				return recentScore.BassIndex;
 			}
 			int required = ((newNotes == 1) ? 2 : ((newNotes < 4) ? 3 : 4));
-			if (confirmCount < required || !(elapsed >= (double)((newNotes != 1) ? 5 : 3)))
+			if (confirmCount < required || !(elapsed >= ((newNotes != 1) ? 5 : 3)))
 			{
 				return -1;
 			}
@@ -188,7 +188,7 @@ namespace Updater
 			SetStableBassIndex(-1);
 			sampleRate = rate;
 			decimation = Math.Max(1, sampleRate / 11025);
-			double effectiveRate = (double)sampleRate / (double)decimation;
+			double effectiveRate = (double)sampleRate / decimation;
 			windowLength = (int)Math.Round(0.32 * effectiveRate);
 			hopLength = (int)Math.Round(0.16 * effectiveRate);
 			fftSize = 1;
@@ -204,12 +204,12 @@ namespace Updater
 			fftImag = new double[fftSize];
 			for (int i = 0; i < windowLength; i++)
 			{
-				window[i] = 0.5 - 0.5 * Math.Cos(Math.PI * 2.0 * (double)i / (double)(windowLength - 1));
+				window[i] = 0.5 - 0.5 * Math.Cos(Math.PI * 2.0 * i / (windowLength - 1));
 			}
 			for (int i = 0; i < twiddleReal.Length; i++)
 			{
-				twiddleReal[i] = Math.Cos(Math.PI * 2.0 * (double)i / (double)fftSize);
-				twiddleImag[i] = 0.0 - Math.Sin(Math.PI * 2.0 * (double)i / (double)fftSize);
+				twiddleReal[i] = Math.Cos(Math.PI * 2.0 * i / fftSize);
+				twiddleImag[i] = 0.0 - Math.Sin(Math.PI * 2.0 * i / fftSize);
 			}
 			for (int i = 1; i < fftSize; i++)
 			{
@@ -217,10 +217,10 @@ namespace Updater
 			}
 			for (int note = 0; note < noteBins.Length; note++)
 			{
-				double bin = 440.0 * Math.Pow(2.0, (double)(note + 28 - 69) / 12.0) * (double)fftSize / effectiveRate;
+				double bin = 440.0 * Math.Pow(2.0, (note + 28 - 69) / 12.0) * fftSize / effectiveRate;
 				noteBins[note] = (int)Math.Round(bin);
-				lowerBins[note] = (int)Math.Round(bin * Math.Pow(2.0, -0.08333333333333333));
-				upperBins[note] = (int)Math.Round(bin * Math.Pow(2.0, 0.08333333333333333));
+				lowerBins[note] = (int)Math.Round(bin * Math.Pow(2.0, -1.0 / 12.0));
+				upperBins[note] = (int)Math.Round(bin * Math.Pow(2.0, 1.0 / 12.0));
 			}
 		}
 
@@ -235,7 +235,7 @@ namespace Updater
 				{
 					sum += samples[offset + i * decimation + j];
 				}
-				fftReal[bitReverse[i]] = (double)sum / (double)decimation * window[i];
+				fftReal[bitReverse[i]] = (double)sum / decimation * window[i];
 			}
 			for (int size = 2; size <= fftSize; size *= 2)
 			{
@@ -260,7 +260,7 @@ namespace Updater
 				}
 			}
 			ChromaFrame frame = new ChromaFrame();
-			frame.Time = (double)(consumedSamples + offset + (long)windowLength * (long)decimation) / (double)sampleRate;
+			frame.Time = (double)(consumedSamples + offset + (long)windowLength * decimation) / sampleRate;
 			frame.Chroma = new float[24];
 			for (int note = 0; note < noteBins.Length; note++)
 			{
@@ -291,7 +291,7 @@ namespace Updater
 				for (int i = 0; i < 24; i++)
 				{
 					input[i] += frame.Chroma[i];
-					if (frame.Time > (double)(GetFrameCount() - 2))
+					if (frame.Time > GetFrameCount() - 2)
 					{
 						input[24 + i] += frame.Chroma[i];
 					}
@@ -310,21 +310,21 @@ namespace Updater
 				}
 			}
 			float[] probabilities = new float[25];
-			float[] hiddenSum = new float[48];
+			float[] hiddenSum = new float[HiddenUnits];
 			int outputWeights = 2352;
 			int outputBias = 2544;
 			for (int shift = 0; shift < 12; shift++)
 			{
-				float[] hidden = new float[48];
+				float[] hidden = new float[HiddenUnits];
 				for (int j = 0; j < 48; j++)
 				{
 					float value = (float)input[j - j % 12 + (j % 12 + shift) % 12];
-					for (int k = 0; k < 48; k++)
+					for (int k = 0; k < HiddenUnits; k++)
 					{
-						hidden[k] += value * weights[j * 48 + k];
+						hidden[k] += value * weights[j * HiddenUnits + k];
 					}
 				}
-				for (int k = 0; k < 48; k++)
+				for (int k = 0; k < HiddenUnits; k++)
 				{
 					float activation = (float)Math.Tanh(hidden[k] + weights[2304 + k]);
 					hiddenSum[k] += activation;
@@ -334,7 +334,7 @@ namespace Updater
 				probabilities[shift] += weights[outputBias];
 				probabilities[12 + shift] += weights[outputBias + 1];
 			}
-			for (int k = 0; k < 48; k++)
+			for (int k = 0; k < HiddenUnits; k++)
 			{
 				probabilities[24] += hiddenSum[k] / 12f * weights[outputWeights + 4 * k + 2];
 			}
@@ -372,7 +372,7 @@ namespace Updater
 				}
 				else
 				{
-					runnerUp = Math.Max(runnerUp, (double)combined);
+					runnerUp = Math.Max(runnerUp, combined);
 				}
 			}
 			score.Margin = score.Score - runnerUp;
@@ -406,7 +406,7 @@ namespace Updater
 				}
 				using (BinaryReader reader = new BinaryReader(stream))
 				{
-					if (reader.ReadUInt32() != 827540551u || reader.ReadInt32() != 49 || reader.ReadInt32() != 48)
+					if (reader.ReadUInt32() != 827540551u || reader.ReadInt32() != 49 || reader.ReadInt32() != HiddenUnits)
 					{
 						throw new InvalidDataException(StringTable.mn());
 					}
@@ -498,7 +498,7 @@ namespace Updater
 					for (int j = 0; j < 12; j++)
 					{
 						totals[j] += frame.Chroma[band + j];
-						bandEnergy += (double)frame.Chroma[band + j];
+						bandEnergy += frame.Chroma[band + j];
 					}
 				}
 				for (int key = 0; key < 12; key++)
