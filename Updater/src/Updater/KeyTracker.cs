@@ -491,9 +491,9 @@ namespace Updater {
 		}
 		void TrackKey(int chord, double keyTime) {
 			int key=chord<0 ? -1 : ChordKey(chord);
-			bool gap=recentProfile!=null&&lastTrackedBlock>=0&&(blockCount!=lastTrackedBlock+0&&blockCount!=lastTrackedBlock+1);
+			bool gap=recentProfile!=null&&lastTrackedBlock>=0&&(blockCount!=lastTrackedBlock&&blockCount!=lastTrackedBlock+1);
 			if(gap||key!=currentKey) {
-				ResetKey(key, gap?Math.Max(keyTime, (double)blockCount):keyTime);
+				ResetKey(key, gap?Math.Max(keyTime, blockCount):keyTime);
 			}
 			if(recentProfile==null||blockCount==lastTrackedBlock) {
 				return;
@@ -639,8 +639,7 @@ namespace Updater {
 			}
 			int relative=(bestKey+9)%12;
 			double difference=TonicStrength(longProfile, relative)-TonicStrength(longProfile, bestKey);
-			int chosen=difference>.025||(Math.Abs(difference)<=.025&&chord>=12) ? 12+relative : bestKey;
-			return chosen;
+			return difference>.025||(Math.Abs(difference)<=.025&&chord>=12) ? 12+relative : bestKey;
 		}
 		internal int SelectChord(int chord, int keyChord, double keyTime, bool allowChange) {
 			if(chord<-1||chord>=24||keyChord<-1||keyChord>=24) {
