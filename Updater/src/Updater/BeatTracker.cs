@@ -296,7 +296,7 @@ namespace Updater {
             }
             int targetRoot = (sourceRoot + this.bestShift) % 12;
             int currentRoot = ChordKey(chord);
-            if (strongCount < 2 || targetRoot == currentRoot || !tracker.IsPivotChord(currentRoot, targetRoot))
+            if (strongCount < 2 || targetRoot == currentRoot || !tracker.ConfirmsKeyChange(currentRoot, targetRoot))
             {
                 return -1;
             }
@@ -360,7 +360,7 @@ namespace Updater {
                     Index = slotIndex,
                     Chord = chord,
                     KeyTime = keyTime,
-                    Strong = (chord >= 0 && tracker.IsDominantChord(ChordKey(chord)))
+                    Strong = (chord >= 0 && tracker.IsClearlyInKey(ChordKey(chord)))
                 };
                 this.lastStoredSlot = slotIndex;
             }

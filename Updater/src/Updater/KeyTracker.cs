@@ -25,7 +25,7 @@ namespace Updater {
 		int lastTrackedBlock=-1, currentKey=-1;
 		ChromaProfile recentProfile, longProfile;
 		int blockCount;
-		int[] bassMasks;
+		int[] melodyMasks;
 		readonly Queue<bool> confirmations=new();
 		readonly int[] toneHits=new int[12], modulationVotes=new int[12], candidateMasks=new int[12], previousCandidateMasks=new int[12];
 		readonly double[] rootHistory=new double[12], chordHistory=new double[24];
@@ -85,11 +85,11 @@ namespace Updater {
 			int start=Math.Max(0, history.Length-15);
 			recentProfile=BuildProfile(history, start);
 			longProfile=BuildProfile(history, 0);
-			bassMasks=new int[(history.Length-start)/5];
+			melodyMasks=new int[(history.Length-start)/5];
 			for(int i=start;i<history.Length;i++) {
 				for(int pitch=0;pitch<12;pitch++) {
 					if(history[i][36+pitch]>0) {
-						bassMasks[(i-start)/5]|=(1<<pitch);
+						melodyMasks[(i-start)/5]|=(1<<pitch);
 					}
 				}
 			}
@@ -258,30 +258,30 @@ namespace Updater {
 			}
 			int frameCount=Math.Max(1, profile.ActiveFrames);
 			for(int i=0;i<24;i++) {
-				profile.KeyProfile[i]=sums[48+i]/frameCount;
+				profile.ChordRates[i]=sums[48+i]/frameCount;
 			}
 			for(int i=0;i<12;i++) {
 				profile.RootStrength[i]=sums[i]/bandTotals[0];
 				profile.ModeStrength[i]=.6*(sums[i+12]/bandTotals[1])+.4*(sums[i+24]/bandTotals[2]);
-				profile.BassStrength[i]=sums[i+36]/frameCount;
-				if(profile.BassStrength[i]>=.055||profile.ModeStrength[i]>=.085||profile.RootStrength[i]>=.12) {
-					profile.ChordRootMask|=(1<<i);
+				profile.MelodyRate[i]=sums[i+36]/frameCount;
+				if(profile.MelodyRate[i]>=.055||profile.ModeStrength[i]>=.085||profile.RootStrength[i]>=.12) {
+					profile.PresentPitchMask|=(1<<i);
 				}
 				if(sums[i+36]>=2||profile.ModeStrength[i]>=.095||profile.RootStrength[i]>=.14) {
-					profile.StrongFrames++;
+					profile.StrongPitches++;
 				}
-				if((profile.KeyProfile[i]+profile.KeyProfile[i+12])*profile.ActiveFrames>=2) {
-					profile.SustainedFrames++;
+				if((profile.ChordRates[i]+profile.ChordRates[i+12])*profile.ActiveFrames>=2) {
+					profile.RepeatedChordRoots++;
 				}
 				if(sums[i+72]>=2) {
-					profile.CadenceFrames++;
+					profile.RepeatedBassNotes++;
 				}
 			}
 			for(int key=0;key<12;key++) {
 				for(int pitch=0;pitch<12;pitch++) {
-					profile.ChordScores[key]+=scaleTemplates[key][pitch]*(.4*profile.BassStrength[pitch]+.3*profile.ModeStrength[pitch]+.17*profile.RootStrength[pitch]);
+					profile.KeyScores[key]+=scaleTemplates[key][pitch]*(.4*profile.MelodyRate[pitch]+.3*profile.ModeStrength[pitch]+.17*profile.RootStrength[pitch]);
 				}
-				profile.ChordScores[key]+=.13*Dot(keyChordTemplates[key], profile.KeyProfile);
+				profile.KeyScores[key]+=.13*Dot(keyChordTemplates[key], profile.ChordRates);
 			}
 			return profile;
 		}
@@ -304,12 +304,12 @@ namespace Updater {
 			return mask;
 		}
 		sealed class ChromaProfile {
-			internal int ActiveFrames, StrongFrames, SustainedFrames, CadenceFrames, ChordRootMask;
-			internal double[] RootStrength=new double[12], ModeStrength=new double[12], BassStrength=new double[12], KeyProfile=new double[24], ChordScores=new double[12];
+			internal int ActiveFrames, StrongPitches, RepeatedChordRoots, RepeatedBassNotes, PresentPitchMask;
+			internal double[] RootStrength=new double[12], ModeStrength=new double[12], MelodyRate=new double[12], ChordRates=new double[24], KeyScores=new double[12];
 		}
 		sealed class ChordTransition {
-			internal int GainedMask, LostMask, GainedBassHits;
-			internal double GainedWeight, LostWeight, ProfileDelta, RootDelta, KeyDelta, BassDelta;
+			internal int GainedMask, LostMask, GainedMelodyHits;
+			internal double GainedWeight, LostWeight, ProfileDelta, RootDelta, ChordDelta, MelodyDelta;
 		}
 		ChordTransition Transition(int fromKey, int toKey) {
 			var transition=new ChordTransition();
@@ -317,49 +317,49 @@ namespace Updater {
 				int delta=scaleTemplates[toKey][pitch]-scaleTemplates[fromKey][pitch];
 				if(delta>0) {
 					transition.GainedMask|=(1<<pitch);
-					transition.GainedWeight+=recentProfile.BassStrength[pitch];
+					transition.GainedWeight+=recentProfile.MelodyRate[pitch];
 				}
 				if(delta<0) {
 					transition.LostMask|=(1<<pitch);
-					transition.LostWeight+=recentProfile.BassStrength[pitch];
+					transition.LostWeight+=recentProfile.MelodyRate[pitch];
 				}
 				transition.ProfileDelta+=delta*recentProfile.ModeStrength[pitch];
 				transition.RootDelta+=delta*recentProfile.RootStrength[pitch];
-				transition.BassDelta+=delta*longProfile.BassStrength[pitch];
+				transition.MelodyDelta+=delta*longProfile.MelodyRate[pitch];
 			}
 			for(int chord=0;chord<24;chord++) {
-				transition.KeyDelta+=(keyChordTemplates[toKey][chord]-keyChordTemplates[fromKey][chord])*recentProfile.KeyProfile[chord];
+				transition.ChordDelta+=(keyChordTemplates[toKey][chord]-keyChordTemplates[fromKey][chord])*recentProfile.ChordRates[chord];
 			}
-			foreach(int mask in bassMasks) {
+			foreach(int mask in melodyMasks) {
 				if((mask&transition.GainedMask)!=0) {
-					transition.GainedBassHits++;
+					transition.GainedMelodyHits++;
 				}
 			}
 			return transition;
 		}
 		bool SupportsModulation(int fromKey, int toKey, bool strict) {
-			if(recentProfile.ActiveFrames<8||longProfile.ActiveFrames<13||longProfile.StrongFrames<4) {
+			if(recentProfile.ActiveFrames<8||longProfile.ActiveFrames<13||longProfile.StrongPitches<4) {
 				return false;
 			}
 			var transition=Transition(fromKey, toKey);
 			if(transition.LostWeight>=.13&&transition.LostWeight>=.7*transition.GainedWeight) {
 				return false;
 			}
-			if(longProfile.SustainedFrames<2&&longProfile.CadenceFrames<2) {
+			if(longProfile.RepeatedChordRoots<2&&longProfile.RepeatedBassNotes<2) {
 				return false;
 			}
-			bool evidence=transition.ProfileDelta>=.027||transition.RootDelta>=.055||transition.KeyDelta>=.125;
+			bool evidence=transition.ProfileDelta>=.027||transition.RootDelta>=.055||transition.ChordDelta>=.125;
 			bool large=BitCount(transition.GainedMask)>=3;
-			double recentGain=recentProfile.ChordScores[toKey]-recentProfile.ChordScores[fromKey];
-			double longGain=longProfile.ChordScores[toKey]-longProfile.ChordScores[fromKey];
+			double recentGain=recentProfile.KeyScores[toKey]-recentProfile.KeyScores[fromKey];
+			double longGain=longProfile.KeyScores[toKey]-longProfile.KeyScores[fromKey];
 			if(strict) {
-				return longProfile.StrongFrames>=5&&transition.GainedBassHits>=2
-					&&transition.GainedWeight-transition.LostWeight>=.15&&transition.BassDelta>=.07
+				return longProfile.StrongPitches>=5&&transition.GainedMelodyHits>=2
+					&&transition.GainedWeight-transition.LostWeight>=.15&&transition.MelodyDelta>=.07
 					&&recentGain>=(large?.15:.105)&&longGain>=(large?.085:.05)
 					&&evidence;
 			}
-			bool support=(transition.GainedBassHits>=2&&transition.GainedWeight-transition.LostWeight>=.06)
-				||transition.KeyDelta>=.22||(transition.ProfileDelta>=.06&&transition.RootDelta>=.075);
+			bool support=(transition.GainedMelodyHits>=2&&transition.GainedWeight-transition.LostWeight>=.06)
+				||transition.ChordDelta>=.22||(transition.ProfileDelta>=.06&&transition.RootDelta>=.075);
 			return support&&evidence
 				&&recentGain>=(large?.095:.045)&&longGain>=(large?.025:.005);
 		}
@@ -385,15 +385,15 @@ namespace Updater {
 			}
 			var scores=new double[12];
 			for(int i=0;i<12;i++) {
-				scores[i]=.58*recentProfile.ChordScores[i]+.42*longProfile.ChordScores[i];
+				scores[i]=.58*recentProfile.KeyScores[i]+.42*longProfile.KeyScores[i];
 			}
 			int best=ArgMax(scores, 0, 12, out double bestScore, out double secondScore);
 			if(best==key||bestScore-secondScore<.025||!SupportsModulation(key, best, true)) {
 				return -1;
 			}
 			int relative=(best+9)%12;
-			double major=.65*longProfile.RootStrength[best]+.35*(longProfile.KeyProfile[best]+longProfile.KeyProfile[best+12]);
-			double minor=.65*longProfile.RootStrength[relative]+.35*(longProfile.KeyProfile[relative]+longProfile.KeyProfile[relative+12]);
+			double major=.65*longProfile.RootStrength[best]+.35*(longProfile.ChordRates[best]+longProfile.ChordRates[best+12]);
+			double minor=.65*longProfile.RootStrength[relative]+.35*(longProfile.ChordRates[relative]+longProfile.ChordRates[relative+12]);
 			return minor>major+.025||(Math.Abs(minor-major)<=.025&&chord>=12)
 				?12+relative : best;
 		}
@@ -419,21 +419,21 @@ namespace Updater {
 				Array.Clear(array, 0, array.Length);
 			}
 		}
-		internal bool IsDominantChord(int key) {
+		internal bool IsClearlyInKey(int key) {
 			var profile=recentProfile;
 			int[] scale=scaleTemplates[key];
-			double bass=profile.BassStrength.Sum();
-			return profile.ActiveFrames>=9&&profile.StrongFrames>=4
-				&&(longProfile.SustainedFrames>=2||longProfile.CadenceFrames>=2)
-				&&profile.ChordScores[key]>=profile.ChordScores.Max()-.042
-				&&longProfile.ChordScores[key]>=longProfile.ChordScores.Max()-.055
+			double melody=profile.MelodyRate.Sum();
+			return profile.ActiveFrames>=9&&profile.StrongPitches>=4
+				&&(longProfile.RepeatedChordRoots>=2||longProfile.RepeatedBassNotes>=2)
+				&&profile.KeyScores[key]>=profile.KeyScores.Max()-.042
+				&&longProfile.KeyScores[key]>=longProfile.KeyScores.Max()-.055
 				&&Dot(scale, profile.ModeStrength)>=.72&&Dot(scale, profile.RootStrength)>=.62
-				&&(bass<.15||Dot(scale, profile.BassStrength)>=.77*bass);
+				&&(melody<.15||Dot(scale, profile.MelodyRate)>=.77*melody);
 		}
 		void ConfirmKey() {
 			var profile=recentProfile;
 			int[] scale=scaleTemplates[currentKey];
-			bool confirmed=IsDominantChord(currentKey);
+			bool confirmed=IsClearlyInKey(currentKey);
 			if(confirmations.Count==4) {
 				confirmations.Dequeue();
 			}
@@ -444,16 +444,16 @@ namespace Updater {
 			confirmedCount++;
 			int rival=currentKey!=0?0:1;
 			for(int i=0;i<12;i++) {
-				if(scale[i]!=0&&(profile.ChordRootMask&(1<<i))!=0) {
+				if(scale[i]!=0&&(profile.PresentPitchMask&(1<<i))!=0) {
 					toneHits[i]++;
 				}
 				rootHistory[i]=.82*rootHistory[i]+profile.RootStrength[i];
-				if(i!=currentKey&&longProfile.ChordScores[i]>longProfile.ChordScores[rival]) {
+				if(i!=currentKey&&longProfile.KeyScores[i]>longProfile.KeyScores[rival]) {
 					rival=i;
 				}
 			}
 			for(int i=0;i<24;i++) {
-				chordHistory[i]=.82*chordHistory[i]+profile.KeyProfile[i];
+				chordHistory[i]=.82*chordHistory[i]+profile.ChordRates[i];
 			}
 			bool distinct=false;
 			for(int i=0;i<12;i++) {
@@ -472,20 +472,20 @@ namespace Updater {
 		}
 		void UpdateCandidates() {
 			Array.Copy(candidateMasks, previousCandidateMasks, candidateMasks.Length);
-			profileDistance=Math.Max(Distance(recentProfile.RootStrength, rootHistory), Distance(recentProfile.KeyProfile, chordHistory));
-			double top=recentProfile.ChordScores.Max();
+			profileDistance=Math.Max(Distance(recentProfile.RootStrength, rootHistory), Distance(recentProfile.ChordRates, chordHistory));
+			double top=recentProfile.KeyScores.Max();
 			for(int key=0;key<12;key++) {
 				ChordTransition transition=Transition(currentKey, key);
-				candidateMasks[key]=recentProfile.ChordRootMask&transition.GainedMask;
-				bool bassSupport=transition.GainedWeight-transition.LostWeight>=.075&&transition.GainedBassHits>=2
-					&&(transition.ProfileDelta>=.03||transition.RootDelta>=.06||transition.KeyDelta>=.10);
-				bool profileSupport=transition.ProfileDelta>=.07&&(transition.RootDelta>=.065||transition.KeyDelta>=.18);
-				bool candidate=(key!=currentKey)&&recentProfile.ActiveFrames>=9&&recentProfile.StrongFrames>=4
+				candidateMasks[key]=recentProfile.PresentPitchMask&transition.GainedMask;
+				bool melodySupport=transition.GainedWeight-transition.LostWeight>=.075&&transition.GainedMelodyHits>=2
+					&&(transition.ProfileDelta>=.03||transition.RootDelta>=.06||transition.ChordDelta>=.10);
+				bool profileSupport=transition.ProfileDelta>=.07&&(transition.RootDelta>=.065||transition.ChordDelta>=.18);
+				bool candidate=(key!=currentKey)&&recentProfile.ActiveFrames>=9&&recentProfile.StrongPitches>=4
 					&&candidateMasks[key]!=0
-					&&recentProfile.ChordScores[key]>=top-.03
-					&&recentProfile.ChordScores[key]-recentProfile.ChordScores[currentKey]>=.055
+					&&recentProfile.KeyScores[key]>=top-.03
+					&&recentProfile.KeyScores[key]-recentProfile.KeyScores[currentKey]>=.055
 					&&transition.LostWeight<.14
-					&&(bassSupport||profileSupport);
+					&&(melodySupport||profileSupport);
 				modulationVotes[key]=candidate?modulationVotes[key]+1 : 0;
 			}
 		}
@@ -516,31 +516,31 @@ namespace Updater {
 			}
 			int key=ChordKey(result);
 			if(modulationVotes[key]<2
-				||longProfile.ChordScores[key]<longProfile.ChordScores.Max()-.018
-				||longProfile.ChordScores[key]-longProfile.ChordScores[currentKey]<.07) {
+				||longProfile.KeyScores[key]<longProfile.KeyScores.Max()-.018
+				||longProfile.KeyScores[key]-longProfile.KeyScores[currentKey]<.07) {
 				return -1;
 			}
 			ChordTransition transition=Transition(currentKey, key);
 			if(transition.GainedWeight-transition.LostWeight<-.035
-				||BitCount(longProfile.ChordRootMask&ScaleMask(key))<5
+				||BitCount(longProfile.PresentPitchMask&ScaleMask(key))<5
 				||BitCount(candidateMasks[key]|previousCandidateMasks[key])<(BitCount(transition.GainedMask)>=3?2:1)) {
 				return -1;
 			}
-			if((longProfile.SustainedFrames<2&&longProfile.CadenceFrames<2)||profileDistance<.19) {
+			if((longProfile.RepeatedChordRoots<2&&longProfile.RepeatedBassNotes<2)||profileDistance<.19) {
 				return -1;
 			}
 			return result;
 		}
-		internal bool IsPivotChord(int fromKey, int toKey) {
-			if(recentProfile.ActiveFrames<9||recentProfile.StrongFrames<4||recentProfile.ChordScores.Max()-recentProfile.ChordScores[toKey]>.045) {
+		internal bool ConfirmsKeyChange(int fromKey, int toKey) {
+			if(recentProfile.ActiveFrames<9||recentProfile.StrongPitches<4||recentProfile.KeyScores.Max()-recentProfile.KeyScores[toKey]>.045) {
 				return false;
 			}
 			int[] scale=scaleTemplates[toKey];
 			if(Dot(scale, recentProfile.ModeStrength)<.72) {
 				return false;
 			}
-			bool cadence=recentProfile.CadenceFrames>=2&&Dot(scale, recentProfile.RootStrength)>=.65;
-			bool sustained=recentProfile.SustainedFrames>=2&&Dot(keyChordTemplates[toKey], recentProfile.KeyProfile)>=.48;
+			bool cadence=recentProfile.RepeatedBassNotes>=2&&Dot(scale, recentProfile.RootStrength)>=.65;
+			bool sustained=recentProfile.RepeatedChordRoots>=2&&Dot(keyChordTemplates[toKey], recentProfile.ChordRates)>=.48;
 			if(!cadence&&!sustained) {
 				return false;
 			}
@@ -548,7 +548,7 @@ namespace Updater {
 			return transition.ProfileDelta>=.025||transition.GainedWeight-transition.LostWeight>=.045;
 		}
 		static double TonicStrength(ChromaProfile profile, int key) {
-			return .65*profile.RootStrength[key]+.35*(profile.KeyProfile[key]+profile.KeyProfile[key+12]);
+			return .65*profile.RootStrength[key]+.35*(profile.ChordRates[key]+profile.ChordRates[key+12]);
 		}
 		double KeyStrength(int key) {
 			return Math.Max(TonicStrength(longProfile, key), TonicStrength(longProfile, (key+9)%12));
@@ -564,7 +564,7 @@ namespace Updater {
 			lastKeyBlock=blockCount;
 			var scores=new double[12];
 			for(int i=0;i<12;i++) {
-				scores[i]=longProfile.ChordScores[i]+.1*KeyStrength(i);
+				scores[i]=longProfile.KeyScores[i]+.1*KeyStrength(i);
 			}
 			double top=scores.Max();
 			var relative=new double[12];
@@ -591,15 +591,15 @@ namespace Updater {
 			recentKeys.Enqueue(bestKey);
 		}
 		static bool Favors(ChromaProfile profile, int key, int other) {
-			double modeDelta=0, bassDelta=0, rootDelta=0;
+			double modeDelta=0, melodyDelta=0, rootDelta=0;
 			for(int pitch=0;pitch<12;pitch++) {
 				int delta=scaleTemplates[key][pitch]-scaleTemplates[other][pitch];
 				modeDelta+=delta*profile.ModeStrength[pitch];
-				bassDelta+=delta*profile.BassStrength[pitch];
+				melodyDelta+=delta*profile.MelodyRate[pitch];
 				rootDelta+=delta*profile.RootStrength[pitch];
 			}
-			rootDelta+=.5*(Dot(keyChordTemplates[key], profile.KeyProfile)-Dot(keyChordTemplates[other], profile.KeyProfile));
-			return modeDelta>=.035&&(bassDelta>=.045||rootDelta>=.075);
+			rootDelta+=.5*(Dot(keyChordTemplates[key], profile.ChordRates)-Dot(keyChordTemplates[other], profile.ChordRates));
+			return modeDelta>=.035&&(melodyDelta>=.045||rootDelta>=.075);
 		}
 		static bool IsFifthApart(int first, int second) {
 			int distance=Math.Abs(first-second);
@@ -630,9 +630,9 @@ namespace Updater {
 				return result;
 			}
 			if(recentKeys.Count!=3||recentKeys.Any((recent) => recent!=bestKey)
-				||recentProfile.ActiveFrames<10||longProfile.StrongFrames<5||Math.Max(longProfile.CadenceFrames, longProfile.SustainedFrames)<2
+				||recentProfile.ActiveFrames<10||longProfile.StrongPitches<5||Math.Max(longProfile.RepeatedBassNotes, longProfile.RepeatedChordRoots)<2
 				||!Favors(longProfile, bestKey, key)||!Favors(recentProfile, bestKey, key)
-				||recentProfile.ChordScores[bestKey]<recentProfile.ChordScores[key]+.035
+				||recentProfile.KeyScores[bestKey]<recentProfile.KeyScores[key]+.035
 				||(!Favors(longProfile, bestKey, secondKey)&&KeyStrength(bestKey)<KeyStrength(secondKey)+.055)
 			) {
 				return result;
