@@ -82,7 +82,7 @@ internal sealed class ChordDetector
             PrimaryLabel = (this.currentMode == 1 ? StringTable.LazyString44() : StringTable.LazyString45()),
             Secondary = StringTable.LoadText707(),
             SecondaryLabel = StringTable.GetString712(),
-            Threshold = confidence
+            Confidence = confidence
         };
     }
 

@@ -11,7 +11,7 @@ namespace Updater
         public string PrimaryLabel;
         public string Secondary;
         public string SecondaryLabel;
-        public double Threshold;
+        public double Confidence;
         public bool UseFirst;
         public bool UseSecond;
     }

@@ -126,7 +126,7 @@ namespace Updater
         private static CaptionInfo CreateCaption(int index, double confidence)
         {
             CaptionInfo caption = PlaybackController.CreateNote(index);
-            caption.Threshold = confidence;
+            caption.Confidence = confidence;
             return caption;
         }
     }

@@ -265,7 +265,7 @@ namespace Updater
             lookupClient.SetUpdateHandler(version =>
             {
                 if (closing) { return; }
-                playback.enabled = false;
+                playback.Enabled = false;
                 onUpdate(version);
                 ExitApplication();
             });
@@ -680,7 +680,7 @@ namespace Updater
             // The status priority is: no capture, then paused track, then the computed status,
             // then an idle text.
             statusLabel.Text = Localizer.Translate(audioCapture == null ? StringTable.LazyString54() : inactiveTrack != null ? StringTable.LazyString53() : (listening || caption != null) ? status : StringTable.LazyString52());
-            if (playback.enabled && playback.LastError != null && (listening || caption != null)) { statusLabel.Text += StringTable.LazyString49() + Localizer.Translate(StringTable.LazyString55()); }
+            if (playback.Enabled && playback.LastError != null && (listening || caption != null)) { statusLabel.Text += StringTable.LazyString49() + Localizer.Translate(StringTable.LazyString55()); }
             // The canvas redraws from the final label text; the last flag is true only while
             // listening without a committed match.
             canvas.ShowText(primaryLabel.Text, secondaryLabel.Text, statusLabel.Text, listening && activeMatch == null);
@@ -882,7 +882,7 @@ namespace Updater
                         PrimaryLabel = result.PrimaryLabel,
                         Secondary = StringTable.LoadText663(),
                         SecondaryLabel = suggestion.Primary == result.Primary && suggestion.PrimaryLabel == result.PrimaryLabel ? suggestion.SecondaryLabel : result.SecondaryLabel,
-                        Threshold = result.Threshold
+                        Confidence = result.Confidence
                     };
                 }
                 else
@@ -1045,7 +1045,7 @@ namespace Updater
             // choice.
             foreach (Skin candidate in SkinCatalog.Skins)
             {
-                ToolStripMenuItem item = new ToolStripMenuItem(candidate.FilePath) { Checked = ReferenceEquals(candidate, skin) };
+                ToolStripMenuItem item = new ToolStripMenuItem(candidate.DisplayName) { Checked = ReferenceEquals(candidate, skin) };
                 item.Click += (sender, e) =>
                 {
                     skin = candidate;
@@ -1090,14 +1090,14 @@ namespace Updater
 
         /// <summary>
         /// Creates the window with the layered extended style (WS_EX_LAYERED, 0x80000) unless the
-        /// overlay has fallen back to a window region, which its IsLayered reports as true.
+        /// overlay has fallen back to a window region, which its UsesRegionFallback reports as true.
         /// </summary>
         protected override CreateParams CreateParams
         {
             get
             {
                 CreateParams parameters = base.CreateParams;
-                if (overlay == null || !overlay.IsLayered())
+                if (overlay == null || !overlay.UsesRegionFallback())
                 {
                     parameters.ExStyle |= 0x80000;
                 }
@@ -1311,7 +1311,7 @@ namespace Updater
         {
             // Replies 1 and defers the exit with BeginInvoke, so the message returns before the
             // form closes.
-            if (m.Msg == Program.ReactivateMessageId && Program.ReactivateMessageId != 0)
+            if (m.Msg == Program.CloseMessageId && Program.CloseMessageId != 0)
             {
                 m.Result = new IntPtr(1);
                 BeginInvoke(new Action(ExitApplication));
@@ -1460,12 +1460,12 @@ namespace Updater
         {
             if (!alignmentEnabled || lookupClient.HasUnlockedResult || (currentCaption == null && activeMatch == null) || source.TotalSeconds < 16 || source.TotalSeconds - lastAlignmentTime < 2) { return; }
             SampleSnapshot snapshot = source.LongSnapshot();
-            // The snapshot's WindowSize counts samples per second, so at 44,100 it needs 705,600
+            // The snapshot's SampleRate counts samples per second, so at 44,100 it needs 705,600
             // samples for 16 s.
-            if (snapshot == null || snapshot.Samples.Length < snapshot.WindowSize * 16) { return; }
-            // The snapshot's Average is used as the source time of this pass, for the throttle and
+            if (snapshot == null || snapshot.Samples.Length < snapshot.SampleRate * 16) { return; }
+            // The snapshot's Seconds is used as the source time of this pass, for the throttle and
             // the staleness check.
-            lastAlignmentTime = snapshot.Average;
+            lastAlignmentTime = snapshot.Seconds;
             int version = captionVersion;
             MatchSnapshot match = activeMatch;
             CaptionInfo caption = currentCaption;
@@ -1477,7 +1477,7 @@ namespace Updater
                 float[] longWindow = TakeTail(snapshot, 16);
                 // Index 0 of the result is the 8-second fingerprint and index 1 the 16-second one.
                 float[] shortWindow = TakeTail(snapshot, 8);
-                Task<ChordEvidence[]> fingerprintTask = Task.Run(() => new[] { Fingerprint(shortWindow, snapshot.WindowSize), Fingerprint(longWindow, snapshot.WindowSize) });
+                Task<ChordEvidence[]> fingerprintTask = Task.Run(() => new[] { Fingerprint(shortWindow, snapshot.SampleRate), Fingerprint(longWindow, snapshot.SampleRate) });
                 // Gives up after 1.5 s; the late task is observed quietly and its result ignored.
                 Task finished = await Task.WhenAny(fingerprintTask, Task.Delay(1500));
                 if (finished != fingerprintTask)
@@ -1489,10 +1489,10 @@ namespace Updater
                 await fingerprintTask;
                 // The result is dropped if anything moved on while it ran, including a snapshot
                 // now more than 4 s behind the sampler.
-                if (closing || cts.IsCancellationRequested || !alignmentEnabled || lookupClient.HasUnlockedResult || version != captionVersion || sampler != source || !ReferenceEquals(source.CurrentFingerprinter, fingerprinter) || activeMatch != match || currentCaption != caption || !IsListening() || source.TotalSeconds - snapshot.Average > 4) { return; }
+                if (closing || cts.IsCancellationRequested || !alignmentEnabled || lookupClient.HasUnlockedResult || version != captionVersion || sampler != source || !ReferenceEquals(source.CurrentFingerprinter, fingerprinter) || activeMatch != match || currentCaption != caption || !IsListening() || source.TotalSeconds - snapshot.Seconds > 4) { return; }
                 fingerprintMs = stopwatch.Elapsed.TotalMilliseconds;
-                chordTracker.RememberCandidate(fingerprintTask.Result[0], snapshot.Average);
-                CaptionInfo detected = chordDetector.Detect(fingerprintTask.Result[0], fingerprintTask.Result[1], snapshot.Average);
+                chordTracker.RememberCandidate(fingerprintTask.Result[0], snapshot.Seconds);
+                CaptionInfo detected = chordDetector.Detect(fingerprintTask.Result[0], fingerprintTask.Result[1], snapshot.Seconds);
                 if (detected == null) { return; }
                 detected = playback.SelectNote(detected, StringTable.GetCachedString1334(), false, true);
                 // If playback refuses the detected caption, alignment restarts from the current
@@ -1522,7 +1522,7 @@ namespace Updater
         /// </summary>
         private static float[] TakeTail(SampleSnapshot snapshot, int seconds)
         {
-            int count = Math.Min(snapshot.Samples.Length, snapshot.WindowSize * seconds);
+            int count = Math.Min(snapshot.Samples.Length, snapshot.SampleRate * seconds);
             float[] tail = new float[count];
             Array.Copy(snapshot.Samples, snapshot.Samples.Length - count, tail, 0, count);
             return tail;
@@ -1697,7 +1697,7 @@ namespace Updater
 
             public double CapturedSeconds
             {
-                get { return capturedAudio.Average(); }
+                get { return capturedAudio.Seconds(); }
             }
 
             public SampleSnapshot RecentSnapshot()
@@ -1707,7 +1707,7 @@ namespace Updater
 
             public double TotalSeconds
             {
-                get { return totalAudio.Average(); }
+                get { return totalAudio.Seconds(); }
             }
 
             public SampleSnapshot LongSnapshot()

@@ -10,7 +10,7 @@ namespace Updater
         [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool PostMessage(IntPtr hWnd, int message, IntPtr wParam, IntPtr lParam);
 
         internal static readonly int ActivateMessageId = (int)RegisterWindowMessage(StringTable.LazyString1());
-        internal static readonly int ReactivateMessageId = (int)RegisterWindowMessage(StringTable.LazyString2());
+        internal static readonly int CloseMessageId = (int)RegisterWindowMessage(StringTable.LazyString2());
 
         [STAThread]
         static void Main(string[] args)

@@ -4,7 +4,7 @@ namespace Updater
 {
     /// <summary>
     /// Counts the seconds of audio added since the last Reset and keeps the latest 16 s of samples
-    /// for alignment tails. Add runs on the capture thread, Average and Snapshot on the UI thread.
+    /// for alignment tails. Add runs on the capture thread, Seconds and Snapshot on the UI thread.
     /// </summary>
     internal sealed class RollingAverager
     {
@@ -43,7 +43,7 @@ namespace Updater
             }
         }
 
-        public double Average()
+        public double Seconds()
         {
             lock (sync) { return seconds; }
         }
@@ -66,7 +66,7 @@ namespace Updater
                 int first = Math.Min(kept, ring.Length - start);
                 Array.Copy(ring, start, copy, 0, first);
                 Array.Copy(ring, 0, copy, first, kept - first);
-                return new SampleSnapshot { Samples = copy, WindowSize = rate, Average = seconds };
+                return new SampleSnapshot { Samples = copy, SampleRate = rate, Seconds = seconds };
             }
         }
     }

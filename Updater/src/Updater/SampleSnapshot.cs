@@ -7,7 +7,7 @@ namespace Updater
     internal sealed class SampleSnapshot
     {
         public float[] Samples;
-        public int WindowSize;
-        public double Average;
+        public int SampleRate;
+        public double Seconds;
     }
 }

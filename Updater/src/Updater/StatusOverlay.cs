@@ -15,7 +15,7 @@ namespace Updater {
         internal const int BlurRadius = 9;
 
         internal readonly string ThemeName;
-        internal readonly string FilePath;
+        internal readonly string DisplayName;
         internal readonly Color TintColor;
         internal readonly Color KeyColor;
         internal readonly float ScaleFactor;
@@ -31,7 +31,7 @@ namespace Updater {
         internal Skin(string themeName, string displayName, Color tintColor,
             float scaleFactor) {
             ThemeName = themeName;
-            this.FilePath = displayName;
+            this.DisplayName = displayName;
             TintColor = tintColor;
             ScaleFactor = scaleFactor;
         }
@@ -241,7 +241,7 @@ namespace Updater {
         private bool renderPending;
         private bool regionFallback;
 
-        internal bool IsLayered() {
+        internal bool UsesRegionFallback() {
             return regionFallback;
         }
 

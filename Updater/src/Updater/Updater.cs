@@ -437,7 +437,7 @@ namespace Updater
         private bool isPlaying;
         private bool isLocked;
         private string lastError;
-        public bool enabled = true;
+        public bool Enabled = true;
 
         internal PlaybackController(System.Action<string, string> applyNote, Func<long> clock)
         {
@@ -484,7 +484,7 @@ namespace Updater
 
         internal CaptionInfo SelectNote(CaptionInfo note, string source, bool lockSelection, bool automatic)
         {
-            if (!enabled) return null;
+            if (!Enabled) return null;
             int noteIndex = GetNoteIndex(note);
             int currentIndex = GetNoteIndex(CurrentNote);
             if (noteIndex < 0 && source != StringTable.LazyString57()) return null;
@@ -537,7 +537,7 @@ namespace Updater
 
         internal CaptionInfo RetryPending()
         {
-            if (pendingNote == null || !enabled || clock() < retryAt) return null;
+            if (pendingNote == null || !Enabled || clock() < retryAt) return null;
             CaptionInfo note = pendingNote;
             pendingNote = null;
             retryCount++;
