@@ -21,7 +21,7 @@ namespace Tests
                 TrackReader = token =>
                 {
                     read.Add(appId);
-                    return Task.FromResult(new SampleRecord { Title = "Song " + appId, Source = appId, IsActive = playing });
+                    return Task.FromResult(new SampleRecord { Title = "Song " + appId, AppId = appId, IsPlaying = playing });
                 },
             };
         }
@@ -35,14 +35,14 @@ namespace Tests
         public void PlayingKnownPlayerWinsOverPlayingUnknownAndPausedKnown()
         {
             var track = Pick(Entry("Spotify.exe", false), Entry("Foo.exe", true), Entry("cloudmusic.exe", true));
-            Assert.Equal("cloudmusic.exe", track.Source);
+            Assert.Equal("cloudmusic.exe", track.AppId);
         }
 
         [Fact]
         public void PlayingUnknownBeatsPausedKnownWhichIsNotRead()
         {
             var track = Pick(Entry("Spotify.exe", false), Entry("Foo.exe", true));
-            Assert.Equal("Foo.exe", track.Source);
+            Assert.Equal("Foo.exe", track.AppId);
             Assert.Equal(new[] { "Foo.exe" }, read);
         }
 
@@ -50,8 +50,8 @@ namespace Tests
         public void PausedKnownPlayerIsKeptAndPausedUnknownIsSkipped()
         {
             var track = Pick(Entry("Bar.exe", false), Entry("Spotify.exe", false));
-            Assert.Equal("Spotify.exe", track.Source);
-            Assert.False(track.IsActive);
+            Assert.Equal("Spotify.exe", track.AppId);
+            Assert.False(track.IsPlaying);
             Assert.DoesNotContain("Bar.exe", read);
         }
 
@@ -101,12 +101,12 @@ namespace Tests
                 Environment.SetEnvironmentVariable("GUADIAN_MEDIA_SESSIONS", path);
                 SampleRecord track = MediaSessionReader.ReadCurrentTrackAsync().Result;
                 Assert.Equal("Copper Lantern", track.Title);
-                Assert.Equal("Northbound Demo Band", track.Subtitle);
-                Assert.Equal("Spotify.exe", track.Source);
-                Assert.True(track.IsActive);
-                Assert.InRange(track.Minimum, 5, 214);
-                Assert.Equal(214, track.Maximum);
-                Assert.Null(track.Target);
+                Assert.Equal("Northbound Demo Band", track.Artist);
+                Assert.Equal("Spotify.exe", track.AppId);
+                Assert.True(track.IsPlaying);
+                Assert.InRange(track.Position, 5, 214);
+                Assert.Equal(214, track.Duration);
+                Assert.Null(track.PlatformOverride);
 
                 File.Delete(path);
                 Assert.Null(MediaSessionReader.ReadCurrentTrackAsync().Result);

@@ -325,7 +325,7 @@ namespace Updater
                     OnCaptureError(message);
                 }),
                 () => newSampler.Reset(captureSeconds));
-            audioCapture.SetSource(currentTrack?.Source);
+            audioCapture.SetSource(currentTrack?.AppId);
             // A failure to start goes through the same backoff as a runtime error.
             try { audioCapture.Start(); }
             catch (Exception ex) { OnCaptureError(ex.Message); }
@@ -406,7 +406,7 @@ namespace Updater
         {
             if (lookupClient.IsActive)
             {
-                LookupKey key = lookupClient.ResolveKey(track != null, track != null && track.IsActive, track == null ? null : track.Source, track == null ? null : track.Title, track == null ? null : track.Subtitle, track == null ? double.NaN : track.Minimum, track == null ? double.NaN : track.Maximum, track == null ? null : track.Target, track == null ? null : track.Notes);
+                LookupKey key = lookupClient.ResolveKey(track != null, track != null && track.IsPlaying, track == null ? null : track.AppId, track == null ? null : track.Title, track == null ? null : track.Artist, track == null ? double.NaN : track.Position, track == null ? double.NaN : track.Duration, track == null ? null : track.PlatformOverride, track == null ? null : track.ExternalId);
                 // A key change counts only if the key differs and either a stored result exists or
                 // the new key is non-null with Restarted or ExternalId set; only then are playback,
                 // matches and recognition wiped.
@@ -423,7 +423,7 @@ namespace Updater
             }
             // A paused track goes to inactiveTrack and UpdateTrack receives null, so recognition
             // treats it like no track while the display can still name it.
-            inactiveTrack = track != null && !track.IsActive ? track : null;
+            inactiveTrack = track != null && !track.IsPlaying ? track : null;
             UpdateTrack(inactiveTrack == null ? track : null);
         }
 
@@ -440,27 +440,27 @@ namespace Updater
             SampleRecord previous = currentTrack;
             // If the track disappears while a match is committed and audio is still heard, the
             // match is kept rather than reset.
-            bool keepMatch = track == null && inactiveTrack == null && previous != null && previous.IsActive && activeMatch != null && IsListening();
+            bool keepMatch = track == null && inactiveTrack == null && previous != null && previous.IsPlaying && activeMatch != null && IsListening();
             SampleRecord effective = track ?? inactiveTrack;
             // A retained match for another track is dropped; for the same track it takes on the
             // newer record when that one has an artist, so the subtitle stays filled in.
             if (retainedMatch != null && effective != null && !IsSameTrack(retainedMatch.Track, effective)) { retainedMatch = null; }
-            else if (retainedMatch != null && effective != null && !string.IsNullOrWhiteSpace(effective.Subtitle)) { retainedMatch.Track = effective; }
+            else if (retainedMatch != null && effective != null && !string.IsNullOrWhiteSpace(effective.Artist)) { retainedMatch.Track = effective; }
             // Some sessions report an empty subtitle for a moment; the previous subtitle is
             // carried over when title and source are the same, so TrackKey does not change and
             // recognition is not reset.
-            if (previous != null && track != null && string.IsNullOrWhiteSpace(track.Subtitle) && string.Equals(previous.Title, track.Title, StringComparison.OrdinalIgnoreCase) && string.Equals(previous.Source, track.Source, StringComparison.OrdinalIgnoreCase)) { track.Subtitle = previous.Subtitle; }
+            if (previous != null && track != null && string.IsNullOrWhiteSpace(track.Artist) && string.Equals(previous.Title, track.Title, StringComparison.OrdinalIgnoreCase) && string.Equals(previous.AppId, track.AppId, StringComparison.OrdinalIgnoreCase)) { track.Artist = previous.Artist; }
             bool trackChanged = !string.Equals(TrackKey(previous), TrackKey(track), StringComparison.OrdinalIgnoreCase);
-            bool activityChanged = previous != null && track != null && previous.IsActive != track.IsActive;
+            bool activityChanged = previous != null && track != null && previous.IsPlaying != track.IsPlaying;
             currentTrack = track;
             // The capture is told the current track's source on every update, including null when
             // no track is active.
-            audioCapture?.SetSource(track?.Source);
+            audioCapture?.SetSource(track?.AppId);
             if (trackChanged)
             {
                 // Cached track info is looked up only when the track changes and has a subtitle;
                 // without one it is cleared.
-                cachedTrackInfo = track == null || string.IsNullOrWhiteSpace(track.Subtitle) ? null : trackLookup.Find(track.Title, track.Subtitle);
+                cachedTrackInfo = track == null || string.IsNullOrWhiteSpace(track.Artist) ? null : trackLookup.Find(track.Title, track.Artist);
             }
             // Recognition restarts on a new track or a play/pause change, unless a committed match
             // is being kept.
@@ -474,7 +474,7 @@ namespace Updater
         /// </summary>
         private static string TrackKey(SampleRecord track)
         {
-            return track == null ? null : ((track.Title ?? StringTable.LazyString14()).Trim() + StringTable.LazyString28() + (track.Subtitle ?? StringTable.LazyString14()).Trim() + StringTable.LazyString28() + (track.Source ?? StringTable.LazyString14()).Trim());
+            return track == null ? null : ((track.Title ?? StringTable.LazyString14()).Trim() + StringTable.LazyString28() + (track.Artist ?? StringTable.LazyString14()).Trim() + StringTable.LazyString28() + (track.AppId ?? StringTable.LazyString14()).Trim());
         }
 
         /// <summary>
@@ -484,7 +484,7 @@ namespace Updater
         private static bool IsSameTrack(SampleRecord first, SampleRecord second)
         {
             if (first == null || second == null) { return false; }
-            return string.Equals((first.Title ?? StringTable.LazyString14()).Trim(), (second.Title ?? StringTable.LazyString14()).Trim(), StringComparison.OrdinalIgnoreCase) && string.Equals(first.Source, second.Source, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrWhiteSpace(first.Subtitle) || string.IsNullOrWhiteSpace(second.Subtitle) || string.Equals(first.Subtitle.Trim(), second.Subtitle.Trim(), StringComparison.OrdinalIgnoreCase));
+            return string.Equals((first.Title ?? StringTable.LazyString14()).Trim(), (second.Title ?? StringTable.LazyString14()).Trim(), StringComparison.OrdinalIgnoreCase) && string.Equals(first.AppId, second.AppId, StringComparison.OrdinalIgnoreCase) && (string.IsNullOrWhiteSpace(first.Artist) || string.IsNullOrWhiteSpace(second.Artist) || string.Equals(first.Artist.Trim(), second.Artist.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -507,7 +507,7 @@ namespace Updater
         /// </summary>
         private bool IsListening()
         {
-            return audioCapture != null && sampler != null && sampler.IsHearingSound() && (currentTrack == null || currentTrack.IsActive);
+            return audioCapture != null && sampler != null && sampler.IsHearingSound() && (currentTrack == null || currentTrack.IsPlaying);
         }
 
         /// <summary>
@@ -629,7 +629,7 @@ namespace Updater
                 }
                 caption = activeMatch != null ? activeMatch.Caption : (currentCaption ?? chordTracker.Analyze(sampler.CapturedSeconds));
             }
-            else if (activeMatch != null && currentTrack != null && currentTrack.IsActive) { caption = activeMatch.Caption; }
+            else if (activeMatch != null && currentTrack != null && currentTrack.IsPlaying) { caption = activeMatch.Caption; }
             if (listening)
             {
                 // A choice that PlaybackController had held back may be returned here and applied.
@@ -642,7 +642,7 @@ namespace Updater
             string status = caption == null ? StringTable.LazyString30() : caption.Secondary;
             // A stored result code is shown when the track is active and either the caption agrees
             // with it or the client resolves a slot.
-            bool resultShown = currentTrack != null && currentTrack.IsActive && lookupClient.CurrentResultCode >= 0 && (caption == null || PlaybackController.GetNoteIndex(caption) == lookupClient.CurrentResultCode || lookupClient.ResolveSlot(-1) >= 0);
+            bool resultShown = currentTrack != null && currentTrack.IsPlaying && lookupClient.CurrentResultCode >= 0 && (caption == null || PlaybackController.GetNoteIndex(caption) == lookupClient.CurrentResultCode || lookupClient.ResolveSlot(-1) >= 0);
             if (resultShown)
             {
                 CaptionInfo stored = PlaybackController.CreateNote(lookupClient.CurrentResultCode);
@@ -728,8 +728,8 @@ namespace Updater
         {
             int code = lookupClient.CurrentResultCode;
             if (code < 0 || lookupClient.ConfirmedSlot >= 0 || sampler == null) { return -1; }
-            double minimum = currentTrack?.Minimum ?? double.NaN;
-            if (lookupClient.IsSlowResponse(Math.Max(sampler.CapturedSeconds, elapsedSeconds), minimum)) { return code; }
+            double position = currentTrack?.Position ?? double.NaN;
+            if (lookupClient.IsSlowResponse(Math.Max(sampler.CapturedSeconds, elapsedSeconds), position)) { return code; }
             return chordTracker.FindNearestPitch(code, lastEvidence, sampler.CapturedSeconds, lookupClient.IsResultLocked);
         }
 
@@ -812,7 +812,7 @@ namespace Updater
             lastSelectionTrack = track;
             chordTracker.Reset();
             pendingFingerprinter = null;
-            activeMatch = retainedMatch != null && currentTrack != null && currentTrack.IsActive && IsSameTrack(retainedMatch.Track, currentTrack) ? retainedMatch : null;
+            activeMatch = retainedMatch != null && currentTrack != null && currentTrack.IsPlaying && IsSameTrack(retainedMatch.Track, currentTrack) ? retainedMatch : null;
             if (activeMatch != null) { currentCaption = activeMatch.Caption; }
             RestartAlignment();
         }
@@ -910,7 +910,7 @@ namespace Updater
                 if (string.IsNullOrEmpty(snapshot.Caption.Primary)) { snapshot.Caption.Secondary = StringTable.GetCachedString1332(); }
                 activeMatch = snapshot;
                 // Only a match made on an active track is retained across resets.
-                if (snapshot.Track != null && snapshot.Track.IsActive) { retainedMatch = snapshot; }
+                if (snapshot.Track != null && snapshot.Track.IsPlaying) { retainedMatch = snapshot; }
                 pendingFingerprinter = null;
                 // Alignment restarts when there was no caption before or the chord or label
                 // changed.
@@ -951,7 +951,7 @@ namespace Updater
             string text;
             if (track != null)
             {
-                text = string.Concat(currentTrack == null ? Localizer.Translate(StringTable.LazyString58()) : StringTable.LazyString14(), track.Title, string.IsNullOrEmpty(track.Subtitle) ? StringTable.LazyString14() : StringTable.LazyString49() + track.Subtitle, StringTable.LazyString28(), track.Source);
+                text = string.Concat(currentTrack == null ? Localizer.Translate(StringTable.LazyString58()) : StringTable.LazyString14(), track.Title, string.IsNullOrEmpty(track.Artist) ? StringTable.LazyString14() : StringTable.LazyString49() + track.Artist, StringTable.LazyString28(), track.AppId);
             }
             else
             {

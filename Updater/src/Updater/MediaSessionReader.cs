@@ -117,8 +117,8 @@ namespace Updater {
                 if (currentTrack == null || String.IsNullOrWhiteSpace(currentTrack.Title)) {
                     continue;
                 }
-                if (currentTrack.IsActive) {
-                    if (IsKnownPlayerApp(currentTrack.Source) || currentTrack.Target != null) {
+                if (currentTrack.IsPlaying) {
+                    if (IsKnownPlayerApp(currentTrack.AppId) || currentTrack.PlatformOverride != null) {
                         return currentTrack;
                     }
                     if (playingFallback == null) {
@@ -126,7 +126,7 @@ namespace Updater {
                     }
                     continue;
                 }
-                if (knownFallback == null && IsKnownPlayerApp(currentTrack.Source)) {
+                if (knownFallback == null && IsKnownPlayerApp(currentTrack.AppId)) {
                     knownFallback = currentTrack;
                 }
             }
@@ -160,25 +160,25 @@ namespace Updater {
                 var position = ReadPosition(session, playbackInfo, out var duration);
                 var track = new SampleRecord {
                     Title = mediaProperties.Title.Trim(),
-                    Subtitle = (mediaProperties.Artist ?? String.Empty).Trim(),
-                    Source = session.SourceAppUserModelId ?? String.Empty,
-                    IsActive = IsPlayingStatus(playbackInfo),
-                    Minimum = position,
-                    Maximum = duration,
+                    Artist = (mediaProperties.Artist ?? String.Empty).Trim(),
+                    AppId = session.SourceAppUserModelId ?? String.Empty,
+                    IsPlaying = IsPlayingStatus(playbackInfo),
+                    Position = position,
+                    Duration = duration,
                 };
                 // For a playing browser session, try to read the page address of the foreground window.
-                var processName = KeyFormatter.BrowserProcessName(track.Source);
-                if (processName != null && track.IsActive && track.Subtitle.Length > 0
+                var processName = KeyFormatter.BrowserProcessName(track.AppId);
+                if (processName != null && track.IsPlaying && track.Artist.Length > 0
                     && mediaProperties.PlaybackType != MediaPlaybackType.Video) {
                     var urlResult = await BrowserUrlReader.ReadBrowserUrlAsync(processName, track.Title, token).ConfigureAwait(false);
                     if (urlResult != null) {
-                        track.Target = urlResult.Item1;
-                        track.Notes = urlResult.Item2;
+                        track.PlatformOverride = urlResult.Item1;
+                        track.ExternalId = urlResult.Item2;
                     }
                 }
-                if (track.Target == null && !IsKnownPlayerApp(track.Source)
-                    && mediaProperties.PlaybackType == MediaPlaybackType.Music && track.Subtitle.Length > 0) {
-                    track.Target = StringTable.LazyString277();
+                if (track.PlatformOverride == null && !IsKnownPlayerApp(track.AppId)
+                    && mediaProperties.PlaybackType == MediaPlaybackType.Music && track.Artist.Length > 0) {
+                    track.PlatformOverride = StringTable.LazyString277();
                 }
                 return track;
             } catch (COMException) {

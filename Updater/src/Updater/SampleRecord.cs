@@ -3,12 +3,12 @@ namespace Updater
     internal sealed class SampleRecord
     {
         public string Title;
-        public string Subtitle;
-        public string Source;
-        public string Target;
-        public string Notes;
-        public bool IsActive;
-        public double Minimum = double.NaN;
-        public double Maximum = double.NaN;
+        public string Artist;
+        public string AppId;
+        public string PlatformOverride;
+        public string ExternalId;
+        public bool IsPlaying;
+        public double Position = double.NaN;
+        public double Duration = double.NaN;
     }
 }
