@@ -58,8 +58,8 @@ namespace Tests
         [Fact]
         public void KeyFormatterRules()
         {
-            Assert.Equal(KeyFormatter.NormalizeTitle("SPOTIFY.EXE"), KeyFormatter.NormalizeTitle("SpotifyAB.SpotifyMusic_zpdnekdrzrea0!Spotify"));
-            Assert.Equal("foo", KeyFormatter.NormalizeTitle(" Foo.EXE "));
+            Assert.Equal(KeyFormatter.NormalizePlatform("SPOTIFY.EXE"), KeyFormatter.NormalizePlatform("SpotifyAB.SpotifyMusic_zpdnekdrzrea0!Spotify"));
+            Assert.Equal("foo", KeyFormatter.NormalizePlatform(" Foo.EXE "));
             Assert.Equal("msedge", KeyFormatter.BrowserProcessName("MSEdge"));
             Assert.Null(KeyFormatter.BrowserProcessName("Spotify.exe"));
             Assert.True(KeyFormatter.IsReadableWindow("Copper Lantern - Google Chrome"));

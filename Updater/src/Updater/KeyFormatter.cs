@@ -43,7 +43,7 @@ namespace Updater
         /// Source key of a session's app id: the known player's name, else the app id trimmed,
         /// lower-cased and without ".exe"; null for a blank id.
         /// </summary>
-        internal static string NormalizeTitle(string appId)
+        internal static string NormalizePlatform(string appId)
         {
             if (string.IsNullOrWhiteSpace(appId))
             {

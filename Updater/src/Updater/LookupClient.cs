@@ -125,12 +125,12 @@ namespace Updater
             return false;
         }
 
-        internal LookupKey ResolveKey(bool changed, bool partial, string title, string artist, string album,
-            double position = double.NaN, double duration = double.NaN, string titleOverride = null, string externalId = null)
+        internal LookupKey ResolveKey(bool hasTrack, bool playing, string platform, string title, string artist,
+            double position = double.NaN, double duration = double.NaN, string platformOverride = null, string externalId = null)
         {
-            if (changed && !partial && currentKey != null && confirmedSlot >= 0)
+            if (hasTrack && !playing && currentKey != null && confirmedSlot >= 0)
             {
-                LookupKey carried = LookupKey.Create(title, artist, album, true, titleOverride ?? currentKey.Title);
+                LookupKey carried = LookupKey.Create(platform, title, artist, true, platformOverride ?? currentKey.Platform);
                 if (carried != null)
                 {
                     carried.ExternalId = externalId ?? currentKey.ExternalId;
@@ -143,24 +143,24 @@ namespace Updater
                 }
             }
 
-            bool reuse = !changed || partial && currentKey != null && string.IsNullOrWhiteSpace(album)
-                && currentKey.Title == LookupKey.ResolveTitle(title, titleOverride)
-                && string.Equals(currentKey.Artist, (artist ?? StringTable.LazyString14()).Trim(), StringComparison.OrdinalIgnoreCase);
+            bool reuse = !hasTrack || playing && currentKey != null && string.IsNullOrWhiteSpace(artist)
+                && currentKey.Platform == LookupKey.ResolvePlatform(platform, platformOverride)
+                && string.Equals(currentKey.Title, (title ?? StringTable.LazyString14()).Trim(), StringComparison.OrdinalIgnoreCase);
             if (currentKey != null && reuse && ++reuseCount < 3)
             {
                 return currentKey;
             }
             reuseCount = 0;
 
-            if (titleOverride == null && currentKey != null && currentKey.TitleKey != null && currentKey.TitleKey == KeyFormatter.NormalizeTitle(title)
-                && currentKey.Artist == (artist ?? StringTable.LazyString14()).Trim()
-                && currentKey.Album == (album ?? StringTable.LazyString14()).Trim())
+            if (platformOverride == null && currentKey != null && currentKey.PlatformKey != null && currentKey.PlatformKey == KeyFormatter.NormalizePlatform(platform)
+                && currentKey.Title == (title ?? StringTable.LazyString14()).Trim()
+                && currentKey.Artist == (artist ?? StringTable.LazyString14()).Trim())
             {
-                titleOverride = currentKey.Title;
+                platformOverride = currentKey.Platform;
                 externalId = currentKey.ExternalId;
             }
 
-            LookupKey key = LookupKey.Create(title, artist, album, partial, titleOverride);
+            LookupKey key = LookupKey.Create(platform, title, artist, playing, platformOverride);
             if (key != null)
             {
                 key.ExternalId = externalId;
@@ -174,7 +174,7 @@ namespace Updater
                 }
             }
 
-            if (partial && pendingCarry != null)
+            if (playing && pendingCarry != null)
             {
                 if (key != null && key.Identity == pendingCarry.Identity && position > 3d)
                 {
@@ -456,7 +456,7 @@ namespace Updater
                     }
                 }
 
-                string message = StringTable.LazyString282() + NormalizeField(key.Artist) + StringTable.LazyString28() + NormalizeField(key.Album);
+                string message = StringTable.LazyString282() + NormalizeField(key.Title) + StringTable.LazyString28() + NormalizeField(key.Artist);
                 using (var hmac = new HMACSHA256(secret))
                 {
                     return new Dictionary<string, object>
@@ -614,9 +614,9 @@ namespace Updater
                 }
                 var key = new LookupKey
                 {
-                    Title = (string)stored[StringTable.LazyString307()],
-                    Artist = (string)stored[StringTable.LazyString180()],
-                    Album = (string)stored[StringTable.LazyString181()],
+                    Platform = (string)stored[StringTable.LazyString307()],
+                    Title = (string)stored[StringTable.LazyString180()],
+                    Artist = (string)stored[StringTable.LazyString181()],
                     Id = (string)stored[StringTable.LazyString308()],
                     ExternalId = stored.ContainsKey(StringTable.LazyString309()) ? (string)stored[StringTable.LazyString309()] : null,
                     DurationMs = stored.ContainsKey(StringTable.LazyString310()) ? (int)stored[StringTable.LazyString310()] : 0
@@ -708,9 +708,9 @@ namespace Updater
         {
             var body = new Dictionary<string, object>
             {
-                { StringTable.LazyString307(), key.Title },
-                { StringTable.LazyString180(), key.Artist },
-                { StringTable.LazyString181(), key.Album },
+                { StringTable.LazyString307(), key.Platform },
+                { StringTable.LazyString180(), key.Title },
+                { StringTable.LazyString181(), key.Artist },
                 { StringTable.LazyString308(), key.Id }
             };
             if (key.ExternalId != null)

@@ -6,17 +6,17 @@ using System.Text;
 namespace Updater
 {
     /// <summary>
-    /// The playing track as the lookup service knows it. MainForm passes the player's app id as
-    /// the title, the song title as the artist and the performer as the album; a page address read
-    /// from a browser replaces the title (ResolveTitle).
+    /// The playing track as the lookup service knows it: the platform (the player's app id, or a
+    /// page address read from a browser in its place; ResolvePlatform), the song title and the
+    /// performer.
     /// </summary>
     internal sealed class LookupKey
     {
+        internal string Platform { get; set; }
+
         internal string Title { get; set; }
 
         internal string Artist { get; set; }
-
-        internal string Album { get; set; }
 
         internal string Id { get; set; }
 
@@ -24,10 +24,10 @@ namespace Updater
 
         internal int DurationMs { get; set; }
 
-        /// <summary>Normalized raw title (the app id), so a later key without a page address can reuse this one's.</summary>
-        internal string TitleKey { get; private set; }
+        /// <summary>Normalized raw platform (the app id), so a later key without a page address can reuse this one's.</summary>
+        internal string PlatformKey { get; private set; }
 
-        /// <summary>Resolved title, artist and album ignoring letter case; LookupClient passes the current key's title as the override to keep it.</summary>
+        /// <summary>Resolved platform, title and artist ignoring letter case; LookupClient passes the current key's platform as the override to keep it.</summary>
         internal string Identity { get; private set; }
 
         internal int CarriedCode { get; set; } = -1;
@@ -38,31 +38,31 @@ namespace Updater
 
         internal bool Restarted { get; set; }
 
-        internal static string ResolveTitle(string title, string titleOverride)
+        internal static string ResolvePlatform(string platform, string platformOverride)
         {
-            return (string.IsNullOrWhiteSpace(titleOverride) ? title ?? string.Empty : titleOverride).Trim();
+            return (string.IsNullOrWhiteSpace(platformOverride) ? platform ?? string.Empty : platformOverride).Trim();
         }
 
         /// <summary>
-        /// A key for a playing track; null when it is paused (playing is false) or has no title or
+        /// A key for a playing track; null when it is paused (playing is false) or has no platform or
         /// song title, i.e. when there is nothing to look up.
         /// </summary>
-        internal static LookupKey Create(string title, string artist, string album, bool playing, string titleOverride)
+        internal static LookupKey Create(string platform, string title, string artist, bool playing, string platformOverride)
         {
-            string resolved = ResolveTitle(title, titleOverride);
-            string song = (artist ?? string.Empty).Trim();
+            string resolved = ResolvePlatform(platform, platformOverride);
+            string song = (title ?? string.Empty).Trim();
             if (!playing || resolved.Length == 0 || song.Length == 0)
             {
                 return null;
             }
             var key = new LookupKey
             {
-                Title = resolved,
-                Artist = song,
-                Album = (album ?? string.Empty).Trim(),
-                TitleKey = KeyFormatter.NormalizeTitle(title)
+                Platform = resolved,
+                Title = song,
+                Artist = (artist ?? string.Empty).Trim(),
+                PlatformKey = KeyFormatter.NormalizePlatform(platform)
             };
-            key.Identity = (key.Title + "\n" + key.Artist + "\n" + key.Album).ToLowerInvariant();
+            key.Identity = (key.Platform + "\n" + key.Title + "\n" + key.Artist).ToLowerInvariant();
             using (SHA256 sha = SHA256.Create())
             {
                 byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(key.Identity));
