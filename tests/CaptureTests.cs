@@ -32,7 +32,7 @@ namespace Tests
                     // As MainForm drives it: called once a frame with the key shown so far; the first
                     // key comes from the opening's stable index, later ones from the returned change.
                     int change = recognizer.DetectChordChange(current, anchor);
-                    int found = current < 0 ? recognizer.GetStableBassIndex() : change;
+                    int found = current < 0 ? recognizer.GetStableChord() : change;
                     if (found < 0) { continue; }
                     if (current < 0) { firstAt = second; Assert.Equal(minor ? 14 : 0, found); }
                     else { Assert.True(!minor && second >= 24, "no change while the piece stays in its key"); changedAt = changedAt < 0 ? second : changedAt; }
@@ -52,7 +52,7 @@ namespace Tests
             for (int second = 0; second < 6; second++)
             {
                 recognizer.AddSamples(new float[Rate]);
-                Assert.Equal(-1, recognizer.GetStableBassIndex());
+                Assert.Equal(-1, recognizer.GetStableChord());
                 Assert.Equal(-1, recognizer.DetectChordChange(-1, 0));
             }
         }

@@ -67,7 +67,7 @@ namespace Updater
 
 		private int frameCount;
 
-		private int stableBassIndex;
+		private int stableChord;
 
 		private ChordScore recentScore;
 
@@ -83,14 +83,14 @@ namespace Updater
 			frameCount = value;
 		}
 
-		internal int GetStableBassIndex()
+		internal int GetStableChord()
 		{
-			return stableBassIndex;
+			return stableChord;
 		}
 
-		private void SetStableBassIndex(int value)
+		private void SetStableChord(int value)
 		{
-			stableBassIndex = value;
+			stableChord = value;
 		}
 
 		private bool IsRecent(ChromaFrame frame)
@@ -144,7 +144,7 @@ namespace Updater
 					confirmCount++;
 					if (confirmCount >= 2 && GetFrameCount() >= 2)
 					{
-						return recentScore.BassIndex;
+						return recentScore.Chord;
 					}
 				}
 				else
@@ -169,14 +169,14 @@ namespace Updater
 			confirmCount = (confirmed ? (confirmCount + 1) : 0);
 			if (fastConfirmCount >= 3 && elapsed >= 3.0)
 			{
-				return recentScore.BassIndex;
+				return recentScore.Chord;
 			}
 			int required = ((newNotes == 1) ? 2 : ((newNotes < 4) ? 3 : 4));
 			if (confirmCount < required || !(elapsed >= ((newNotes != 1) ? 5 : 3)))
 			{
 				return -1;
 			}
-			return recentScore.BassIndex;
+			return recentScore.Chord;
 		}
 
 		internal ChordRecognizer(int rate)
@@ -185,7 +185,7 @@ namespace Updater
 			{
 				throw new ArgumentOutOfRangeException(StringTable.LazyString120());
 			}
-			SetStableBassIndex(-1);
+			SetStableChord(-1);
 			sampleRate = rate;
 			decimation = Math.Max(1, sampleRate / 11025);
 			double effectiveRate = (double)sampleRate / decimation;
@@ -367,8 +367,8 @@ namespace Updater
 					runnerUp = Math.Max(runnerUp, score.Score);
 					score.Score = combined;
 					score.Root = root;
-					score.BassIndex = ((probabilities[root] >= probabilities[minor]) ? root : minor);
-					score.BassScore = probabilities[score.BassIndex];
+					score.Chord = ((probabilities[root] >= probabilities[minor]) ? root : minor);
+					score.ChordProbability = probabilities[score.Chord];
 				}
 				else
 				{
@@ -443,14 +443,14 @@ namespace Updater
 			Array.Copy(buffer, offset, pendingSamples, 0, pendingSamples.Length);
 			consumedSamples += offset;
 			SetFrameCount(GetFrameCount() + 1);
-			SetStableBassIndex(-1);
+			SetStableChord(-1);
 			if (GetFrameCount() <= 30)
 			{
 				ChordScore opening = Classify(frames);
-				int candidate = ((opening.IsConfident(0.8, 0.35, 0.1) && opening.BassScore >= 0.58 * opening.Score) ? opening.Root : (-1));
+				int candidate = ((opening.IsConfident(0.8, 0.35, 0.1) && opening.ChordProbability >= 0.58 * opening.Score) ? opening.Root : (-1));
 				if (candidate >= 0 && candidate == lastCandidate)
 				{
-					SetStableBassIndex(opening.BassIndex);
+					SetStableChord(opening.Chord);
 				}
 				lastCandidate = candidate;
 			}
@@ -542,7 +542,7 @@ namespace Updater
 		{
 			internal int Root;
 
-			internal int BassIndex;
+			internal int Chord;
 
 			internal double Score;
 
@@ -550,7 +550,7 @@ namespace Updater
 
 			internal double NoChordProbability;
 
-			internal double BassScore;
+			internal double ChordProbability;
 
 			internal bool IsConfident(double minScore, double minMargin, double maxNoChord)
 			{

@@ -35,15 +35,15 @@ namespace Updater
         /// <summary>
         /// Early guess that may become the caption. The reading must be clear (confidence 0.6,
         /// clarity 0.1, ratio 0.85) and named by several readings in a row: 2 over at least 3 s when
-        /// the chord recognizer's stable bass names the same key, 3 over 6 s without a bass, 5 over
-        /// 6 s when the bass names another key.
+        /// the chord recognizer's stable chord names the same key, 3 over 6 s without one, 5 over
+        /// 6 s when it names another key.
         /// </summary>
-        public CaptionInfo GetResult(double seconds, int bassIndex, ChordEvidence evidence)
+        public CaptionInfo GetResult(double seconds, int stableChord, ChordEvidence evidence)
         {
             int key = IndexOf(evidence);
             if (key < 0 || key != streakKey || !IsUsable(evidence) || evidence.Confidence < 0.6 || evidence.Clarity < 0.1 || !(evidence.RunnerUpRatio <= 0.85)) { return null; }
-            bool bassAgrees = bassIndex == key;
-            if (streak < (bassAgrees ? 2 : bassIndex < 0 ? 3 : 5) || seconds < (bassAgrees ? 3 : 6)) { return null; }
+            bool chordAgrees = stableChord == key;
+            if (streak < (chordAgrees ? 2 : stableChord < 0 ? 3 : 5) || seconds < (chordAgrees ? 3 : 6)) { return null; }
             return CreateCaption(key, evidence.Confidence);
         }
 

@@ -241,7 +241,7 @@ namespace Updater
             hadUnlockedResult = HasUnlockedResult;
         }
 
-        internal bool IsSlowResponse(double listenedSeconds, double positionSeconds)
+        internal bool HasHeardEnough(double listenedSeconds, double positionSeconds)
         {
             return listenedSeconds >= 10d || !hadUnlockedResult && positionSeconds >= 10d;
         }

@@ -617,11 +617,11 @@ namespace Updater
                 if (activeMatch == null && pendingFingerprinter == null && sampler.IsFingerprintFull) { StartFingerprintLookup(sampler, fingerprinter); }
                 if (currentCaption == null && activeMatch == null && pendingFingerprinter == null)
                 {
-                    // The stable bass is used only when the recognizer has caught up: with elapsed
+                    // The stable chord is used only when the recognizer has caught up: with elapsed
                     // 12.4 s and 12 frames the gap is 0.4, within 0.75; with 11 frames it is 1.4
-                    // and bass is -1.
-                    int bassIndex = chordRecognizer != null && (elapsedSeconds - chordRecognizer.GetFrameCount()) <= 0.75 ? chordRecognizer.GetStableBassIndex() : -1;
-                    CaptionInfo candidate = chordTracker.GetResult(sampler.CapturedSeconds, bassIndex, lastEvidence);
+                    // and the stable chord is -1.
+                    int stableChord = chordRecognizer != null && (elapsedSeconds - chordRecognizer.GetFrameCount()) <= 0.75 ? chordRecognizer.GetStableChord() : -1;
+                    CaptionInfo candidate = chordTracker.GetResult(sampler.CapturedSeconds, stableChord, lastEvidence);
                     // The tracker's candidate becomes the caption only if PlaybackController
                     // accepts it.
                     if (candidate != null) { candidate = playback.SelectNote(candidate, StringTable.LazyString29(), false, false); }
@@ -721,7 +721,7 @@ namespace Updater
 
         /// <summary>
         /// Picks the slot to follow: none without a stored code, with a confirmed slot or without a
-        /// sampler; the stored code itself when the client reports a slow response; otherwise the
+        /// sampler; the stored code itself once the client says enough has been heard; otherwise the
         /// tracker's nearest pitch to that code.
         /// </summary>
         private int GetFollowedIndex()
@@ -729,7 +729,7 @@ namespace Updater
             int code = lookupClient.CurrentResultCode;
             if (code < 0 || lookupClient.ConfirmedSlot >= 0 || sampler == null) { return -1; }
             double position = currentTrack?.Position ?? double.NaN;
-            if (lookupClient.IsSlowResponse(Math.Max(sampler.CapturedSeconds, elapsedSeconds), position)) { return code; }
+            if (lookupClient.HasHeardEnough(Math.Max(sampler.CapturedSeconds, elapsedSeconds), position)) { return code; }
             return chordTracker.FindNearestPitch(code, lastEvidence, sampler.CapturedSeconds, lookupClient.IsResultLocked);
         }
 
