@@ -36,12 +36,12 @@ namespace Tests
                 double seconds = (double)Get(sampler, "CapturedSeconds");
                 ChordEvidence evidence = ((Fingerprinter)Get(sampler, "CurrentFingerprinter")).ReadKey();
                 tracker.Observe(evidence, seconds);
-                if (early == null && (early = tracker.GetResult(seconds, -1, evidence)) != null) { earlyAt = seconds; }
+                if (early == null && (early = tracker.EarlyGuess(seconds, -1, evidence)) != null) { earlyAt = seconds; }
             }
             Assert.True(IsHearing(sampler));
             Assert.InRange(earlyAt, 6, 8);
             Assert.Equal(expectedIndex, PlaybackController.GetNoteIndex(early));
-            Assert.Equal(expectedIndex, PlaybackController.GetNoteIndex(tracker.Analyze(8)));
+            Assert.Equal(expectedIndex, PlaybackController.GetNoteIndex(tracker.LiveReading(8)));
             Assert.Equal(expectedIndex, PlaybackController.GetNoteIndex(tracker.ResultOrFallback(30, null)));
         }
 

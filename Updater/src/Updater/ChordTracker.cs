@@ -27,7 +27,7 @@ namespace Updater
         /// <summary>
         /// Live reading for the display: the latest reading's key once it is usable, else null.
         /// </summary>
-        public CaptionInfo Analyze(double seconds)
+        public CaptionInfo LiveReading(double seconds)
         {
             return IsUsable(latest) ? CreateCaption(IndexOf(latest), latest.Confidence) : null;
         }
@@ -38,7 +38,7 @@ namespace Updater
         /// the chord recognizer's stable chord names the same key, 3 over 6 s without one, 5 over
         /// 6 s when it names another key.
         /// </summary>
-        public CaptionInfo GetResult(double seconds, int stableChord, ChordEvidence evidence)
+        public CaptionInfo EarlyGuess(double seconds, int stableChord, ChordEvidence evidence)
         {
             int key = IndexOf(evidence);
             if (key < 0 || key != streakKey || !IsUsable(evidence) || evidence.Confidence < 0.6 || evidence.Clarity < 0.1 || !(evidence.RunnerUpRatio <= 0.85)) { return null; }
@@ -51,7 +51,7 @@ namespace Updater
         /// What the evidence points to, whatever its strength: the latest reading, else the last
         /// alignment candidate; with neither, an empty caption marked UseFirst, so it is never null.
         /// </summary>
-        public CaptionInfo SuggestChord(double seconds)
+        public CaptionInfo Suggestion(double seconds)
         {
             ChordEvidence source = IndexOf(latest) >= 0 ? latest : candidate;
             int key = IndexOf(source);
@@ -74,7 +74,7 @@ namespace Updater
         /// reading's key when it is the same mode a semitone away (the track plays shifted);
         /// otherwise -1, so the code is applied without being confirmed.
         /// </summary>
-        public int FindNearestPitch(int code, ChordEvidence evidence, double seconds, bool locked)
+        public int SlotToFollow(int code, ChordEvidence evidence, double seconds, bool locked)
         {
             int key = IndexOf(evidence);
             if (code < 0 || code >= 24 || key < 0 || !IsUsable(evidence)) { return -1; }
@@ -121,7 +121,7 @@ namespace Updater
         }
 
         /// <summary>
-        /// PlaybackController.CreateNote's caption, with the reading's confidence as threshold.
+        /// PlaybackController.CreateNote's caption, with the reading's confidence.
         /// </summary>
         private static CaptionInfo CreateCaption(int index, double confidence)
         {

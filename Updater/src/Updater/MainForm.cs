@@ -621,13 +621,13 @@ namespace Updater
                     // 12.4 s and 12 frames the gap is 0.4, within 0.75; with 11 frames it is 1.4
                     // and the stable chord is -1.
                     int stableChord = chordRecognizer != null && (elapsedSeconds - chordRecognizer.GetFrameCount()) <= 0.75 ? chordRecognizer.GetStableChord() : -1;
-                    CaptionInfo candidate = chordTracker.GetResult(sampler.CapturedSeconds, stableChord, lastEvidence);
+                    CaptionInfo candidate = chordTracker.EarlyGuess(sampler.CapturedSeconds, stableChord, lastEvidence);
                     // The tracker's candidate becomes the caption only if PlaybackController
                     // accepts it.
                     if (candidate != null) { candidate = playback.SelectNote(candidate, StringTable.LazyString29(), false, false); }
                     if (candidate != null) { currentCaption = candidate; RestartAlignment(); }
                 }
-                caption = activeMatch != null ? activeMatch.Caption : (currentCaption ?? chordTracker.Analyze(sampler.CapturedSeconds));
+                caption = activeMatch != null ? activeMatch.Caption : (currentCaption ?? chordTracker.LiveReading(sampler.CapturedSeconds));
             }
             else if (activeMatch != null && currentTrack != null && currentTrack.IsPlaying) { caption = activeMatch.Caption; }
             if (listening)
@@ -730,7 +730,7 @@ namespace Updater
             if (code < 0 || lookupClient.ConfirmedSlot >= 0 || sampler == null) { return -1; }
             double position = currentTrack?.Position ?? double.NaN;
             if (lookupClient.HasHeardEnough(Math.Max(sampler.CapturedSeconds, elapsedSeconds), position)) { return code; }
-            return chordTracker.FindNearestPitch(code, lastEvidence, sampler.CapturedSeconds, lookupClient.IsResultLocked);
+            return chordTracker.SlotToFollow(code, lastEvidence, sampler.CapturedSeconds, lookupClient.IsResultLocked);
         }
 
         /// <summary>
@@ -868,7 +868,7 @@ namespace Updater
                 // changed.
                 if (closing || sampler != source || !ReferenceEquals(pendingFingerprinter, fingerprinter) || !ReferenceEquals(source.CurrentFingerprinter, fingerprinter)) { return; }
                 if (succeeded) { chordTracker.Observe(evidence, seconds); }
-                CaptionInfo suggestion = chordTracker.SuggestChord(seconds);
+                CaptionInfo suggestion = chordTracker.Suggestion(seconds);
                 CaptionInfo previous = currentCaption;
                 // Chooses the tracker's result, falling back to the previous caption.
                 CaptionInfo result = chordTracker.ResultOrFallback(seconds, previous);
@@ -1123,7 +1123,7 @@ namespace Updater
         /// </summary>
         private string BuildDiagnostics()
         {
-            CaptionInfo caption = activeMatch != null ? activeMatch.Caption : sampler == null ? null : chordTracker.Analyze(sampler.CapturedSeconds);
+            CaptionInfo caption = activeMatch != null ? activeMatch.Caption : sampler == null ? null : chordTracker.LiveReading(sampler.CapturedSeconds);
             // With a committed match this shows the window length from the snapshot instead of the
             // live captured time.
             double seconds = activeMatch != null ? activeMatch.Seconds : sampler == null ? 0 : sampler.CapturedSeconds;
